@@ -1,0 +1,33 @@
+using UnityEngine;
+
+namespace Footsies
+{
+    /// <summary>
+    /// Both queue branches are empty, so this AI always returns 0 and sends no input.
+    /// </summary>
+    public class HitConfirmAI : BattleAI
+    {
+        public HitConfirmAI(BattleCore core) : base(core) { }
+
+        protected override ulong getNextAIInputInternal(FightState fightState)
+        {
+            ulong AIinput = 0;
+
+            if (moveQueue.Count > 0)
+            {
+            }
+            else if (moveQueue.Count == 0)
+            {
+            }
+            
+            if (attackQueue.Count > 0)
+            {
+            }
+            else if (attackQueue.Count == 0)
+            {
+            }
+
+            return AIinput;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Footsies
+{
+    /// <summary>
+    /// Component with no members.
+    /// </summary>
+    public class OnlineButtonController : UnityEngine.MonoBehaviour
+    {
+    }
+}
