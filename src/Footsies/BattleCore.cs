@@ -961,7 +961,7 @@ namespace Footsies
 
         /// <summary>
         /// Player 2 input is replaced by the AI, except in free training with P2 set to PLAYER.
-        /// DUMMY sends no input at all.
+        /// OFF sends no input at all.
         /// </summary>
         private ulong GetP2InputData(ulong p2Input)
         {
@@ -971,7 +971,7 @@ namespace Footsies
                 {
                     if(Singleton<GameManager>.Instance.trainingOptions.p2Control != TrainingOptions.P2ControlType.PLAYER)
                     {
-                        if(Singleton<GameManager>.Instance.trainingOptions.p2Control == TrainingOptions.P2ControlType.DUMMY)
+                        if(Singleton<GameManager>.Instance.trainingOptions.p2Control == TrainingOptions.P2ControlType.OFF)
                         {
                             p2Input = 0;
                         }

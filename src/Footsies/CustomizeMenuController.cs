@@ -441,7 +441,7 @@ namespace Footsies
                 // that player to SLOT1, and the code is then read from the switched selection.
                 if ((int)Singleton<GameManager>.Instance.customizeSelectP1 == 0)
                 {
-                    Singleton<GameManager>.Instance.ChangeCustomizeSelectNum(CustomizeSlot.SLOT1, isPlayerOne);
+                    Singleton<GameManager>.Instance.ChangeCustomizeSelectNum(CustomizeSlot.Slot1, isPlayerOne);
                 }
 
                 this.SetPixelButtonValueTable(Singleton<GameManager>.Instance.customizeP1Slot[(int)Singleton<GameManager>.Instance.customizeSelectP1]);
@@ -451,7 +451,7 @@ namespace Footsies
             {
                 if ((int)Singleton<GameManager>.Instance.customizeSelectP2 == 0)
                 {
-                    Singleton<GameManager>.Instance.ChangeCustomizeSelectNum(CustomizeSlot.SLOT1, isPlayerOne);
+                    Singleton<GameManager>.Instance.ChangeCustomizeSelectNum(CustomizeSlot.Slot1, isPlayerOne);
                 }
 
                 this.SetPixelButtonValueTable(Singleton<GameManager>.Instance.customizeP2Slot[(int)Singleton<GameManager>.Instance.customizeSelectP2]);
