@@ -1,10 +1,15 @@
 namespace Footsies
 {
     /// <summary>
-    /// Outcome passed with BattleCore.damageHandler. No value is read or raised anywhere yet; the
-    /// battle simulation adds the outcomes it reports.
+    /// Outcome of one attack connecting, as the battle simulation resolves it (parry first, then
+    /// guard, then guard break, then damage). Passed with BattleCore.damageHandler.
     /// </summary>
     public enum DamageResult
     {
+        None = 0,
+        Damage,
+        Guard,
+        GuardBreak,
+        Parry,
     }
 }

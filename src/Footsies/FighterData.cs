@@ -18,6 +18,21 @@ namespace Footsies
         public AttackDataContainer attackDataContainer;
 
         /// <summary>
+        /// Fighter-level boxes for HurtboxData/PushboxData entries with useBaseRect, in fixed point
+        /// (1 unit = 10000) relative to the fighter's position, authored facing right.
+        /// </summary>
+        public RectInt baseHurtbox;
+        public RectInt basePushbox;
+        public int startVitalHealth = 1;
+        public int startGuardHealth = 3;
+
+        /// <summary>
+        /// The data the battle uses for both fighters: the first one set up, unless assigned.
+        /// GameState has no constructor argument, so it reads this.
+        /// </summary>
+        public static FighterData current { get; set; }
+
+        /// <summary>
         /// Keyed by ActionData.actionID. Action IDs are sparse (0, 1, 2, 10, 100, 500, ...).
         /// </summary>
         public Dictionary<int, ActionData> actions { get; private set; } = new Dictionary<int, ActionData>();
@@ -38,6 +53,11 @@ namespace Footsies
         /// </summary>
         public void setupDictionary()
         {
+            if (current == null)
+            {
+                current = this;
+            }
+
             actions.Clear();
             if (actionDataContainer != null && actionDataContainer.actions != null)
             {
@@ -78,6 +98,10 @@ namespace Footsies
         public int actionID;
         public int frameCount;
         public int loopFromFrame;
+        /// <summary>Looping actions restart from loopFromFrame; others end and return to neutral.</summary>
+        public bool isLoop;
+        /// <summary>Any requested action may replace this one on any frame (idle and walks).</summary>
+        public bool alwaysCancelable;
 
         public List<MotionFrameData> motions = new List<MotionFrameData>();
         public List<MovementData> movements = new List<MovementData>();

@@ -39,38 +39,13 @@ namespace Footsies
         /// </summary>
         public class TouchButtonConfiguration
         {
-            public const int OFFSET_LIMIT = 100;
-            public const int SIZE_MIN = -10;
-            public const int SIZE_MAX = 20;
-
-            private int _offsetX;
-            private int _offsetY;
-            private int _size;
-
             /// <summary>
-            /// Horizontal offset from the base position, in steps of TOUCH_OFFSET_STEP pixels.
+            /// Offsets from the base position in steps of TOUCH_OFFSET_STEP pixels, and the size
+            /// change in steps of TOUCH_SIZE_STEP of the base size.
             /// </summary>
-            public int offsetX
-            {
-                get { return _offsetX; }
-                set { _offsetX = Math.Clamp(value, -OFFSET_LIMIT, OFFSET_LIMIT); }
-            }
-
-            public int offsetY
-            {
-                get { return _offsetY; }
-                set { _offsetY = Math.Clamp(value, -OFFSET_LIMIT, OFFSET_LIMIT); }
-            }
-
-            /// <summary>
-            /// Size change from the base size, in steps of TOUCH_SIZE_STEP of it. The range keeps
-            /// the button between half and double its base size.
-            /// </summary>
-            public int size
-            {
-                get { return _size; }
-                set { _size = Math.Clamp(value, SIZE_MIN, SIZE_MAX); }
-            }
+            public int offsetX;
+            public int offsetY;
+            public int size;
 
             public void SetDefault()
             {

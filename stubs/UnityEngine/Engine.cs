@@ -115,7 +115,7 @@ namespace UnityEngine
             int fps = Application.targetFrameRate;
             double delta = lastFrameStart < 0 ? 1.0 / (fps > 0 ? fps : 60) : now - lastFrameStart;
             lastFrameStart = now;
-            Time.deltaTime = (float)Math.Min(delta, 1.0 / 3.0);
+            Time.deltaTime = Time.captureFramerate > 0 ? 1f / Time.captureFramerate : (float)Math.Min(delta, 1.0 / 3.0);
             Time.time += Time.deltaTime;
             Time.frameCount++;
             InputSystem.Keyboard.BeginFrame();

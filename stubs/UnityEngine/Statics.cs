@@ -26,6 +26,8 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static int frameCount { get; internal set; }
+        // Above 0, game time steps 1/captureFramerate per frame whatever the real time (Unity's capture mode).
+        public static int captureFramerate { get; set; }
         public static float realtimeSinceStartup => (float)EngineHost.clock.Elapsed.TotalSeconds;
     }
 
