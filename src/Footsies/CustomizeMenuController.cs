@@ -438,7 +438,7 @@ namespace Footsies
             if (isPlayerOne)
             {
                 // Slot value 0 is never edited directly. Opening the editor on it first switches
-                // that player to SLOT1, and the code is then read from the switched selection.
+                // that player to Slot1, and the code is then read from the switched selection.
                 if ((int)Singleton<GameManager>.Instance.customizeSelectP1 == 0)
                 {
                     Singleton<GameManager>.Instance.ChangeCustomizeSelectNum(CustomizeSlot.Slot1, isPlayerOne);

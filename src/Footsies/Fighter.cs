@@ -331,10 +331,13 @@ namespace Footsies
             isFaceRight = faceRight;
         }
 
-        /// <summary>Dies when vital health is gone or a drill asked for it. Returns true on the frame it dies.</summary>
-        public bool UpdateDeath()
+        /// <summary>
+        /// Dies when vital health is gone, or during Fight when a drill asked for it (a request made
+        /// in another round state waits for Fight). Returns true on the frame it dies.
+        /// </summary>
+        public bool UpdateDeath(bool isFight)
         {
-            if (isDeadRequested)
+            if (isDeadRequested && isFight)
             {
                 isDeadRequested = false;
                 vitalHealth = 0;

@@ -116,9 +116,10 @@ namespace Footsies
             UpdateFacing();
             UpdateHits();
 
-            bool dead1 = fighter1.UpdateDeath();
-            bool dead2 = fighter2.UpdateDeath();
-            if ((dead1 || dead2) && currentRoundState == RoundState.Fight)
+            bool isFight = currentRoundState == RoundState.Fight;
+            fighter1.UpdateDeath(isFight);
+            fighter2.UpdateDeath(isFight);
+            if (isFight && (fighter1.isDead || fighter2.isDead))
             {
                 if (!fighter1.isDead) fighter1RoundWon++;
                 if (!fighter2.isDead) fighter2RoundWon++;
