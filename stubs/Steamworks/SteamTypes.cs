@@ -25,11 +25,6 @@ namespace Steamworks
     {
         public SteamId Id;
 
-        internal Friend(SteamId steamid)
-        {
-            Id = steamid;
-        }
-
         public bool IsMe => Id.Value == SteamClient.SteamId.Value;
 
         // Only the local user is known to this client; anyone else shows as Steam shows an unknown user.
@@ -46,29 +41,11 @@ namespace Steamworks
         None = 0,
         OK = 1,
         Fail = 2,
-        NoConnection = 3,
-        InvalidParam = 8,
-        FileNotFound = 9,
-        Busy = 10,
-        InvalidState = 11,
-        AccessDenied = 15,
-        Timeout = 16,
-        LimitExceeded = 25,
     }
 
     public enum RoomEnter
     {
         Success = 1,
         DoesntExist = 2,
-        NotAllowed = 3,
-        Full = 4,
-        Error = 5,
-        Banned = 6,
-        Limited = 7,
-        ClanDisabled = 8,
-        CommunityBan = 9,
-        MemberBlockedYou = 10,
-        YouBlockedMember = 11,
-        RatelimitExceeded = 15,
     }
 }

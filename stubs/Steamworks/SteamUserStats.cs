@@ -1,4 +1,4 @@
-// Stand-in for Facepunch.Steamworks stats (Steamworks.SteamUserStats, Steamworks.Data.Achievement/Leaderboard/LeaderboardUpdate): kept in memory for the process.
+// Stand-in for Facepunch.Steamworks stats (Steamworks.SteamUserStats, Steamworks.Data.Achievement/Leaderboard): kept in memory for the process.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,28 +8,28 @@ using Steamworks.Data;
 namespace Steamworks
 {
     /// <summary>
-    /// The local user's stats, achievements and leaderboard scores, held for the life of the
-    /// process. Stats start at 0; achievements start locked.
+    /// Stats, achievements and leaderboard scores, held for the life of the process and, as on
+    /// Steam, per user: a user's stats start at 0 and achievements locked, and they outlive a
+    /// restart of the client.
     /// </summary>
     public static class SteamUserStats
     {
         // The achievements configured for the app on Steam (its stats schema): the game's AchievementType names.
         private static readonly string[] AchievementSchema = { "ACH_ARCADE_CLEAR", "ACH_ARCADE_PERFECT", "ACH_ONLINE_WARRIOR", "ACH_TUTORIAL" };
 
-        internal static readonly Dictionary<string, int> stats = new Dictionary<string, int>();
-        internal static readonly HashSet<string> unlockedAchievements = new HashSet<string>();
-        // Leaderboard name -> the local user's best score, or null before the first submission.
-        internal static readonly Dictionary<string, int?> leaderboards = new Dictionary<string, int?>();
+        // Keyed by "user id/stat name", "user id/achievement" and "user id/board name".
+        private static readonly Dictionary<string, int> stats = new Dictionary<string, int>();
+        internal static readonly HashSet<string> unlocked = new HashSet<string>();
+        internal static readonly Dictionary<string, int> bestScores = new Dictionary<string, int>();
 
         public static event Action<SteamId, Result> OnUserStatsReceived;
 
-        public static IEnumerable<Achievement> Achievements
+        internal static string Key(string name)
         {
-            get
-            {
-                return AchievementSchema.Select(id => new Achievement(id)).ToArray();
-            }
+            return SteamClient.SteamId + "/" + name;
         }
+
+        public static IEnumerable<Achievement> Achievements => AchievementSchema.Select(id => new Achievement(id)).ToArray();
 
         public static bool RequestCurrentStats()
         {
@@ -46,8 +46,7 @@ namespace Steamworks
         {
             lock (stats)
             {
-                int value;
-                stats.TryGetValue(name, out value);
+                stats.TryGetValue(Key(name), out int value);
                 return value;
             }
         }
@@ -60,28 +59,17 @@ namespace Steamworks
             }
             lock (stats)
             {
-                int value;
-                stats.TryGetValue(name, out value);
-                stats[name] = value + amount;
+                stats.TryGetValue(Key(name), out int value);
+                stats[Key(name)] = value + amount;
             }
             return true;
         }
 
-        /// <summary>
-        /// Finds the board with this name, creating it (empty) when it doesn't exist yet.
-        /// </summary>
         public static Task<Leaderboard?> FindLeaderboardAsync(string name)
         {
             if (!SteamClient.IsValid || string.IsNullOrEmpty(name))
             {
                 return Task.FromResult<Leaderboard?>(null);
-            }
-            lock (leaderboards)
-            {
-                if (!leaderboards.ContainsKey(name))
-                {
-                    leaderboards[name] = null;
-                }
             }
             return Task.FromResult<Leaderboard?>(new Leaderboard(name));
         }
@@ -103,9 +91,9 @@ namespace Steamworks.Data
         {
             get
             {
-                lock (SteamUserStats.unlockedAchievements)
+                lock (SteamUserStats.unlocked)
                 {
-                    return SteamUserStats.unlockedAchievements.Contains(Identifier);
+                    return SteamUserStats.unlocked.Contains(SteamUserStats.Key(Identifier));
                 }
             }
         }
@@ -116,9 +104,9 @@ namespace Steamworks.Data
             {
                 return false;
             }
-            lock (SteamUserStats.unlockedAchievements)
+            lock (SteamUserStats.unlocked)
             {
-                SteamUserStats.unlockedAchievements.Add(Identifier);
+                SteamUserStats.unlocked.Add(SteamUserStats.Key(Identifier));
             }
             return true;
         }
@@ -134,42 +122,22 @@ namespace Steamworks.Data
         }
 
         /// <summary>
-        /// Keeps the better of the stored and the new score. The local user is the only entry on
-        /// the board, so its global rank is 1 once it has a score (0 means no entry, as in Steam).
+        /// Keeps the user's better score on the board (Steam's "keep best" submission).
         /// </summary>
-        public Task<LeaderboardUpdate?> SubmitScoreAsync(int score, int[] details = null)
+        public Task SubmitScoreAsync(int score)
         {
-            if (!SteamClient.IsValid || name == null)
+            if (SteamClient.IsValid && name != null)
             {
-                return Task.FromResult<LeaderboardUpdate?>(null);
-            }
-
-            int? best;
-            lock (SteamUserStats.leaderboards)
-            {
-                SteamUserStats.leaderboards.TryGetValue(name, out best);
-                bool changed = !best.HasValue || score > best.Value;
-                if (changed)
+                lock (SteamUserStats.bestScores)
                 {
-                    SteamUserStats.leaderboards[name] = score;
+                    string key = SteamUserStats.Key(name);
+                    if (!SteamUserStats.bestScores.TryGetValue(key, out int best) || score > best)
+                    {
+                        SteamUserStats.bestScores[key] = score;
+                    }
                 }
-                LeaderboardUpdate update = new LeaderboardUpdate
-                {
-                    Score = score,
-                    Changed = changed,
-                    OldGlobalRank = best.HasValue ? 1 : 0,
-                    NewGlobalRank = 1,
-                };
-                return Task.FromResult<LeaderboardUpdate?>(update);
             }
+            return Task.CompletedTask;
         }
-    }
-
-    public struct LeaderboardUpdate
-    {
-        public int Score;
-        public bool Changed;
-        public int NewGlobalRank;
-        public int OldGlobalRank;
     }
 }
