@@ -32,6 +32,8 @@ namespace FootsiesPlayer
             EngineHost.RunFrame();
             if (startScene > 0)
             {
+                // GameManager's start-up ends on the title; the start scene replaces it.
+                while (EngineHost.activeSceneIndex == 0) EngineHost.RunFrame();
                 UnityEngine.SceneManagement.SceneManager.LoadScene(startScene);
                 EngineHost.RunFrame();
             }

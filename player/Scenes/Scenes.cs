@@ -16,6 +16,7 @@ namespace FootsiesPlayer
         {
             EngineHost.RegisterScene(0, Boot);
             EngineHost.RegisterScene((int)GameManager.SceneIndex.Title, Title);
+            EngineHost.RegisterScene((int)GameManager.SceneIndex.MatchMakingUDP, MatchMaking);
         }
 
         // Build index 0: GameManager with its loading text and background, and the managers that

@@ -77,9 +77,7 @@ namespace Footsies
 
             joinHostButton.onClick.AddListener(OnStartP2);
             cancelButton.onClick.AddListener(OnCancel);
-            startHostButton.onClick.AddListener(async () =>
-            {
-            });
+            startHostButton.onClick.AddListener(OnStartP1);
         }
 
         private void Update()
