@@ -16,7 +16,9 @@ namespace FootsiesPlayer
         {
             EngineHost.RegisterScene(0, Boot);
             EngineHost.RegisterScene((int)GameManager.SceneIndex.Title, Title);
+            EngineHost.RegisterScene((int)GameManager.SceneIndex.Battle, Battle);
             EngineHost.RegisterScene((int)GameManager.SceneIndex.MatchMakingUDP, MatchMaking);
+            EngineHost.RegisterScene((int)GameManager.SceneIndex.Customize, Customize);
         }
 
         // Build index 0: GameManager with its loading text and background, and the managers that
@@ -28,6 +30,7 @@ namespace FootsiesPlayer
             background.material = new Material("FootsiesBackground");
             GameManager gameManager = managers.AddComponent<GameManager>();
             Scene.Set(gameManager, "background", background);
+            Scene.Set(gameManager, "_fighterDataList", FighterDataList());
             Scene.Wire(gameManager);
 
             SoundManager sound = managers.AddComponent<SoundManager>();

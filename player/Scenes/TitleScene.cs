@@ -55,6 +55,8 @@ namespace FootsiesPlayer
                 "FreeTrainingButton", "HitConfirmButton", "WhiffPunishButton", "ParryButton", "TutorialButton", "ExitButton");
             VersusCPUMenuController versusCPU = Menu<VersusCPUMenuController>("VersusCPUMenu",
                 "VersusCPUButton", "VersusArcadeButton", "SurvivalButton", "ArcadeSurvivalButton", "ExitButton");
+            // The arcade row opens on the first opponent (versusArcadeIndex starts at 1).
+            Scene.Child<Text>(versusCPU, "VersusArcadeText").text = ((ArcadePlayer)1).ToString();
 
             // Online menu; its three sub-menus share one message box.
             GeneralMessageSubMenu message = Menu<GeneralMessageSubMenu>("MessageMenu");
@@ -142,7 +144,7 @@ namespace FootsiesPlayer
             // A button's caption, from its name: OptionGameButton shows "OPTION GAME".
             static void Label(Transform button)
             {
-                string caption = Regex.Replace(button.name.Replace("Button", ""), "(?<=[a-z])(?=[A-Z0-9])", " ").ToUpperInvariant();
+                string caption = Regex.Replace(Regex.Replace(button.name, "Button$", ""), "(?<=[a-z])(?=[A-Z0-9])", " ").ToUpperInvariant();
                 Scene.Obj("Label", button).AddComponent<Text>().text = caption;
             }
 

@@ -95,8 +95,8 @@ namespace UnityEngine.EventSystems
         }
 
         // The UI input module's navigation: an arrow key moves the selection along the selected
-        // object's Navigation (Left/Right stay in a focused InputField). Submit and cancel are
-        // left to the game, which reads them itself.
+        // object's Navigation (Left/Right stay in a focused InputField); Enter submits the selected
+        // Button, which invokes its onClick. Cancel is left to the game.
         void Update()
         {
             if (current != this || currentSelectedGameObject == null)
@@ -130,6 +130,10 @@ namespace UnityEngine.EventSystems
             if (next != null && next.IsActive() && next.IsInteractable())
             {
                 SetSelectedGameObject(next.gameObject);
+            }
+            else if ((keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame) && sel is Button button && button.IsInteractable())
+            {
+                button.onClick.Invoke();
             }
         }
 
