@@ -107,8 +107,7 @@ namespace FootsiesGGPO
                 endpoint.Synchronize();
             }
 
-            // A session whose players are all local starts running once the last one is added.
-            CheckInitialSync();
+            // Running is announced from the next poll, once the game has recorded every player.
             return GGPOErrorCode.GGPO_OK;
         }
 
