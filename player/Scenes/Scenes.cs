@@ -19,6 +19,8 @@ namespace FootsiesPlayer
             EngineHost.RegisterScene((int)GameManager.SceneIndex.Battle, Battle);
             EngineHost.RegisterScene((int)GameManager.SceneIndex.MatchMakingUDP, MatchMaking);
             EngineHost.RegisterScene((int)GameManager.SceneIndex.Customize, Customize);
+            EngineHost.RegisterScene((int)GameManager.SceneIndex.BattleIntro, BattleIntro);
+            EngineHost.RegisterScene((int)GameManager.SceneIndex.ArcadeEnd, ArcadeEnd);
         }
 
         // Build index 0: GameManager with its loading text and background, and the managers that

@@ -16,6 +16,8 @@ namespace Footsies
         public enum WinReason
         {
             Confirm,
+            /// <summary>Any other KO.</summary>
+            Other,
         }
 
         public int roundWon;

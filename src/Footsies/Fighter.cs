@@ -192,6 +192,16 @@ namespace Footsies
             fighterData = data;
         }
 
+        /// <summary>A new shield count (training option) applies at once, with full shields.</summary>
+        public void SetMaxGuardHealth(int max)
+        {
+            if (max != maxGuardHealth)
+            {
+                maxGuardHealth = max;
+                guardHealth = max;
+            }
+        }
+
         #endregion
 
         #region Per-frame steps (called by GameState in this order)

@@ -65,6 +65,9 @@ namespace Footsies
         public int fighter1LastAttackResultFrame { get; private set; } = -1;
         public int fighter2LastAttackResultFrame { get; private set; } = -1;
 
+        /// <summary>Newest frame whose stats went to GameManager. Not saved: a rollback's resimulated frames send nothing twice.</summary>
+        private int statFrameNumber;
+
         /// <summary>Trivial: it runs in a MonoBehaviour field initializer. The data is bound in InitRound.</summary>
         public GameState()
         {
@@ -86,6 +89,7 @@ namespace Footsies
             fighter1RoundWon = 0;
             fighter2RoundWon = 0;
             frameNumber = 0;
+            statFrameNumber = 0;
             roundNumber = 0;
             StartRound();
         }
@@ -97,6 +101,7 @@ namespace Footsies
                 InitRound();
             }
 
+            ApplyTrainingShields();
             frameNumber++;
             roundStateFrame++;
             UpdateRoundState();
@@ -108,6 +113,8 @@ namespace Footsies
 
             fighter1.UpdateInput(input1, isIntro, canControl);
             fighter2.UpdateInput(input2, isIntro, canControl);
+            bool isBlockedNormal1 = fighter1.isNormalAttack && fighter1.isAttackContacted && !fighter1.isAttackHit;
+            bool isBlockedNormal2 = fighter2.isNormalAttack && fighter2.isAttackContacted && !fighter2.isAttackHit;
             fighter1.UpdateAction(canControl);
             fighter2.UpdateAction(canControl);
             fighter1.ApplyMovement();
@@ -119,11 +126,29 @@ namespace Footsies
             bool isFight = currentRoundState == RoundState.Fight;
             fighter1.UpdateDeath(isFight);
             fighter2.UpdateDeath(isFight);
-            if (isFight && (fighter1.isDead || fighter2.isDead))
+            bool isKOFrame = isFight && (fighter1.isDead || fighter2.isDead);
+            if (isKOFrame)
             {
                 if (!fighter1.isDead) fighter1RoundWon++;
                 if (!fighter2.isDead) fighter2RoundWon++;
                 SetRoundState(RoundState.KO);
+            }
+
+            // Stats: a cancel from a blocked normal into a special, and the round result with its
+            // winner's hit-confirm frame. Sent once per frame (never again when a rollback
+            // resimulates it); SendStatWinReason also keeps one result per round.
+            GameManager gm = Singleton<GameManager>.Instance;
+            if (gm != null && frameNumber > statFrameNumber)
+            {
+                statFrameNumber = frameNumber;
+                if (isBlockedNormal1 && fighter1.isSpecialAttack) gm.SendStatCancelOnBlock(true);
+                if (isBlockedNormal2 && fighter2.isSpecialAttack) gm.SendStatCancelOnBlock(false);
+                if (isKOFrame && fighter1.isDead != fighter2.isDead)
+                {
+                    Fighter winner = fighter1.isDead ? fighter2 : fighter1;
+                    BattleStat.WinReason reason = winner.isSpecialAttack && winner.isHitConfirmAttackPressed ? BattleStat.WinReason.Confirm : BattleStat.WinReason.Other;
+                    gm.SendStatWinReason(!fighter1.isDead, reason, winner.currentHitConfirmFrame, fighter1RoundWon, fighter2RoundWon);
+                }
             }
         }
 
@@ -160,6 +185,22 @@ namespace Footsies
             fighter1LastAttackResultFrame = -1;
             fighter2LastAttackResultFrame = -1;
             SetRoundState(RoundState.Intro);
+        }
+
+        /// <summary>
+        /// Free training (offline, never resimulated): the shields set in the training options
+        /// panel, for this round and the next ones.
+        /// </summary>
+        private void ApplyTrainingShields()
+        {
+            GameManager gm = Singleton<GameManager>.Instance;
+            if (gm != null && gm.isVsFreeTraining)
+            {
+                fighter1StartGuardHealth = gm.trainingOptions.shieldNum;
+                fighter2StartGuardHealth = gm.trainingOptions.shield2Num;
+                fighter1.SetMaxGuardHealth(fighter1StartGuardHealth);
+                fighter2.SetMaxGuardHealth(fighter2StartGuardHealth);
+            }
         }
 
         private int GetStartGuardHealth(int setting)

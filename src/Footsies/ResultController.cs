@@ -9,8 +9,9 @@ namespace Footsies
     /// Result frame (it shows the screen), UpdateFlag on every Result frame, and EndResult once the
     /// round state has left Result (it hides the screen). REMATCH restarts the match in the same
     /// scene with GameState.InitRound, so the battle stats keep counting; in arcade mode after a
-    /// win it reads NEXT and goes to the next stage, and a survival run that was lost offers only
-    /// TITLE. TITLE ends the screen without a rematch, and BattleCore then leaves for the title.
+    /// win it reads NEXT and goes to the next stage, and after the lost match that ends a survival
+    /// run it reads NEXT and shows the run's end screen. TITLE ends the screen without a rematch,
+    /// and BattleCore then leaves for the title.
     /// BattleCore holds two instances, two views of the same screen: a choice made on either
     /// counts for both and is carried out once.
     /// </summary>
@@ -20,7 +21,7 @@ namespace Footsies
         [SerializeField] Button rematchButton = null;
         [SerializeField] Button titleButton = null;
 
-        /// <summary>Seconds before submit, cancel and left/right count, so attacks mashed at the KO do not choose.</summary>
+        /// <summary>Seconds before submit, cancel, left/right and clicks count, so attacks mashed at the KO do not choose.</summary>
         const float INPUT_DELAY = 1.0f;
 
         enum Choice
@@ -75,23 +76,17 @@ namespace Footsies
             }
 
             bool p1Won = gs.fighter1RoundWon > gs.fighter2RoundWon;
-            bool canRematch = CanRematch(p1Won);
             if (resultText != null)
             {
                 resultText.text = (p1Won ? "1P" : "2P") + " WIN\n" + gs.fighter1RoundWon + " - " + gs.fighter2RoundWon;
             }
             if (rematchButton != null)
             {
-                rematchButton.gameObject.SetActive(canRematch);
                 Text label = rematchButton.GetComponentInChildren<Text>();
                 if (label != null)
                 {
-                    label.text = IsArcadeNext(p1Won) ? "NEXT" : IsArcade() ? "CONTINUE" : "REMATCH";
+                    label.text = IsArcadeNext(p1Won) || IsSurvivalEnd(p1Won) ? "NEXT" : IsArcade() ? "CONTINUE" : "REMATCH";
                 }
-            }
-            if (!canRematch)
-            {
-                isRematchSelected = false;
             }
 
             if (delayInputTimer > 0f)
@@ -103,7 +98,7 @@ namespace Footsies
                 InputManager input = Singleton<InputManager>.Instance;
                 if (input != null)
                 {
-                    if (canRematch && (input.IsUILeftPressed() || input.IsUIRightPressed()))
+                    if (input.IsUILeftPressed() || input.IsUIRightPressed())
                     {
                         isRematchSelected = !isRematchSelected;
                     }
@@ -125,10 +120,6 @@ namespace Footsies
                 EventSystem.current.SetSelectedGameObject(selected.gameObject);
                 shownSelection = selected;
             }
-            if (choice == Choice.Rematch && !canRematch)
-            {
-                choice = Choice.Title;
-            }
 
             if (choice == Choice.Rematch && !isChoiceDone)
             {
@@ -136,6 +127,10 @@ namespace Footsies
                 if (IsArcadeNext(p1Won))
                 {
                     Singleton<GameManager>.Instance.AdvanceArcadeMode();
+                }
+                else if (IsSurvivalEnd(p1Won))
+                {
+                    Singleton<GameManager>.Instance.LoadArcadeEndScene();
                 }
                 else
                 {
@@ -151,7 +146,7 @@ namespace Footsies
 
         void OnClickRematch()
         {
-            if (choice == Choice.None)
+            if (choice == Choice.None && delayInputTimer <= 0f)
             {
                 choice = Choice.Rematch;
             }
@@ -159,7 +154,7 @@ namespace Footsies
 
         void OnClickTitle()
         {
-            if (choice == Choice.None)
+            if (choice == Choice.None && delayInputTimer <= 0f)
             {
                 choice = Choice.Title;
             }
@@ -177,10 +172,10 @@ namespace Footsies
         }
 
         /// <summary>A survival run ends with its first lost match.</summary>
-        static bool CanRematch(bool p1Won)
+        static bool IsSurvivalEnd(bool p1Won)
         {
             GameManager gm = Singleton<GameManager>.Instance;
-            return p1Won || gm == null || !(gm.isSurvival || gm.isArcadeSurvival);
+            return !p1Won && gm != null && (gm.isSurvival || gm.isArcadeSurvival);
         }
     }
 }
