@@ -19,6 +19,7 @@ namespace FootsiesPlayer
             EngineHost.RegisterScene((int)GameManager.SceneIndex.Battle, Battle);
             EngineHost.RegisterScene((int)GameManager.SceneIndex.MatchMakingUDP, MatchMaking);
             EngineHost.RegisterScene((int)GameManager.SceneIndex.Customize, Customize);
+            EngineHost.RegisterScene((int)GameManager.SceneIndex.OnlineLobby, OnlineLobby);
             EngineHost.RegisterScene((int)GameManager.SceneIndex.BattleIntro, BattleIntro);
             EngineHost.RegisterScene((int)GameManager.SceneIndex.ArcadeEnd, ArcadeEnd);
         }

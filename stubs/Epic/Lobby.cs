@@ -848,6 +848,26 @@ namespace Epic.OnlineServices.Lobby
                 {
                     continue;
                 }
+                // The states written since the last poll, each with its own notifications.
+                foreach (LobbyRecord step in lobby == null ? new List<LobbyRecord>() : lobby.Steps.FindAll(s => s.Revision > m_Lobbies[lobbyId].Revision && s.Revision < lobby.Revision))
+                {
+                    List<Action> stepNotifications = new List<Action>();
+                    Diff(lobbyId, m_Lobbies[lobbyId], step, stepNotifications);
+                    if (step.FindMember(Service.LocalUser.Id) == null)
+                    {
+                        break;
+                    }
+                    Remember(step, null);
+                    stepNotifications.ForEach(n => n());
+                    if (!m_Lobbies.ContainsKey(lobbyId))
+                    {
+                        break;
+                    }
+                }
+                if (!m_Lobbies.ContainsKey(lobbyId))
+                {
+                    continue;
+                }
                 Diff(lobbyId, m_Lobbies[lobbyId], lobby, notifications);
                 if (lobby == null || lobby.FindMember(Service.LocalUser.Id) == null)
                 {

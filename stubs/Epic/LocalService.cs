@@ -35,6 +35,11 @@ namespace Epic.OnlineServices
         public Dictionary<string, string> Attributes { get; set; } = new Dictionary<string, string>();
         public List<MemberRecord> Members { get; set; } = new List<MemberRecord>();
         public Dictionary<string, int> Departed { get; set; } = new Dictionary<string, int>();
+        // Counts the writes; Steps keeps the last few written states (the current one last), so a
+        // reader that polls less often than the lobby changes still goes through every state, as
+        // EOS delivers every update.
+        public int Revision { get; set; }
+        public List<LobbyRecord> Steps { get; set; } = new List<LobbyRecord>();
 
         public MemberRecord FindMember(string id)
         {
@@ -220,6 +225,15 @@ namespace Epic.OnlineServices
                 TryDelete(LobbyPath(lobby.Id));
                 return null;
             }
+            List<LobbyRecord> steps = lobby.Steps;
+            lobby.Steps = new List<LobbyRecord>();
+            lobby.Revision++;
+            steps.Add(Parse<LobbyRecord>(JsonSerializer.Serialize(lobby)));
+            if (steps.Count > 32)
+            {
+                steps.RemoveAt(0);
+            }
+            lobby.Steps = steps;
             string text = JsonSerializer.Serialize(lobby);
             WriteText(LobbyPath(lobby.Id), text);
             return text;
