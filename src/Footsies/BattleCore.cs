@@ -1221,14 +1221,14 @@ namespace Footsies
                     trainingText.text += GetSuccessText() + "\n";
                     successCount++;
                 }
-                else if(parryMinigameParryOnFlag && currentGameState.fighter1.currentActionID == 500)
+                else if(!parryMinigameParrySuccessFlag && parryMinigameParryOnFlag && currentGameState.fighter1.currentActionID == 500)
                 {
                     // fail because of timing
                     parryMinigameParryOnFlag = false;
                     successCount = 0;
                     trainingText.text += "DON'T PRESS FORWARD TOO FAST!\n";
                 }
-                else if(parryMinigameStartMoving && currentGameState.fighter1.currentActionID == 500)
+                else if(!parryMinigameParrySuccessFlag && parryMinigameStartMoving && currentGameState.fighter1.currentActionID == 500)
                 {
                     // fail
                     parryMinigameStartMoving = false;

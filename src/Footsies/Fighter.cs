@@ -581,15 +581,19 @@ namespace Footsies
             // Double taps are tracked before anything returns, so a tap is never lost.
             bool dashForward = false;
             bool dashBackward = false;
+            // A press of the other direction cancels a pending tap: forward, back, forward is two
+            // short walks (the drill AIs' hops), not a dash.
             if (IsForwardPress())
             {
                 dashForward = forwardTapTimer > 0;
                 forwardTapTimer = dashForward ? 0 : DASH_TAP_WINDOW;
+                backwardTapTimer = 0;
             }
             if (IsBackwardPress())
             {
                 dashBackward = backwardTapTimer > 0;
                 backwardTapTimer = dashBackward ? 0 : DASH_TAP_WINDOW;
+                forwardTapTimer = 0;
             }
 
             if (IsSpecialRelease())

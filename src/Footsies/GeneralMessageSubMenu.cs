@@ -16,7 +16,13 @@ namespace Footsies
         private float inputDelay;
         private float timer;
 
-        public bool isPauseBattle { get; private set; }
+        /// <summary>
+        /// The battle halts while this message is open. It follows forcePauseBattleAfterMessageEnded,
+        /// which every battle caller sets after SetText: the drills' rules and the tutorial's pausing
+        /// messages halt it, while the tutorial's prompts (SetText's last argument true, no auto close)
+        /// must leave it running for the demos and the player's try.
+        /// </summary>
+        public bool isPauseBattle { get { return forcePauseBattleAfterMessageEnded; } }
         public bool forcePauseBattleAfterMessageEnded { get; set; }
 
         public void SetText(string text, float autoCloseTime, float inputDelay, bool isPauseBattle)
@@ -24,7 +30,6 @@ namespace Footsies
             this.text = text;
             this.autoCloseTime = autoCloseTime;
             this.inputDelay = inputDelay;
-            this.isPauseBattle = isPauseBattle;
             timer = 0f;
             messageText.text = text;
         }
