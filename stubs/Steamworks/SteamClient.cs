@@ -47,11 +47,11 @@ namespace Steamworks
         {
             if (initialized)
             {
-                throw new Exception("Calling SteamClient.Init but is already initialized");
+                throw new Exception("The Steam client is already initialised.");
             }
             if (string.Equals(Environment.GetEnvironmentVariable("FOOTSIES_STEAM"), "off", StringComparison.OrdinalIgnoreCase))
             {
-                throw new Exception("SteamApi_Init returned false. Steam isn't running, couldn't find Steam, AppId is ureleased, Don't own AppId.");
+                throw new Exception("The Steam client is not running (FOOTSIES_STEAM=off).");
             }
             initialized = true;
         }
