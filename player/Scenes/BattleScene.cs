@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Footsies;
 using UnityEngine;
@@ -15,22 +14,11 @@ namespace FootsiesPlayer
         static FighterData fighterData;
 
         // The fighter asset from src/Data/fighter.json, loaded once; GameManager (boot) and
-        // BattleCore share it. Empty when no data file is found.
+        // BattleCore share it.
         static List<FighterData> FighterDataList()
         {
-            if (fighterData == null)
-            {
-                fighterData = FighterDataLoader.LoadDefault();
-                foreach (string start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
-                {
-                    for (DirectoryInfo dir = new DirectoryInfo(start); fighterData == null && dir != null; dir = dir.Parent)
-                    {
-                        string path = Path.Combine(dir.FullName, "src", FighterDataLoader.DEFAULT_RELATIVE_PATH);
-                        if (File.Exists(path)) fighterData = FighterDataLoader.Load(path);
-                    }
-                }
-            }
-            return fighterData == null ? new List<FighterData>() : new List<FighterData> { fighterData };
+            fighterData ??= FighterDataLoader.LoadDefault();
+            return new List<FighterData> { fighterData };
         }
 
         // Build index 2: BattleCore with its pause menus (normal and training), command list,

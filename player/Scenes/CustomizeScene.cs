@@ -13,13 +13,6 @@ namespace FootsiesPlayer
         // would hide the cells' images from GetComponentsInChildren).
         static void Customize()
         {
-            // The previews animate GameManager's first fighter (the boot scene's list; filled here
-            // while Boot leaves it empty).
-            if (GameManager.Instance.fighterDataList.Count == 0)
-            {
-                GameManager.Instance.fighterDataList.AddRange(FighterDataList());
-            }
-
             CustomizeMenuController menu = Scene.Obj("Customize").AddComponent<CustomizeMenuController>();
             GameObject select = Scene.Obj("SelectPanel", menu.transform);
             GameObject edit = Scene.Obj("EditPanel", menu.transform, false);

@@ -41,36 +41,18 @@ namespace Footsies
             AllowTrailingCommas = true,
         };
 
-        public const string DEFAULT_RELATIVE_PATH = "Data/fighter.json";
         public const string EMBEDDED_RESOURCE_NAME = "Footsies.Data.fighter.json";
 
         /// <summary>
-        /// The game's fighter: Data/fighter.json next to the running program, or else an embedded
-        /// resource named EMBEDDED_RESOURCE_NAME in this assembly. Null when neither exists.
+        /// The game's fighter, from src/Data/fighter.json built into this assembly.
         /// </summary>
         public static FighterData LoadDefault()
         {
-            string path = Path.Combine(System.AppContext.BaseDirectory, DEFAULT_RELATIVE_PATH);
-            if (File.Exists(path))
-            {
-                return Load(path);
-            }
             using (Stream stream = typeof(FighterDataLoader).Assembly.GetManifestResourceStream(EMBEDDED_RESOURCE_NAME))
+            using (StreamReader reader = new StreamReader(stream))
             {
-                if (stream == null)
-                {
-                    return null;
-                }
-                using (StreamReader reader = new StreamReader(stream))
-                {
-                    return LoadFromJson(reader.ReadToEnd());
-                }
+                return LoadFromJson(reader.ReadToEnd());
             }
-        }
-
-        public static FighterData Load(string path)
-        {
-            return LoadFromJson(File.ReadAllText(path));
         }
 
         public static FighterData LoadFromJson(string json)

@@ -168,7 +168,7 @@ namespace Footsies
             }
             if (fighterData == null)
             {
-                throw new System.InvalidOperationException("GameState: no FighterData. Load one (FighterDataLoader.Load) or pass it to the constructor.");
+                throw new System.InvalidOperationException("GameState: no FighterData. Load one (FighterDataLoader.LoadDefault) or pass it to the constructor.");
             }
             fighter1.SetFighterData(fighterData);
             fighter2.SetFighterData(fighterData);
