@@ -58,7 +58,6 @@ namespace Footsies.Tests
         [Fact]
         public void VideoOptionsChangeResolutionFullScreenVsyncAndAnUnlockedPalette()
         {
-            Screen.SetResolution(1920, 1080, false);
             using Game game = Open(6);
             game.Run("key DownArrow", "wait 1", "key Enter", "wait 20");
             Assert.Contains("OptionMenuVideo/ResolutionText: \"1920 x 1080\"", game.Run("show"));
@@ -70,13 +69,17 @@ namespace Footsies.Tests
             Assert.Contains("OptionMenuVideo/VsyncText: \"OFF\"", shown);
             Assert.Contains("OptionMenuVideo/DarkThemeText: \"1\"", shown);
             Assert.Equal(0, QualitySettings.vSyncCount);
-            Screen.SetResolution(1920, 1080, false);
 
             game.Run("key Escape", "wait 20");
             game.Restart();
             game.Run("wait 5");
             Assert.Equal(1, GameManager.Instance.colorPaletteNum);
             Assert.False(GameManager.Instance.isOptionVsyncOn);
+            // The screen mode comes back with the restart, as a standalone player keeps it.
+            shown = game.Run("wait 30", "key LeftArrow", "wait 40", "key LeftArrow", "wait 40", "key Enter", "wait 20",
+                "key DownArrow", "wait 1", "key Enter", "wait 20", "show");
+            Assert.Contains("OptionMenuVideo/ResolutionText: \"1600 x 900\"", shown);
+            Assert.Contains("OptionMenuVideo/FullScreenText: \"ON\"", shown);
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for Unity assets and platform state (UnityEngine.Sprite, Texture, Texture2D, Material, AudioClip, Canvas, Screen, QualitySettings, Cursor, GUIUtility, legacy Input): named placeholders and plain settable state.
+// Stand-in for Unity assets and platform state (UnityEngine.Sprite, Texture, Texture2D, Material, AudioClip, Canvas, Screen, QualitySettings, Cursor, GUIUtility, legacy Input): named placeholders and plain settable state; the screen mode is kept in the PlayerPrefs file.
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
@@ -114,9 +114,17 @@ namespace UnityEngine
         // The monitor this stand-in reports.
         static readonly Resolution desktop = new Resolution { width = 1920, height = 1080, refreshRate = 60 };
 
-        public static int width { get; private set; } = desktop.width;
-        public static int height { get; private set; } = desktop.height;
-        public static bool fullScreen { get; set; }
+        // Kept in the PlayerPrefs file under keys of its own, as a standalone player starts in the mode
+        // it last had.
+        const string widthKey = "Screenmanager Resolution Width", heightKey = "Screenmanager Resolution Height", fullScreenKey = "Screenmanager Fullscreen mode";
+
+        public static int width => PlayerPrefs.GetInt(widthKey, desktop.width);
+        public static int height => PlayerPrefs.GetInt(heightKey, desktop.height);
+        public static bool fullScreen
+        {
+            get => PlayerPrefs.GetInt(fullScreenKey, 0) == 1;
+            set => PlayerPrefs.SetInt(fullScreenKey, value ? 1 : 0);
+        }
 
         // As in Unity: the monitor's mode when windowed, the game's mode when full screen.
         public static Resolution currentResolution =>
@@ -133,8 +141,8 @@ namespace UnityEngine
 
         public static void SetResolution(int width, int height, bool fullscreen)
         {
-            Screen.width = width;
-            Screen.height = height;
+            PlayerPrefs.SetInt(widthKey, width);
+            PlayerPrefs.SetInt(heightKey, height);
             fullScreen = fullscreen;
         }
     }
