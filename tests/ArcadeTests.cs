@@ -9,7 +9,8 @@ namespace Footsies.Tests
     public class ArcadeTests
     {
         static BattleCore Core => UnityEngine.Object.FindObjectOfType<BattleCore>();
-        static GameState State => (GameState)Scene.Get(Core, "LocalGameState");
+        // The rollback-AI stage plays on its session's GameState.
+        static GameState State => Core.online.gs ?? (GameState)Scene.Get(Core, "LocalGameState");
         static object AI => Scene.Get(Core, "battleAI");
         static int SceneIndex => EngineHost.activeSceneIndex;
 
@@ -29,23 +30,21 @@ namespace Footsies.Tests
         }
 
         // Plays the battle to its result screen: each round the listed side wins (true = P1), the
-        // other side being KO'd on the round's first fight frame by the drills' own
-        // RequestHitConfirmDead. Then lets the result screen's input delay pass.
+        // other side being KO'd in the fight by the drills' own RequestHitConfirmDead, asked on
+        // every fight frame (a rollback may undo one). Then lets the result screen's input delay pass.
         static void Decide(Game game, params bool[] p1Wins)
         {
             GameState gs = State;
-            int i = 0, round = 0;
             for (int f = 0; f < 5000 && gs.currentRoundState != GameState.RoundState.Result; f++)
             {
-                if (gs.currentRoundState == GameState.RoundState.Fight && gs.roundNumber != round)
+                if (gs.currentRoundState == GameState.RoundState.Fight)
                 {
-                    round = gs.roundNumber;
-                    (p1Wins[i++] ? gs.fighter2 : gs.fighter1).RequestHitConfirmDead();
+                    (p1Wins[gs.roundNumber - 1] ? gs.fighter2 : gs.fighter1).RequestHitConfirmDead();
                 }
                 Game.Frames(1);
             }
             Assert.Equal(GameState.RoundState.Result, gs.currentRoundState);
-            Assert.Equal(p1Wins.Length, i);
+            Assert.Equal(p1Wins.Length, gs.roundNumber);
             game.Run("wait 61");
         }
 
@@ -116,18 +115,12 @@ namespace Footsies.Tests
             GameManager gm = GameManager.Instance;
             gm.LoadArcadeMode();
             game.Run("wait 2");
-            Type[] ai = { typeof(ArcadeSpammerAI), typeof(ArcadeBlockerAI), typeof(BattleAI), typeof(ArcadeWhiffPunisherAI), typeof(ArcadeOneHitManAI) };
+            Type[] ai = { typeof(ArcadeSpammerAI), typeof(ArcadeBlockerAI), typeof(BattleAI), typeof(ArcadeWhiffPunisherAI), typeof(ArcadeOneHitManAI), typeof(ArcadeRollBackerAI) };
             for (int stage = 1; stage <= 6; stage++)
             {
                 string intro = game.Run("show");
                 Assert.Contains("BattleIntro/textP2: \"" + (ArcadePlayer)stage + "\"", intro);
                 Assert.Contains("BattleIntro/textRound: \"ROUND " + stage + "\"", intro);
-                if (stage == 6)
-                {
-                    // The rollback stage is [rollback]'s; the ladder goes on from its intro.
-                    gm.AdvanceArcadeMode();
-                    break;
-                }
                 StartStage(game);
                 Assert.IsType(ai[stage - 1], AI);
                 // The AI plays P2 through BattleAI: P2 leaves idle (the Blocker may wait a few seconds).
@@ -136,13 +129,11 @@ namespace Footsies.Tests
                 Assert.True(f < 1500);
                 Decide(game, Win);
                 game.Run("key Enter", "wait 2");
-                Assert.Equal((int)GameManager.SceneIndex.BattleIntro, SceneIndex);
+                Assert.Equal((int)(stage < 6 ? GameManager.SceneIndex.BattleIntro : GameManager.SceneIndex.ArcadeEnd), SceneIndex);
             }
 
-            // Clear: best time and clear count saved, then the results, the secret command and the
-            // unlocked palette (#2, previewed on this screen only).
-            game.Run("wait 2");
-            Assert.Equal((int)GameManager.SceneIndex.ArcadeEnd, SceneIndex);
+            // Clear (stage 6 through its result screen): best time and clear count saved, then the
+            // results, the secret command and the unlocked palette (#2, previewed on this screen only).
             float time = gm.timeAttackTime;
             Assert.True(time > 0f);
             Assert.Equal(time, PlayerPrefs.GetFloat(GameManager.SAVE_TIMEATTACK_BEST));

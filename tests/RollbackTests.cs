@@ -15,8 +15,9 @@ using Xunit;
 namespace Footsies.Tests
 {
     /// <summary>
-    /// The rollback-AI stage (VS ARCADE opponent 6 and arcade stage 6) through the player, and the
-    /// session rules it rests on, run through BattleCoreOnline's own callbacks on the real GameState.
+    /// The rollback-AI stage (VS ARCADE opponent 6; ArcadeTests plays arcade stage 6) through the
+    /// player, and the session rules it rests on, run through BattleCoreOnline's own callbacks on
+    /// the real GameState.
     /// </summary>
     public class RollbackTests
     {
@@ -33,7 +34,7 @@ namespace Footsies.Tests
         }
 
         [Fact]
-        public void RollbackerPlaysToTheResultScreenAndArcadeStageSixEndsInTheOnlineLobby()
+        public void RollbackerPlaysToTheResultScreenAndTitleClosesTheSession()
         {
             using Game game = new Game();
             game.Boot();
@@ -59,19 +60,6 @@ namespace Footsies.Tests
             game.Run("key RightArrow", "wait 2", "key Enter", "wait 5");
             Assert.Equal((int)GameManager.SceneIndex.Title, EngineHost.activeSceneIndex);
             Assert.Null(GGPO.Instance.GetLastConfirmedSaveFrame());
-
-            // Arcade stage 6 runs the same session and ends like an online match: Online_Ending,
-            // then the online lobby.
-            GameManager.Instance.LoadArcadeMode();
-            game.Run("wait 2");
-            GameManager.Instance.arcadeModeIndex = 5;
-            GameManager.Instance.LoadArcadeModeBattle();
-            game.Run("wait 2");
-            core = UnityEngine.Object.FindObjectOfType<BattleCore>();
-            gs = core.online.gs;
-            Fight(game, () => EngineHost.activeSceneIndex != (int)GameManager.SceneIndex.Battle);
-            Assert.True(gs.isMatchEnd);
-            Assert.Equal((int)GameManager.SceneIndex.OnlineLobby, EngineHost.activeSceneIndex);
         }
 
         // Scripted inputs that change every few frames (left 1, right 2, attack 4).

@@ -55,7 +55,9 @@ namespace Footsies
                 {
                     return online.gs;
                 }
-                else if(isVsRollbackAI && online.gs != null)
+                // Not isVsRollbackAI: the session's state stays in use after NEXT has moved the
+                // arcade index past the rollback stage, so that frame's clock sees the Result.
+                else if(online.gs != null)
                 {
                     return online.gs;
                 }
@@ -343,12 +345,6 @@ namespace Footsies
                                 ((currentGameState.currentRoundState == GameState.RoundState.KO || currentGameState.currentRoundState == GameState.RoundState.End) && currentGameState.fighter1.currentActionID == 500))
                             {
                                 Singleton<GameManager>.Instance.UpdateTimeAttackTime();
-                            }
-
-                            // Rollback AI
-                            if(isVsRollbackAI && currentGameState.currentRoundState == GameState.RoundState.EndWait)
-                            {
-                                ChangeRoundState(BattleState.Online_Ending);
                             }
                         }
                         else if(Singleton<GameManager>.Instance.isSurvival || Singleton<GameManager>.Instance.isArcadeSurvival)
