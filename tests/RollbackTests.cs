@@ -34,7 +34,7 @@ namespace Footsies.Tests
         }
 
         [Fact]
-        public void RollbackerPlaysToTheResultScreenAndTitleClosesTheSession()
+        public void RollbackerPlaysToTheResultScreenAndARematchStartsAMatchThatStays()
         {
             using Game game = new Game();
             game.Boot();
@@ -56,9 +56,17 @@ namespace Footsies.Tests
             string winner = gs.fighter1RoundWon > gs.fighter2RoundWon ? "1P" : "2P";
             Assert.Contains($"ResultP1/resultText: \"{winner} WIN\\n{gs.fighter1RoundWon} - {gs.fighter2RoundWon}\"", game.Run("wait 70", "show"));
 
-            // TITLE on the result screen leaves for the title and closes the session.
-            game.Run("key RightArrow", "wait 2", "key Enter", "wait 5");
-            Assert.Equal((int)GameManager.SceneIndex.Title, EngineHost.activeSceneIndex);
+            // REMATCH: the new match stays while the AI's late inputs roll the session back (the
+            // old session would load its saved Result state again).
+            Assert.DoesNotContain("ResultP1", game.Run("key Enter", "wait 120", "show"));
+            gs = core.online.gs;
+            Assert.Equal(1, gs.roundNumber);
+            Assert.NotEqual(GameState.RoundState.Result, gs.currentRoundState);
+            Assert.Equal(core.online.ngs.runFrame, gs.frameNumber);
+
+            // Leaving the battle closes the session.
+            GameManager.Instance.LoadTitleScene();
+            game.Run("wait 2");
             Assert.Null(GGPO.Instance.GetLastConfirmedSaveFrame());
         }
 

@@ -901,6 +901,13 @@ namespace Footsies
                     // back to char select
                     Singleton<GameManager>.Instance.LoadBattleEnd();
                 }
+                // A rematch against the rollback AI starts a new session, as Start does: the
+                // running one would roll the restarted match back into its saved Result state.
+                else if(resultController.isRematch && isVsRollbackAI && currentGameState.currentRoundState != GameState.RoundState.Result)
+                {
+                    online.EndSession();
+                    InitRollbackAISession();
+                }
 
                 if(resultController2 != null)
                 {

@@ -8,7 +8,8 @@ namespace Footsies
     /// The result screen at the end of an offline match. BattleCore calls InitResult on the first
     /// Result frame (it shows the screen), UpdateFlag on every Result frame, and EndResult once the
     /// round state has left Result (it hides the screen). REMATCH restarts the match in the same
-    /// scene with GameState.InitRound, so the battle stats keep counting; in arcade mode after a
+    /// scene with GameState.InitRound, so the battle stats keep counting (against the rollback AI,
+    /// BattleCore then starts a new session with a new GameState); in arcade mode after a
     /// win it reads NEXT and goes to the next stage, and after the lost match that ends a survival
     /// run it reads NEXT and shows the run's end screen. TITLE ends the screen without a rematch,
     /// and BattleCore then leaves for the title.
