@@ -67,10 +67,18 @@ namespace FootsiesPlayer
                     break;
                 case "key":
                     string[] parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (parts[0].StartsWith("pad", StringComparison.OrdinalIgnoreCase) && parts[0].Contains('/'))
+                    {
+                        PadControl(parts[0], parts.Length > 1 ? int.Parse(parts[1]) : 1);
+                        break;
+                    }
                     Key key = Enum.Parse<Key>(parts[0], true);
                     Keyboard.current.SetKey(key, true);
                     Frames(parts.Length > 1 ? int.Parse(parts[1]) : 1);
                     Keyboard.current.SetKey(key, false);
+                    break;
+                case "pads":
+                    Gamepad.SetConnectedCount(int.Parse(rest));
                     break;
                 case "type":
                     Type(rest);
@@ -88,6 +96,22 @@ namespace FootsiesPlayer
                     output.WriteLine("unknown command: " + words[0]);
                     break;
             }
+        }
+
+        // padN/CONTROL: holds the control at that path of the N-th connected pad, as key does a key.
+        void PadControl(string name, int frames)
+        {
+            string[] parts = name.Split('/', 2);
+            int index = int.Parse(parts[0].Substring(3)) - 1;
+            if (index < 0 || index >= Gamepad.all.Count)
+            {
+                output.WriteLine("no pad " + parts[0].Substring(3) + " is connected");
+                return;
+            }
+            Gamepad pad = Gamepad.all[index];
+            pad.SetControl(parts[1], true);
+            Frames(frames);
+            pad.SetControl(parts[1], false);
         }
 
         void Type(string text)

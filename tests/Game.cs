@@ -59,6 +59,7 @@ namespace Footsies.Tests
             player?.Quit();
             EngineHost.Reset();
             Keyboard.current.ReleaseAllKeys();
+            Gamepad.SetConnectedCount(0);
             File.Delete(prefsPath);
         }
     }

@@ -119,6 +119,7 @@ namespace UnityEngine
             Time.time += Time.deltaTime;
             Time.frameCount++;
             InputSystem.Keyboard.BeginFrame();
+            InputSystem.Gamepad.BeginFrame();
 
             ProcessSceneOps();
             for (bool any = true; any;)

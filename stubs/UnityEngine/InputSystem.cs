@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input System (UnityEngine.InputSystem Keyboard/Key, .Controls KeyControl/ButtonControl, .Utilities ReadOnlyArray): a keyboard whose key states the host sets between frames.
+// Stand-in for Unity's Input System (UnityEngine.InputSystem Keyboard/Key/Gamepad, .Controls KeyControl/ButtonControl/DpadControl/StickControl, .Utilities ReadOnlyArray): a keyboard and gamepads whose control states the host sets between frames; the host also connects and disconnects the gamepads.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -155,6 +155,73 @@ namespace UnityEngine.InputSystem
         public KeyControl f11Key => this[Key.F11];
         public KeyControl f12Key => this[Key.F12];
     }
+
+    public class Gamepad : InputDevice
+    {
+        static readonly List<Gamepad> connected = new List<Gamepad>();
+
+        public DpadControl dpad { get; } = new DpadControl();
+        public StickControl leftStick { get; } = new StickControl();
+        public ButtonControl buttonSouth { get; } = new ButtonControl();
+        public ButtonControl buttonEast { get; } = new ButtonControl();
+        public ButtonControl startButton { get; } = new ButtonControl();
+
+        Gamepad()
+        {
+            name = "Gamepad";
+        }
+
+        /// <summary>The connected gamepads, in the order they were connected.</summary>
+        public static ReadOnlyArray<Gamepad> all => new ReadOnlyArray<Gamepad>(connected.ToArray());
+
+        /// <summary>
+        /// Host side: connects new gamepads or disconnects the last connected ones until count
+        /// are connected.
+        /// </summary>
+        public static void SetConnectedCount(int count)
+        {
+            while (connected.Count < count)
+            {
+                connected.Add(new Gamepad());
+            }
+            while (connected.Count > Math.Max(count, 0))
+            {
+                connected.RemoveAt(connected.Count - 1);
+            }
+        }
+
+        /// <summary>
+        /// Host side: presses or releases the control at an Input System path ("dpad/left",
+        /// "leftStick/right", "buttonSouth", "buttonEast", "start"); shows at the next frame as a key does.
+        /// </summary>
+        public void SetControl(string path, bool pressed)
+        {
+            ButtonControl control = path.ToLowerInvariant() switch
+            {
+                "dpad/left" => dpad.left,
+                "dpad/right" => dpad.right,
+                "leftstick/left" => leftStick.left,
+                "leftstick/right" => leftStick.right,
+                "buttonsouth" => buttonSouth,
+                "buttoneast" => buttonEast,
+                "start" => startButton,
+                _ => throw new ArgumentException("no gamepad control " + path, nameof(path)),
+            };
+            control.Set(pressed);
+        }
+
+        /// <summary>Called by the engine at the start of each frame: takes the host's control changes.</summary>
+        internal static void BeginFrame()
+        {
+            foreach (Gamepad pad in connected)
+            {
+                foreach (ButtonControl control in new[] { pad.dpad.left, pad.dpad.right, pad.leftStick.left, pad.leftStick.right, pad.buttonSouth, pad.buttonEast, pad.startButton })
+                {
+                    control.Advance();
+                }
+            }
+        }
+    }
 }
 
 namespace UnityEngine.InputSystem.Controls
@@ -191,6 +258,20 @@ namespace UnityEngine.InputSystem.Controls
             hostWentDown = false;
             hostWentUp = false;
         }
+    }
+
+    // The d-pad and the stick as the buttons of their directions (a stick direction is pressed
+    // past its press point); only left and right are read.
+    public class DpadControl
+    {
+        public ButtonControl left { get; } = new ButtonControl();
+        public ButtonControl right { get; } = new ButtonControl();
+    }
+
+    public class StickControl
+    {
+        public ButtonControl left { get; } = new ButtonControl();
+        public ButtonControl right { get; } = new ButtonControl();
     }
 
     public class KeyControl : ButtonControl
