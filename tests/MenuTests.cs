@@ -267,7 +267,7 @@ namespace Footsies.Tests
         }
 
         [Fact]
-        public void WithoutAPadModesStartUnassignedAndPadAssignReportsFailureOnCancel()
+        public void ModesAssignConnectedPadsFirstAndPadAssignReportsFailureOnCancel()
         {
             using Game game = Open(0);
             Assert.False(InputManager.Instance.shouldAssignPad);
@@ -280,17 +280,23 @@ namespace Footsies.Tests
             Assert.Equal(2, EngineHost.activeSceneIndex);
             Assert.Equal(BattleMode.LocalVsPlayer, GameManager.Instance.battleMode);
 
+            // One pad for VS PLAYER's two: the pad screen waits, and the pad's cancel stays on the main menu.
             GameManager.Instance.LoadTitleScene();
-            game.Run("wait 10");
-            PadAssignController pad = EngineHost.AllObjects.Select(g => g.GetComponent<PadAssignController>()).Single(p => p != null);
-            bool? result = null;
-            pad.StartPadAssign(true, ok => result = ok);
-            Assert.Contains("PadAssign/messageText: \"CONNECT A CONTROLLER\"", game.Run("wait 5", "show"));
-            Assert.Null(result);
-            game.Run("key Escape", "wait 1");
-            Assert.False(result);
-            Assert.False(pad.isOpen);
+            Assert.Contains("PadAssign/messageText: \"CONNECT TWO CONTROLLERS\"", game.Run("pads 1", "wait 10", "key pad1/buttonSouth", "wait 5", "show"));
+            Assert.DoesNotContain("PadAssign/", game.Run("key pad1/buttonEast", "wait 5", "show"));
+            Assert.Equal(1, EngineHost.activeSceneIndex);
             Assert.False(InputManager.Instance.isPadAssigned);
+
+            // Two pads: both icons, the pad screen assigns them, then the battle, where pad 2 moves player 2.
+            string shown = game.Run("pads 2", "wait 20", "show");
+            Assert.Contains("MainMenu/Controller2P <controller>", shown);
+            game.Run("key pad1/buttonSouth", "wait 40");
+            Assert.Equal(2, EngineHost.activeSceneIndex);
+            Assert.True(InputManager.Instance.isPadAssigned);
+            Fighter p2 = EngineHost.AllObjects.Select(g => g.GetComponent<BattleCore>()).First(c => c != null).fighter2;
+            int x = p2.positionX;
+            game.Run("key pad2/dpad/left 10");
+            Assert.Equal(x - 10 * 500, p2.positionX);
         }
     }
 }

@@ -1,12 +1,13 @@
 using System;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 namespace Footsies
 {
     /// <summary>
-    /// Reads the keyboard and the on-screen touch buttons for menus and battle. Holds the key
-    /// bindings of both players and the touch button layout, both saved in PlayerPrefs.
+    /// Reads the keyboard, the pads and the on-screen touch buttons for menus and battle. Holds
+    /// the key bindings of both players and the touch button layout, both saved in PlayerPrefs.
     /// Battle input words use bit 1 for left, bit 2 for right and bit 4 for attack, in screen
     /// directions; the fighter turns them into forward and backward by its facing.
     /// </summary>
@@ -130,7 +131,7 @@ namespace Footsies
         private float[] uiDirectionNextRepeat = new float[2];
 
         /// <summary>
-        /// No gamepad device exists here, so no pad slot is ever connected.
+        /// A pad is connected and the pads have not been assigned since the title opened.
         /// </summary>
         public bool shouldAssignPad
         {
@@ -224,7 +225,7 @@ namespace Footsies
                 input |= INPUT_ATTACK;
             }
 
-            return input | GetTouchInput(player);
+            return input | GetTouchInput(player) | GetPadInput(player);
         }
 
         private ulong GetTouchInput(int player)
@@ -252,7 +253,7 @@ namespace Footsies
         }
 
         /// <summary>
-        /// Held state of one command, from its key or the matching touch button.
+        /// Held state of one command, from its key or the matching touch button or pad control.
         /// </summary>
         public bool IsCommandPressing(Command command)
         {
@@ -260,7 +261,7 @@ namespace Footsies
             int player = index / COMMANDS_PER_PLAYER;
             ulong bit = 1ul << (index % COMMANDS_PER_PLAYER);
 
-            return IsKeyHeldThisFrame(commandKeys[index]) || (GetTouchInput(player) & bit) != 0;
+            return IsKeyHeldThisFrame(commandKeys[index]) || ((GetTouchInput(player) | GetPadInput(player)) & bit) != 0;
         }
         #endregion
 
@@ -269,17 +270,18 @@ namespace Footsies
         {
             return WasAnyPressed(SUBMIT_KEYS)
                 || WasKeyPressedThisFrame(commandKeys[(int)Command.p1Attack])
-                || WasKeyPressedThisFrame(commandKeys[(int)Command.p2Attack]);
+                || WasKeyPressedThisFrame(commandKeys[(int)Command.p2Attack])
+                || WasAnyPadPressed(pad => pad.buttonSouth);
         }
 
         public bool IsCancelPressed()
         {
-            return WasAnyPressed(CANCEL_KEYS);
+            return WasAnyPressed(CANCEL_KEYS) || WasAnyPadPressed(pad => pad.buttonEast);
         }
 
         public bool IsPausePressed()
         {
-            return WasAnyPressed(PAUSE_KEYS);
+            return WasAnyPressed(PAUSE_KEYS) || WasAnyPadPressed(pad => pad.startButton);
         }
 
         public bool IsUILeftPressed()
@@ -312,9 +314,11 @@ namespace Footsies
                 Key[] fixedKeys = dir == 0 ? UI_LEFT_KEYS : UI_RIGHT_KEYS;
                 Key p1Key = commandKeys[dir == 0 ? (int)Command.p1Left : (int)Command.p1Right];
                 Key p2Key = commandKeys[dir == 0 ? (int)Command.p2Left : (int)Command.p2Right];
+                Func<Gamepad, ButtonControl> padDpad = dir == 0 ? pad => pad.dpad.left : pad => pad.dpad.right;
+                Func<Gamepad, ButtonControl> padStick = dir == 0 ? pad => pad.leftStick.left : pad => pad.leftStick.right;
 
-                bool pressed = WasAnyPressed(fixedKeys) || WasKeyPressedThisFrame(p1Key) || WasKeyPressedThisFrame(p2Key);
-                bool held = IsAnyPressed(fixedKeys) || IsKeyPressed(p1Key) || IsKeyPressed(p2Key);
+                bool pressed = WasAnyPressed(fixedKeys) || WasKeyPressedThisFrame(p1Key) || WasKeyPressedThisFrame(p2Key) || WasAnyPadPressed(padDpad) || WasAnyPadPressed(padStick);
+                bool held = IsAnyPressed(fixedKeys) || IsKeyPressed(p1Key) || IsKeyPressed(p2Key) || IsAnyPadPressed(padDpad) || IsAnyPadPressed(padStick);
 
                 uiDirectionFired[dir] = false;
                 if (pressed)
@@ -412,10 +416,69 @@ namespace Footsies
 
         #region Pad
         /// <summary>
-        /// No gamepad device exists here, so no pad slot is ever connected.
+        /// Pad slot i is the i-th connected pad and plays for player i: the d-pad or the left
+        /// stick moves, the south button attacks and submits, east cancels and start pauses.
         /// </summary>
         public bool IsPadConnected(int index)
         {
+            return GetPad(index) != null;
+        }
+
+        private static Gamepad GetPad(int index)
+        {
+            return index >= 0 && index < Gamepad.all.Count ? Gamepad.all[index] : null;
+        }
+
+        private static ulong GetPadInput(int player)
+        {
+            Gamepad pad = GetPad(player);
+            if (pad == null)
+            {
+                return 0;
+            }
+
+            ulong input = 0;
+            if (IsHeldThisFrame(pad.dpad.left) || IsHeldThisFrame(pad.leftStick.left))
+            {
+                input |= INPUT_LEFT;
+            }
+            if (IsHeldThisFrame(pad.dpad.right) || IsHeldThisFrame(pad.leftStick.right))
+            {
+                input |= INPUT_RIGHT;
+            }
+            if (IsHeldThisFrame(pad.buttonSouth))
+            {
+                input |= INPUT_ATTACK;
+            }
+            return input;
+        }
+
+        private static bool IsHeldThisFrame(ButtonControl control)
+        {
+            return control.isPressed || control.wasPressedThisFrame;
+        }
+
+        private static bool IsAnyPadPressed(Func<Gamepad, ButtonControl> control)
+        {
+            for (int i = 0; i < PLAYER_NUM; i++)
+            {
+                if (GetPad(i) != null && control(GetPad(i)).isPressed)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        private static bool WasAnyPadPressed(Func<Gamepad, ButtonControl> control)
+        {
+            for (int i = 0; i < PLAYER_NUM; i++)
+            {
+                if (GetPad(i) != null && control(GetPad(i)).wasPressedThisFrame)
+                {
+                    return true;
+                }
+            }
             return false;
         }
         #endregion
