@@ -145,8 +145,11 @@ namespace Footsies.Tests
             Assert.Contains("TrainingOptions/Shields2Button/Shields2Text: \"INFINITE\"", shown);
             Assert.Contains("TrainingOptions/AutoBlockButton/AutoBlockText: \"ON\"", shown);
             Assert.Contains("TrainingOptions/RecoveryActionButton/RecoveryActionText: \"KICK\"", shown);
-            game.Run("key Escape", "wait 20", "key Escape", "wait 5", "key D 100");
-            game.Run("key Space", "wait 6");
+            // The dummy stands at its spot until an attack comes.
+            x = P2.positionX;
+            game.Run("key Escape", "wait 20", "key Escape", "wait 60");
+            Assert.Equal(x, P2.positionX);
+            game.Run("key D 100", "key Space", "wait 6");
             Assert.Equal(Fighter.ACTION_GUARD, P2.currentActionID);
             Assert.Equal(4, P2.guardHealth);
             game.Run("wait 20");
@@ -173,7 +176,7 @@ namespace Footsies.Tests
 
             shown = game.Run("key DownArrow", "wait 1", "key Enter", "wait 20", "show");
             Assert.Contains("CommandList/Moves/Kick/Label: \"KICK\"", shown);
-            Assert.Contains("CommandList/textOnHit: \"+4\"", shown);
+            Assert.Contains("CommandList/textOnHit: \"-2\"", shown);
             Assert.DoesNotContain("PauseMenu/Panel", shown);
             Assert.Contains("PauseMenu/Panel/", game.Run("key Escape", "wait 20", "show"));
 
@@ -210,10 +213,10 @@ namespace Footsies.Tests
             Assert.Matches("ParryTextP2: \"[1-8]\\[-+\\]PARRY\\\\n[0-9]+\\[-+\\]RECOV\"", shown);
             Assert.Contains("ParryTextP1: \"PARRY[]0\\nRECOV[]0\"", shown);
 
-            // A kick that hits: player 1 recovers first, as the command list's KICK on-hit +4 says.
+            // A kick that hits: player 2 recovers first, as the command list's KICK on-hit -2 says.
             shown = game.Run("wait 40", "key D 40", "key Space", "wait 8", "show");
-            Assert.Contains("FrameAdvP1: \"+4\"", shown);
-            Assert.Contains("FrameAdvP2: \"-4\"", shown);
+            Assert.Contains("FrameAdvP1: \"-2\"", shown);
+            Assert.Contains("FrameAdvP2: \"+2\"", shown);
 
             // A guarded kick leaves the kicker behind (on-block -2).
             game.Run("wait 40", "key D 5");
@@ -282,7 +285,7 @@ namespace Footsies.Tests
             Kick(hit, 0);
             Step(hit, 0, 0);
             Assert.Equal(Fighter.ACTION_DAMAGE, hit.fighter2.currentActionID);
-            Assert.Equal(22, hit.fighter2.currentActionFrameCount);
+            Assert.Equal(16, hit.fighter2.currentActionFrameCount);
             Assert.False(hit.fighter2.isDead);
 
             GameState guard = Fight();

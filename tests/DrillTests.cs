@@ -138,11 +138,17 @@ namespace Footsies.Tests
             Assert.Equal("FRAME 6|GOOD!|", EndRound(game));
             Assert.Equal(1, PlayerPrefs.GetInt(GameManager.SAVE_HIGHSCORE_WHIFFPUNISH, 0));
 
+            // The same punish without the second press: P2 is out of its hit stun no later than
+            // P1 is out of the kick, so the drill says what was missing.
+            Until(game, c => c.fighter2.isNormalAttack);
+            game.Run("wait 5", "key Space 2");
+            Assert.Equal("FRAME 6|PRESS ATTACK ONE MORE TIME ON HIT|", EndRound(game));
+
             game.Run("key Space 2");
             Assert.Equal("TOO FAST!|", EndRound(game));
             Assert.Equal("TOO SLOW!|", EndRound(game));
             Assert.Equal(1, GameManager.Instance.statPlayer1.roundWon);
-            Assert.Equal(2u, Core.fighter2RoundWon);
+            Assert.Equal(3u, Core.fighter2RoundWon);
         }
 
         [Fact]

@@ -453,7 +453,7 @@ namespace Footsies
 
             bool parryTiming = fightState.isOpponentNNormalParryFrame || fightState.isOpponentBNormalParryFrame ||
                 fightState.isOpponentNSpecialParryFrame || fightState.isOpponentBSpecialParryFrame;
-            if (block == TrainingOptions.AutoBlockType.ON)
+            if (block == TrainingOptions.AutoBlockType.ON && opponentAttack)
             {
                 input |= GetBackwardInput();
             }
