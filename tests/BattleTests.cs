@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using FootsiesPlayer;
 using UnityEngine;
@@ -161,6 +162,32 @@ namespace Footsies.Tests
             Assert.Equal(0, GameManager.Instance.trainingOptions.shield2Num);
             game.Run("key D 20", "key Space", "wait 6");
             Assert.Equal(Fighter.ACTION_GUARD_BREAK, P2.currentActionID);
+        }
+
+        [Fact]
+        public void SecretCommandPerformsTheSecretAttackAndTheDummyDoesItAsItsRecoveryAction()
+        {
+            using Game game = Battle(4);
+            var started = new List<Fighter>();
+            Core().secretAttackHandler += started.Add;
+
+            // Attack, Attack, Forward, Attack, Attack: the first press's kick turns into the secret attack.
+            game.Run("key Space", "wait 1", "key Space", "wait 1", "key D", "wait 1", "key Space", "wait 1", "key Space");
+            Assert.Equal(Fighter.ACTION_SECRET_ATTACK, P1.currentActionID);
+            game.Run("wait 45");
+            Assert.Equal(new[] { P1 }, started);
+
+            // P2 CONTROL CPU, RECOVERY ACTION SECRET: after a kick's hit stun the dummy kicks, and its
+            // fourth press, after that kick met player 1, still goes to the secret attack.
+            string[] options = { "key Escape", "wait 20", "key DownArrow", "wait 1", "key DownArrow", "wait 1", "key Enter", "wait 20",
+                "key RightArrow", "wait 10", "key RightArrow", "wait 10" };
+            options = options.Concat(Enumerable.Repeat(new[] { "key DownArrow", "wait 1" }, 4).SelectMany(k => k))
+                .Concat(Enumerable.Repeat(new[] { "key RightArrow", "wait 10" }, 7).SelectMany(k => k)).ToArray();
+            Assert.Contains("TrainingOptions/RecoveryActionButton/RecoveryActionText: \"SECRET\"", game.Run(options.Append("show").ToArray()));
+            game.Run("key Escape", "wait 20", "key Escape", "wait 5", "key D 30", "key Space", "wait 20");
+            for (int i = 0; i < 30 && P2.currentActionID != Fighter.ACTION_SECRET_ATTACK; i++) game.Run("wait 1");
+            Assert.Equal(Fighter.ACTION_SECRET_ATTACK, P2.currentActionID);
+            Assert.Equal(new[] { P1, P2 }, started);
         }
 
         [Fact]

@@ -689,6 +689,7 @@ namespace Footsies
             {
                 LocalGameState.InitRound();   
             }
+            currentGameState.secretAttackHandler = fighter => { if(secretAttackHandler != null) secretAttackHandler(fighter); };
             
             deltaTimeSum = 0f;
 

@@ -1,4 +1,3 @@
-using System.Text;
 using UnityEngine;
 
 namespace Footsies
@@ -82,8 +81,7 @@ namespace Footsies
             isParryStand = self.currentActionID == Fighter.ACTION_PARRY_STAND;
             isParryCrouch = self.currentActionID == Fighter.ACTION_PARRY_CROUCH;
             isParrySpecial = self.currentActionID == Fighter.ACTION_PARRY_SPECIAL;
-            // The simulation has no secret attack, so no fighter holds it.
-            hasSecretAttack = false;
+            hasSecretAttack = self.hasSecretAttack;
         }
 
         /// <summary>
@@ -92,23 +90,7 @@ namespace Footsies
         /// </summary>
         static bool IsBufferingSecretCommand(Fighter fighter)
         {
-            ulong forward = fighter.isFaceRight ? InputManager.INPUT_RIGHT : InputManager.INPUT_LEFT;
-            ulong directions = InputManager.INPUT_LEFT | InputManager.INPUT_RIGHT;
-            StringBuilder presses = new StringBuilder();
-            for (int i = Fighter.INPUT_HISTORY_NUM - 2; i >= 0; i--)
-            {
-                ulong now = fighter.GetInputHistory(i).input;
-                ulong before = fighter.GetInputHistory(i + 1).input;
-                if ((now & InputManager.INPUT_ATTACK) != 0 && (before & InputManager.INPUT_ATTACK) == 0)
-                {
-                    presses.Append('A');
-                }
-                if ((now & directions) == forward && (before & directions) != forward)
-                {
-                    presses.Append('F');
-                }
-            }
-            string s = presses.ToString();
+            string s = fighter.GetCommandPresses();
             return s.EndsWith("AAF") || s.EndsWith("AAFA");
         }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using UnityEngine;
 
 namespace Footsies
@@ -23,6 +24,7 @@ namespace Footsies
         public const int ACTION_B_ATTACK = 105;
         public const int ACTION_N_SPECIAL = 110;
         public const int ACTION_B_SPECIAL = 115;
+        public const int ACTION_SECRET_ATTACK = 120;
         public const int ACTION_DAMAGE = 200;
         public const int ACTION_GUARD = 301;
         public const int ACTION_GUARD_CROUCH = 305;
@@ -35,7 +37,10 @@ namespace Footsies
         public const int ACTION_WIN = 510;
 
         public const int NONE = -1;
-        public const int INPUT_HISTORY_NUM = 16;
+        /// <summary>Half a second: the five presses of the secret command fall within it.</summary>
+        public const int INPUT_HISTORY_NUM = 30;
+        /// <summary>The secret command's presses (Attack, Attack, Forward, Attack, Attack), as GetCommandPresses writes them.</summary>
+        public const string SECRET_COMMAND = "AAFAA";
         /// <summary>Consecutive frames of held attack that make a charge special (1 second).</summary>
         public const int SPECIAL_ATTACK_HOLD_FRAME = 60;
         /// <summary>Frames within which a second tap of the same direction makes a dash.</summary>
@@ -125,7 +130,11 @@ namespace Footsies
         public bool isMoving { get { return currentActionID == ACTION_WALK_FORWARD || currentActionID == ACTION_WALK_BACKWARD; } }
         public bool isDash { get { return currentActionID == ACTION_DASH_FORWARD || currentActionID == ACTION_DASH_BACKWARD; } }
         public bool isNormalAttack { get { return currentActionID == ACTION_N_ATTACK || currentActionID == ACTION_B_ATTACK; } }
-        public bool isSpecialAttack { get { return currentActionID == ACTION_N_SPECIAL || currentActionID == ACTION_B_SPECIAL; } }
+        public bool isSpecialAttack { get { return currentActionID == ACTION_N_SPECIAL || currentActionID == ACTION_B_SPECIAL || currentActionID == ACTION_SECRET_ATTACK; } }
+        /// <summary>The fighter data has the secret attack.</summary>
+        public bool hasSecretAttack { get { return GetAction(ACTION_SECRET_ATTACK) != null; } }
+        /// <summary>The secret attack started on this frame.</summary>
+        public bool isSecretAttackStart { get { return currentActionID == ACTION_SECRET_ATTACK && currentActionFrame == 0; } }
         public bool isAttack { get { return isNormalAttack || isSpecialAttack; } }
         public bool isDamage { get { return currentActionID == ACTION_DAMAGE; } }
         public bool isGuard { get { return currentActionID == ACTION_GUARD || currentActionID == ACTION_GUARD_CROUCH || currentActionID == ACTION_GUARD_SPECIAL; } }
@@ -570,8 +579,35 @@ namespace Footsies
         }
 
         /// <summary>
-        /// The action the input asks for this frame: charge release, attack press (the consecutive
-        /// press after a normal contacted is the special 110), double tap dash, walk or idle.
+        /// The attack (A) and forward (F) presses in the input history, oldest first; A before F
+        /// when both come on one frame.
+        /// </summary>
+        public string GetCommandPresses()
+        {
+            ulong forward = isFaceRight ? InputManager.INPUT_RIGHT : InputManager.INPUT_LEFT;
+            ulong directions = InputManager.INPUT_LEFT | InputManager.INPUT_RIGHT;
+            StringBuilder presses = new StringBuilder();
+            for (int i = INPUT_HISTORY_NUM - 2; i >= 0; i--)
+            {
+                ulong now = inputHistory[i].input;
+                ulong before = inputHistory[i + 1].input;
+                if ((now & InputManager.INPUT_ATTACK) != 0 && (before & InputManager.INPUT_ATTACK) == 0)
+                {
+                    presses.Append('A');
+                }
+                if ((now & directions) == forward && (before & directions) != forward)
+                {
+                    presses.Append('F');
+                }
+            }
+            return presses.ToString();
+        }
+
+        /// <summary>
+        /// The action the input asks for this frame: charge release, attack press (the last press
+        /// of the secret command is the secret attack; the consecutive press after a normal
+        /// contacted is the special 110, unless it is the secret command's fourth press), double
+        /// tap dash, walk or idle.
         /// </summary>
         private int GetRequestedAction()
         {
@@ -602,7 +638,12 @@ namespace Footsies
             }
             if (IsAttackPress())
             {
-                if (isNormalAttack && isAttackContacted)
+                string presses = GetCommandPresses();
+                if (hasSecretAttack && presses.EndsWith(SECRET_COMMAND))
+                {
+                    return ACTION_SECRET_ATTACK;
+                }
+                if (isNormalAttack && isAttackContacted && !presses.EndsWith(SECRET_COMMAND.Substring(0, 4)))
                 {
                     return ACTION_N_SPECIAL;
                 }

@@ -64,6 +64,8 @@ namespace Footsies
         public DamageResult fighter2LastAttackResult { get; private set; } = DamageResult.None;
         public int fighter1LastAttackResultFrame { get; private set; } = -1;
         public int fighter2LastAttackResultFrame { get; private set; } = -1;
+        /// <summary>Handed a fighter whose secret attack starts, once per frame like the stats. Not saved.</summary>
+        public System.Action<Fighter> secretAttackHandler;
 
         /// <summary>Newest frame whose stats went to GameManager. Not saved: a rollback's resimulated frames send nothing twice.</summary>
         private int statFrameNumber;
@@ -141,6 +143,11 @@ namespace Footsies
             if (gm != null && frameNumber > statFrameNumber)
             {
                 statFrameNumber = frameNumber;
+                // The secret attack's start goes to its handler the same way.
+                foreach (Fighter fighter in fighters)
+                {
+                    if (fighter.isSecretAttackStart && secretAttackHandler != null) secretAttackHandler(fighter);
+                }
                 if (isBlockedNormal1 && fighter1.isSpecialAttack) gm.SendStatCancelOnBlock(true);
                 if (isBlockedNormal2 && fighter2.isSpecialAttack) gm.SendStatCancelOnBlock(false);
                 if (isKOFrame && fighter1.isDead != fighter2.isDead)
