@@ -314,15 +314,19 @@ namespace Footsies.Tests
             BattleStat stat = GameManager.Instance.statPlayer1;
             GameState gs = new GameState(GameManager.Instance.fighterDataList[0]);
             gs.InitRound();
+            int contacts = 0;
+            gs.damageHandler = (fighter, position, result) => contacts++;
             byte[] start = GameState.ToBytes(gs);
             KickAndCancel(gs, true);
             Assert.Equal(Fighter.ACTION_N_SPECIAL, gs.fighter1.currentActionID);
             Assert.Equal(1, stat.cancelOnBlockCount);
+            Assert.Equal(1, contacts);
             // A rollback to the round start replays the same frames: nothing is counted again.
             GameState.FromBytes(gs, start);
             KickAndCancel(gs, true);
             Assert.Equal(Fighter.ACTION_N_SPECIAL, gs.fighter1.currentActionID);
             Assert.Equal(1, stat.cancelOnBlockCount);
+            Assert.Equal(1, contacts);
 
             gs.InitRound();
             KickAndCancel(gs, false);

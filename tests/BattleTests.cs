@@ -255,6 +255,28 @@ namespace Footsies.Tests
             Assert.Contains("FrameAdvP2: \"+2\"", shown);
         }
 
+        [Fact]
+        public void HitBannerShowsAHitsKindAndAGuardBreakForASecondUnlessBackgroundTextIsOff()
+        {
+            using Game game = Battle(1);
+            // A kick into a standing player 2, then four kicks it guards (RightArrow from each press):
+            // the fourth breaks the guard.
+            string[] exchanges = { "key D 40", "key Space 2", "wait 6", "show", "wait 60" };
+            string[] guarded = { "key Space", "key RightArrow 8", "show", "wait 30", "key D 12" };
+            exchanges = exchanges.Concat(Enumerable.Repeat(guarded, 4).SelectMany(k => k)).ToArray();
+
+            string shown = game.Run(exchanges);
+            Assert.Equal(Fighter.ACTION_GUARD_BREAK, P2.currentActionID);
+            Assert.Equal(new[] { "spriteFootsies", "spriteBreak" }, shown.Split('\n').Where(l => l.Contains("HitInfo")).Select(l => l.Split('<', '>')[1]));
+            Assert.DoesNotContain("HitInfo", game.Run("wait 20", "show"));
+
+            // Options -> Game sets Background text OFF: the same exchanges show no banner.
+            GameManager.Instance.SetBackgroundText(false);
+            shown = game.Run(exchanges.Prepend("wait 60").ToArray());
+            Assert.Equal(Fighter.ACTION_GUARD_BREAK, P2.currentActionID);
+            Assert.DoesNotContain("HitInfo", shown);
+        }
+
         #endregion
 
         #region The simulation's rules

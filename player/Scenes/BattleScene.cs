@@ -98,7 +98,7 @@ namespace FootsiesPlayer
             }
             GameObject hitInfo = Scene.Obj("HitInfo", window, false);
             hitInfo.AddComponent<Image>();
-            Scene.Wire(hitInfo.AddComponent<HitInfoController>());
+            Scene.Set(battleCore, "hitInfoController", Scene.Wire(hitInfo.AddComponent<HitInfoController>()));
             GameObject time = Scene.Obj("TimeAttackTime", window);
             time.AddComponent<Text>();
             time.AddComponent<TimeAttackTimeController>();

@@ -28,6 +28,7 @@ namespace Footsies
         [SerializeField] GameObject mainBattleWindow;
         [SerializeField] GameObject chatWindow;
         [SerializeField] TouchDetector chatButton;
+        [SerializeField] HitInfoController hitInfoController;
         
         [SerializeField] private List<FighterData> fighterDataList = new List<FighterData>();
         private uint maxRoundWon = 3;
@@ -693,9 +694,62 @@ namespace Footsies
             
             deltaTimeSum = 0f;
 
+            currentGameState.damageHandler = OnDamage;
             lastGameStateTime = Time.realtimeSinceStartup;
             // Clearing the buffers stops input made before the round from reaching the first step.
             Singleton<InputManager>.Instance.ClearBattleInputBuffers();
+        }
+
+        /// <summary>
+        /// Each contact goes on to damageHandler. A hit that lands or breaks the guard also shows its
+        /// kind on the hit banner.
+        /// </summary>
+        private void OnDamage(Fighter fighter, Vector2 position, DamageResult result)
+        {
+            if(damageHandler != null)
+            {
+                damageHandler(fighter, position, result);
+            }
+
+            if(hitInfoController != null && (result == DamageResult.Damage || result == DamageResult.GuardBreak))
+            {
+                hitInfoController.SetHitInfo(GetHitInfoType(fighter, result));
+            }
+        }
+
+        /// <summary>
+        /// Read at the contact, before the reactions start. A guard break is GuardBreak. A hit on
+        /// the fighter's counter-hit frames is Counter, on its attack's recovery Punish. A special
+        /// is HitConfirm after the hit-confirm press (as the Confirm win reason), Raw without it. A
+        /// normal into neutral (idle or walking) is Footsies. Other hits have no banner, and
+        /// nothing here tells when Fail applies.
+        /// </summary>
+        private HitInfoType GetHitInfoType(Fighter fighter, DamageResult result)
+        {
+            Fighter attacker = fighter == fighter1 ? fighter2 : fighter1;
+
+            if(result == DamageResult.GuardBreak)
+            {
+                return HitInfoType.GuardBreak;
+            }
+            else if(fighter.isCounterHitFrame)
+            {
+                return HitInfoType.Counter;
+            }
+            else if(fighter.isAttackRecovery)
+            {
+                return HitInfoType.Punish;
+            }
+            else if(attacker.isSpecialAttack)
+            {
+                return attacker.isHitConfirmAttackPressed ? HitInfoType.HitConfirm : HitInfoType.Raw;
+            }
+            else if(attacker.isNormalAttack && fighter.isNeutral)
+            {
+                return HitInfoType.Footsies;
+            }
+
+            return HitInfoType.None;
         }
 
         const float targetDeltaTime = 1f / 60f;

@@ -149,6 +149,8 @@ namespace Footsies
         /// <summary>An attack past its last hitbox frame: recovering and punishable.</summary>
         public bool isAttackRecovery { get { return isAttack && GetLastHitboxFrame() < currentActionFrame; } }
         public bool isGuardHealthInfinite { get { return maxGuardHealth >= INFINITE_GUARD_HEALTH; } }
+        /// <summary>The action's status data marks the current frame counterHit: a hit now is a counter hit.</summary>
+        public bool isCounterHitFrame { get { ActionData a = currentAction; return a != null && a.status != null && a.status.Exists(s => s.counterHit && InRange(s, currentActionFrame)); } }
 
         public ActionData currentAction { get { return GetAction(currentActionID); } }
 

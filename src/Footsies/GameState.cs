@@ -70,6 +70,13 @@ namespace Footsies
         /// <summary>Newest frame whose stats went to GameManager. Not saved: a rollback's resimulated frames send nothing twice.</summary>
         private int statFrameNumber;
 
+        /// <summary>
+        /// Handed each contact when its frame is first simulated (the stats' frame check: not again
+        /// when a rollback resimulates it), before the reactions start: the fighter hit, the middle
+        /// of the overlap of hitbox and hurtbox in units, and the result. Not saved.
+        /// </summary>
+        public System.Action<Fighter, Vector2, DamageResult> damageHandler;
+
         /// <summary>Trivial: it runs in a MonoBehaviour field initializer. The data is bound in InitRound.</summary>
         public GameState()
         {
@@ -328,17 +335,21 @@ namespace Footsies
         {
             HitboxData hit1, hit2;
             AttackData attack1, attack2;
-            bool isHit1 = fighter1.GetActiveHitbox(out hit1, out attack1) && Overlaps(fighter1.ToWorld(hit1.rectInt), fighter2);
-            bool isHit2 = fighter2.GetActiveHitbox(out hit2, out attack2) && Overlaps(fighter2.ToWorld(hit2.rectInt), fighter1);
+            Vector2 contact1 = Vector2.zero, contact2 = Vector2.zero;
+            bool isHit1 = fighter1.GetActiveHitbox(out hit1, out attack1) && Overlaps(fighter1.ToWorld(hit1.rectInt), fighter2, out contact1);
+            bool isHit2 = fighter2.GetActiveHitbox(out hit2, out attack2) && Overlaps(fighter2.ToWorld(hit2.rectInt), fighter1, out contact2);
+            bool isNewFrame = damageHandler != null && frameNumber > statFrameNumber;
             if (isHit1)
             {
                 fighter1LastAttackResult = Resolve(fighter1, fighter2, attack1);
                 fighter1LastAttackResultFrame = frameNumber;
+                if (isNewFrame) damageHandler(fighter2, contact1, fighter1LastAttackResult);
             }
             if (isHit2)
             {
                 fighter2LastAttackResult = Resolve(fighter2, fighter1, attack2);
                 fighter2LastAttackResultFrame = frameNumber;
+                if (isNewFrame) damageHandler(fighter1, contact2, fighter2LastAttackResult);
             }
         }
 
@@ -353,8 +364,9 @@ namespace Footsies
             return result;
         }
 
-        private static bool Overlaps(RectInt hitbox, Fighter defender)
+        private static bool Overlaps(RectInt hitbox, Fighter defender, out Vector2 contact)
         {
+            contact = Vector2.zero;
             if (defender.isDead)
             {
                 return false;
@@ -363,6 +375,8 @@ namespace Footsies
             {
                 if (hitbox.Overlaps(hurtbox))
                 {
+                    contact = new Vector2(Mathf.Max(hitbox.xMin, hurtbox.xMin) + Mathf.Min(hitbox.xMax, hurtbox.xMax),
+                        Mathf.Max(hitbox.yMin, hurtbox.yMin) + Mathf.Min(hitbox.yMax, hurtbox.yMax)) / (2f * FIXED_POINT_SCALE);
                     return true;
                 }
             }

@@ -14,12 +14,22 @@ namespace Footsies
         [SerializeField] Sprite spriteFail;
         private Image hitInfoImage;
         private float timer;
+        /// <summary>Seconds a banner stays up.</summary>
+        private float showTime = 1f;
         void Awake()
         {
         }
+        void Update()
+        {
+            timer -= Time.deltaTime;
+            if (timer <= 0f)
+            {
+                gameObject.SetActive(false);
+            }
+        }
         /// <summary>
-        /// Picks the banner sprite for the given hit type and shows this object; any type without a
-        /// sprite hides it.
+        /// Picks the banner sprite for the given hit type and shows this object for showTime; any type
+        /// without a sprite hides it.
         /// </summary>
         public void SetHitInfo(HitInfoType type)
         {
@@ -32,6 +42,7 @@ namespace Footsies
             // With background text off, the banner keeps whatever sprite and visibility it already
             // had.
             if (GameManager.Instance.enableBackgroundText == false) return;
+            timer = showTime;
             if (type == HitInfoType.Counter)
             {
                 hitInfoImage.sprite = spriteCounter;
