@@ -12,7 +12,8 @@ namespace Epic.OnlineServices
         NotImplemented = 16,
         NotFound = 18,
         LimitExceeded = 22,
-        DuplicateNotAllowed = 24
+        DuplicateNotAllowed = 24,
+        LobbyNotOwner = 9000
     }
 
     public enum ComparisonOp

@@ -621,8 +621,10 @@ namespace Epic.OnlineServices.Lobby
         }
 
         /// <summary>
-        /// Applies the batch to the lobby file. This user's cache is left as it was, so the change
-        /// comes back as notifications on a later Tick, as it does for the other members.
+        /// Applies the batch to the lobby file. Lobby attributes are the owner's: a batch from
+        /// another member that changes one is refused whole with LobbyNotOwner. This user's cache
+        /// is left as it was, so the change comes back as notifications on a later Tick, as it
+        /// does for the other members.
         /// </summary>
         public void UpdateLobby(UpdateLobbyOptions options, object clientData, OnUpdateLobbyCallback completionDelegate)
         {
@@ -639,6 +641,10 @@ namespace Epic.OnlineServices.Lobby
                     if (me == null)
                     {
                         result = Result.NotFound;
+                    }
+                    else if (modification.LobbyChanges.Count > 0 && lobby.Owner != me.Id)
+                    {
+                        result = Result.LobbyNotOwner;
                     }
                     else
                     {
