@@ -59,7 +59,8 @@ namespace Footsies.Tests
             Assert.Contains("Invalid Opponent Port: 75x\"", screen);
             Assert.StartsWith("scene 6", screen);
 
-            game.Run("click opponentPortInputField", "key Backspace", "type 00", "click startHostButton", "wait 2");
+            // Clicking into the field selects the bad port, so the new one replaces it.
+            game.Run("click opponentPortInputField", "type 7500", "click startHostButton", "wait 2");
             Assert.Equal((int)GameManager.SceneIndex.Battle, EngineHost.activeSceneIndex);
             Assert.Equal(BattleMode.OnlineVsHost, GameManager.Instance.battleMode);
             Assert.Equal(new IPEndPoint(IPAddress.Loopback, int.Parse(port)), GameManager.Instance.MyLocalIPEndPoint);

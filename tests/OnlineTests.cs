@@ -86,10 +86,15 @@ namespace Footsies.Tests
             Assert.Contains("OnlineMenu/PlayerNameInputField [input]: \"Al\"", menu);
             Assert.True(NetworkService.Instance.isLoggedIn);
 
-            // PLAYER NAME focuses the field; the edit ends with Enter.
-            online.Run("click PlayerNameButton", "type SEXbertoLongSurname12", "key Enter", "wait 5");
+            // PLAYER NAME focuses the field with its text selected: typing replaces it, Backspace
+            // deletes in the field (the menu stays), the edit ends with Enter.
+            online.Run("click PlayerNameButton", "type Alx", "key Backspace", "type SEXbertoLongSurname12", "key Enter", "wait 5");
             Assert.Equal("AlbertoLongSurn", NetworkService.Instance.onlinePlayerName);
             Assert.Equal("AlbertoLongSurn", UnityEngine.PlayerPrefs.GetString(NetworkService.SAVE_ONLINE_NAME, ""));
+            // Escape takes an edit back (and closes the menu).
+            online.Run("click PlayerNameButton", "type Zed", "key Escape", "wait 5");
+            Assert.Equal("AlbertoLongSurn", NetworkService.Instance.onlinePlayerName);
+            online.Run("wait 40", "key Enter");
             string lobby = online.Create();
             Assert.Contains("OnlineLobby/Member1/TextParent/PlayerName: \"AlbertoLongSurn\"", lobby);
         }

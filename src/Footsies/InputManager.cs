@@ -276,7 +276,10 @@ namespace Footsies
 
         public bool IsCancelPressed()
         {
-            return WasAnyPressed(CANCEL_KEYS) || WasAnyPadPressed(pad => pad.buttonEast);
+            // A focused input field takes Backspace for deleting; Escape still cancels.
+            GameObject selected = UnityEngine.EventSystems.EventSystem.current == null ? null : UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject;
+            UnityEngine.UI.InputField field = selected == null ? null : selected.GetComponent<UnityEngine.UI.InputField>();
+            return (field != null && field.isFocused ? WasKeyPressedThisFrame(Key.Escape) : WasAnyPressed(CANCEL_KEYS)) || WasAnyPadPressed(pad => pad.buttonEast);
         }
 
         public bool IsPausePressed()

@@ -94,9 +94,10 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        // The UI input module's navigation: an arrow key moves the selection along the selected
-        // object's Navigation (Left/Right stay in a focused InputField); Enter submits the selected
-        // Button, which invokes its onClick. Cancel is left to the game.
+        // The UI input module: a selected InputField handles its editing keys first; an arrow key
+        // moves the selection along the selected object's Navigation (Left/Right stay in a focused
+        // InputField); Enter submits the selected Button, which invokes its onClick. Cancel is
+        // left to the game.
         void Update()
         {
             if (current != this || currentSelectedGameObject == null)
@@ -109,7 +110,12 @@ namespace UnityEngine.EventSystems
                 return;
             }
             var keyboard = Keyboard.current;
-            bool typing = sel is InputField field && field.isFocused;
+            InputField field = sel as InputField;
+            if (field != null)
+            {
+                field.OnUpdateSelected();
+            }
+            bool typing = field != null && field.isFocused;
             Selectable next = null;
             if (keyboard.upArrowKey.wasPressedThisFrame)
             {

@@ -224,6 +224,9 @@ namespace UnityEngine.UI
 
         string content = "";
         string originalText = "";
+        // Unity's onFocusSelectAll: the text is all selected when the field takes the focus, so
+        // the first key typed replaces it and Backspace deletes it.
+        bool allSelected;
 
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 
@@ -257,6 +260,7 @@ namespace UnityEngine.UI
             }
             isFocused = true;
             originalText = content;
+            allSelected = true;
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != gameObject)
             {
                 EventSystem.current.SetSelectedGameObject(gameObject);
@@ -275,14 +279,19 @@ namespace UnityEngine.UI
         }
 
         /// <summary>
-        /// Host side: text typed on the keyboard into the focused field. Control characters are
-        /// dropped and the character limit is kept.
+        /// Host side: text typed on the keyboard into the focused field, replacing a selected
+        /// text. Control characters are dropped and the character limit is kept.
         /// </summary>
         public void Append(string input)
         {
             if (!isFocused || input == null)
             {
                 return;
+            }
+            if (allSelected && input.Length > 0)
+            {
+                content = "";
+                allSelected = false;
             }
             foreach (char c in input)
             {
@@ -313,9 +322,11 @@ namespace UnityEngine.UI
             base.OnDisable();
         }
 
-        // Editing keys while focused: Enter ends the edit, Escape cancels it (the text from before
-        // the edit comes back), Backspace deletes the last character.
-        void LateUpdate()
+        // Editing keys while focused, sent by the event system to its selected object (Unity's
+        // OnUpdateSelected) before the scene's Updates read the keys: Enter ends the edit, Escape
+        // cancels it (the text from before the edit comes back), Backspace deletes the selected
+        // text or the last character.
+        internal void OnUpdateSelected()
         {
             var keyboard = UnityEngine.InputSystem.Keyboard.current;
             if (!isFocused)
@@ -324,7 +335,8 @@ namespace UnityEngine.UI
             }
             if (keyboard.backspaceKey.wasPressedThisFrame && content.Length > 0)
             {
-                content = content.Substring(0, content.Length - 1);
+                content = allSelected ? "" : content.Substring(0, content.Length - 1);
+                allSelected = false;
             }
             if (keyboard.escapeKey.wasPressedThisFrame)
             {
