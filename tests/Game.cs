@@ -62,5 +62,15 @@ namespace Footsies.Tests
             Gamepad.SetConnectedCount(0);
             File.Delete(prefsPath);
         }
+
+        // The run's Steam users (and those of the player processes it starts) keep their stats in
+        // a folder of the run's own, not in the home folder.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void SteamDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "footsies-steam-test-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("FOOTSIES_STEAM_DIR", dir);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(dir, true); } catch (IOException) { } };
+        }
     }
 }

@@ -204,7 +204,7 @@ namespace Footsies.Tests
         /// file and Steam name and the shared EOS folder. Run sends commands and returns what they
         /// printed; an unknown command ends each batch, as its echo marks the end of the output.
         /// </summary>
-        sealed class Peer : IDisposable
+        internal sealed class Peer : IDisposable
         {
             readonly Process process;
             readonly string prefs = Path.Combine(Path.GetTempPath(), "footsies-online-" + Guid.NewGuid().ToString("N") + ".txt");

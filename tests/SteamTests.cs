@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using Steamworks;
@@ -12,7 +13,7 @@ namespace Footsies.Tests
     // (arcade clear, online result), the test calls the GameManager method the battle code calls.
     public class SteamTests
     {
-        // A Steam user of its own for each test (stats live per user for the process), or Steam off.
+        // A Steam user of its own for each test (stats live per user in the run's Steam folder), or Steam off.
         sealed class SteamUser : IDisposable
         {
             public readonly string name = "Gabe" + Guid.NewGuid().ToString("N").Substring(0, 6);
@@ -109,12 +110,21 @@ namespace Footsies.Tests
                 GameManager.Instance.SendStatGameWonOnline(true);
             }
 
-            // Another machine: nothing saved, the counts come from Steam.
+            // Another machine: nothing saved, the counts come from the user's Steam stats, which the
+            // new client reads back.
             using Game game = new Game();
             game.Boot();
             Assert.Equal((1, 1), (GameManager.Instance.onlineMatchNum, GameManager.Instance.onlineMatchWins));
             Assert.Equal(1, PlayerPrefs.GetInt(GameManager.SAVE_ONLINE_MATCH_WINS, 0));
             Assert.Contains("OnlineMenu/TotalWinsText: \"1\"", OpenOnlineMenu(game));
+
+            // A new run of the game (another process) reads them back as well.
+            string eos = Path.Combine(Path.GetTempPath(), "footsies-eos-test-" + Guid.NewGuid().ToString("N"));
+            using (OnlineTests.Peer next = new OnlineTests.Peer(eos, user.name))
+            {
+                Assert.Contains("OnlineMenu/TotalWinsText: \"1\"", next.Run("wait 30", "key RightArrow", "wait 40", "key RightArrow", "wait 40", "key RightArrow", "wait 40", "key Enter", "wait 20", "show"));
+            }
+            Directory.Delete(eos, true);
         }
 
         [Fact]

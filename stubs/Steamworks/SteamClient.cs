@@ -54,6 +54,7 @@ namespace Steamworks
                 throw new Exception("The Steam client is not running (FOOTSIES_STEAM=off).");
             }
             initialized = true;
+            SteamUserStats.Load();
         }
 
         /// <summary>

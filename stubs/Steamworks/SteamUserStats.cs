@@ -1,6 +1,8 @@
-// Stand-in for Facepunch.Steamworks stats (Steamworks.SteamUserStats, Steamworks.Data.Achievement/Leaderboard): kept in memory for the process.
+// Stand-in for Facepunch.Steamworks stats (Steamworks.SteamUserStats, Steamworks.Data.Achievement/Leaderboard): kept per user in a file.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Steamworks.Data;
@@ -8,9 +10,10 @@ using Steamworks.Data;
 namespace Steamworks
 {
     /// <summary>
-    /// Stats, achievements and leaderboard scores, held for the life of the process and, as on
-    /// Steam, per user: a user's stats start at 0 and achievements locked, and they outlive a
-    /// restart of the client.
+    /// Stats, achievements and leaderboard scores, kept as on Steam per user between runs: a
+    /// user's stats start at 0 and achievements locked. Each user's are in a file of their own in
+    /// FOOTSIES_STEAM_DIR (default ~/.footsies/steam), read at SteamClient.Init and written on
+    /// every change.
     /// </summary>
     public static class SteamUserStats
     {
@@ -27,6 +30,51 @@ namespace Steamworks
         internal static string Key(string name)
         {
             return SteamClient.SteamId + "/" + name;
+        }
+
+        static string FilePath()
+        {
+            string dir = Environment.GetEnvironmentVariable("FOOTSIES_STEAM_DIR");
+            if (string.IsNullOrEmpty(dir))
+            {
+                dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".footsies", "steam");
+            }
+            return Path.Combine(dir, SteamClient.SteamId + ".txt");
+        }
+
+        // Lines "stat\tname\tvalue", "achievement\tname" and "leaderboard\tname\tscore".
+        internal static void Load()
+        {
+            string path = FilePath();
+            lock (stats) lock (unlocked) lock (bestScores)
+            {
+                stats.Clear();
+                unlocked.Clear();
+                bestScores.Clear();
+                foreach (string[] parts in File.Exists(path) ? File.ReadAllLines(path).Select(l => l.Split('\t')) : Enumerable.Empty<string[]>())
+                {
+                    if (parts[0] == "stat") stats[Key(parts[1])] = int.Parse(parts[2], CultureInfo.InvariantCulture);
+                    else if (parts[0] == "achievement") unlocked.Add(Key(parts[1]));
+                    else if (parts[0] == "leaderboard") bestScores[Key(parts[1])] = int.Parse(parts[2], CultureInfo.InvariantCulture);
+                }
+            }
+        }
+
+        internal static void Save()
+        {
+            string path = FilePath();
+            string me = Key("");
+            List<string> lines = new List<string>();
+            lock (stats) lock (unlocked) lock (bestScores)
+            {
+                lines.AddRange(stats.Where(p => p.Key.StartsWith(me)).Select(p => "stat\t" + p.Key.Substring(me.Length) + "\t" + p.Value.ToString(CultureInfo.InvariantCulture)));
+                lines.AddRange(unlocked.Where(k => k.StartsWith(me)).Select(k => "achievement\t" + k.Substring(me.Length)));
+                lines.AddRange(bestScores.Where(p => p.Key.StartsWith(me)).Select(p => "leaderboard\t" + p.Key.Substring(me.Length) + "\t" + p.Value.ToString(CultureInfo.InvariantCulture)));
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            string tmp = path + "." + Environment.ProcessId + ".tmp";
+            File.WriteAllLines(tmp, lines);
+            File.Move(tmp, path, true);
         }
 
         public static IEnumerable<Achievement> Achievements => AchievementSchema.Select(id => new Achievement(id)).ToArray();
@@ -62,6 +110,7 @@ namespace Steamworks
                 stats.TryGetValue(Key(name), out int value);
                 stats[Key(name)] = value + amount;
             }
+            Save();
             return true;
         }
 
@@ -108,6 +157,7 @@ namespace Steamworks.Data
             {
                 SteamUserStats.unlocked.Add(SteamUserStats.Key(Identifier));
             }
+            SteamUserStats.Save();
             return true;
         }
     }
@@ -136,6 +186,7 @@ namespace Steamworks.Data
                         SteamUserStats.bestScores[key] = score;
                     }
                 }
+                SteamUserStats.Save();
             }
             return Task.CompletedTask;
         }
