@@ -190,6 +190,10 @@ namespace Footsies.Tests
         {
             using OnlineGame online = new OnlineGame();
             online.Create();
+            // Enter on the empty focused field is swallowed: no member menu, nothing sent.
+            string empty = online.Run("click ChatInputField", "key Enter", "wait 5", "show");
+            Assert.DoesNotContain("PlayerControlMenu", empty);
+            Assert.Contains("selected: OnlineLobby/ChatInputField", empty);
             online.Run("click ChatInputField", "type one", "key Enter", "type twoSEX", "key Enter", "type three", "key Enter");
             string chat = online.Run("wait 90", "show");
             Assert.Contains("\\n[Al]one\\n[Al]two\\n[Al]three\"", chat);

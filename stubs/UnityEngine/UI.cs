@@ -227,6 +227,8 @@ namespace UnityEngine.UI
         // Unity's onFocusSelectAll: the text is all selected when the field takes the focus, so
         // the first key typed replaces it and Backspace deletes it.
         bool allSelected;
+        // Enter seen by OnUpdateSelected; the edit ends in LateUpdate.
+        bool endEditPending;
 
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 
@@ -323,9 +325,9 @@ namespace UnityEngine.UI
         }
 
         // Editing keys while focused, sent by the event system to its selected object (Unity's
-        // OnUpdateSelected) before the scene's Updates read the keys: Enter ends the edit, Escape
-        // cancels it (the text from before the edit comes back), Backspace deletes the selected
-        // text or the last character.
+        // OnUpdateSelected) before the scene's Updates read the keys: Escape cancels the edit (the
+        // text from before the edit comes back), Backspace deletes the selected text or the last
+        // character, Enter ends the edit once the scene's Updates have seen the field focused.
         internal void OnUpdateSelected()
         {
             var keyboard = UnityEngine.InputSystem.Keyboard.current;
@@ -345,6 +347,15 @@ namespace UnityEngine.UI
             }
             else if (keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame)
             {
+                endEditPending = true;
+            }
+        }
+
+        void LateUpdate()
+        {
+            if (endEditPending)
+            {
+                endEditPending = false;
                 DeactivateInputField();
             }
         }
