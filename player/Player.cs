@@ -72,7 +72,13 @@ namespace FootsiesPlayer
                         PadControl(parts[0], parts.Length > 1 ? int.Parse(parts[1]) : 1);
                         break;
                     }
-                    Key key = Enum.Parse<Key>(parts[0], true);
+                    string keyName = Enum.GetNames<Key>().FirstOrDefault(n => n != nameof(Key.None) && n.Equals(parts[0], StringComparison.OrdinalIgnoreCase));
+                    if (keyName == null)
+                    {
+                        output.WriteLine("no key " + parts[0]);
+                        break;
+                    }
+                    Key key = Enum.Parse<Key>(keyName);
                     Keyboard.current.SetKey(key, true);
                     Frames(parts.Length > 1 ? int.Parse(parts[1]) : 1);
                     Keyboard.current.SetKey(key, false);
@@ -109,7 +115,15 @@ namespace FootsiesPlayer
                 return;
             }
             Gamepad pad = Gamepad.all[index];
-            pad.SetControl(parts[1], true);
+            try
+            {
+                pad.SetControl(parts[1], true);
+            }
+            catch (ArgumentException)
+            {
+                output.WriteLine("no pad control " + parts[1]);
+                return;
+            }
             Frames(frames);
             pad.SetControl(parts[1], false);
         }

@@ -207,6 +207,49 @@ namespace Footsies.Tests
         }
 
         [Fact]
+        public void TitleLogoShowsTurboAndSwitchesOnEachClick()
+        {
+            using Game game = new Game();
+            game.Boot();
+            Assert.Contains("Logo <LogoTurbo>", game.Run("wait 30", "show"));
+            Assert.Contains("Logo <LogoNormal>", game.Run("click Logo", "show"));
+            Assert.Contains("Logo <LogoTurbo>", game.Run("click Logo", "show"));
+        }
+
+        [Fact]
+        public void TrainingMenuVideoLinkOpensTheTutorialVideo()
+        {
+            using Game game = Open(4);
+            System.IO.TextWriter stderr = System.Console.Error;
+            System.IO.StringWriter log = new System.IO.StringWriter();
+            System.Console.SetError(log);
+            try
+            {
+                game.Run("click TutorialVideoButton", "wait 1");
+            }
+            finally
+            {
+                System.Console.SetError(stderr);
+            }
+            Assert.Contains("Application.OpenURL: https://youtu.be/7LNmRAD_evk", log.ToString());
+            Assert.Equal(1, EngineHost.activeSceneIndex);
+        }
+
+        [Fact]
+        public void PadsAloneMoveTheTrainingMenuUpAndDownAndStartADrill()
+        {
+            using Game game = new Game();
+            game.Boot();
+            game.Run("pads 2", "wait 30");
+            for (int i = 0; i < 4; i++) game.Run("key pad1/dpad/right", "wait 40");
+            game.Run("key pad1/buttonSouth", "wait 20", "key pad1/leftStick/down", "wait 1", "key pad1/dpad/down", "wait 1");
+            Assert.Contains("selected: TrainingMenu/HitConfirmButton", game.Run("key pad1/leftStick/up", "wait 1", "show"));
+            game.Run("key pad1/buttonSouth", "wait 1");
+            Assert.Equal(2, EngineHost.activeSceneIndex);
+            Assert.Equal(BattleMode.LocalVsHitConfirm, GameManager.Instance.battleMode);
+        }
+
+        [Fact]
         public void VersusCPUMenuShowsScoresPicksArcadeOpponentsByNameAndStartsEachMode()
         {
             using Game game = new Game();

@@ -15,6 +15,12 @@ namespace FootsiesPlayer
         {
             MainMenuController mainMenu = Scene.Obj("MainMenu").AddComponent<MainMenuController>();
 
+            // The title logo: turbo first, a click switches it.
+            GameObject logo = Scene.Obj("Logo", null, false);
+            logo.AddComponent<Image>();
+            Scene.Set(Scene.Wire(logo.AddComponent<LogoChanger>()), "isTurboToggleOnClick", true);
+            logo.SetActive(true);
+
             // Options and its sub-menus.
             OptionMenuVideo video = Menu<OptionMenuVideo>("OptionMenuVideo",
                 "ResolutionButton", "FullScreenButton", "VsyncButton", "DarkThemeButton", "ExitButton");
@@ -53,6 +59,8 @@ namespace FootsiesPlayer
 
             TrainingMenuController training = Menu<TrainingMenuController>("TrainingMenu",
                 "FreeTrainingButton", "HitConfirmButton", "WhiffPunishButton", "ParryButton", "TutorialButton", "ExitButton");
+            // The tutorial video link beside the TUTORIAL row, for the pointer only.
+            Scene.Obj("TutorialVideoButton", training.transform).AddComponent<TutorialButton>();
             VersusCPUMenuController versusCPU = Menu<VersusCPUMenuController>("VersusCPUMenu",
                 "VersusCPUButton", "VersusArcadeButton", "SurvivalButton", "ArcadeSurvivalButton", "ExitButton");
             // The arcade row opens on the first opponent (versusArcadeIndex starts at 1).

@@ -48,6 +48,10 @@ namespace Footsies
         
         public void OnPointerClick(PointerEventData eventData)
         {
+            if (isTurboToggleOnClick)
+            {
+                SetTurbo(!isTurbo);
+            }
         }
     }
 }

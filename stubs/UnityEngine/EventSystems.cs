@@ -95,8 +95,8 @@ namespace UnityEngine.EventSystems
         }
 
         // The UI input module: a selected InputField handles its editing keys first; an arrow key
-        // moves the selection along the selected object's Navigation (Left/Right stay in a focused
-        // InputField); Enter submits the selected Button, which invokes its onClick. Cancel is
+        // (up/down also a pad's d-pad or left stick) moves the selection along the selected
+        // object's Navigation (Left/Right stay in a focused InputField); Enter submits the selected Button, which invokes its onClick. Cancel is
         // left to the game.
         void Update()
         {
@@ -116,12 +116,19 @@ namespace UnityEngine.EventSystems
                 field.OnUpdateSelected();
             }
             bool typing = field != null && field.isFocused;
+            bool up = keyboard.upArrowKey.wasPressedThisFrame;
+            bool down = keyboard.downArrowKey.wasPressedThisFrame;
+            foreach (Gamepad pad in Gamepad.all)
+            {
+                up |= pad.dpad.up.wasPressedThisFrame || pad.leftStick.up.wasPressedThisFrame;
+                down |= pad.dpad.down.wasPressedThisFrame || pad.leftStick.down.wasPressedThisFrame;
+            }
             Selectable next = null;
-            if (keyboard.upArrowKey.wasPressedThisFrame)
+            if (up)
             {
                 next = sel.FindSelectableOnUp();
             }
-            else if (keyboard.downArrowKey.wasPressedThisFrame)
+            else if (down)
             {
                 next = sel.FindSelectableOnDown();
             }

@@ -192,7 +192,7 @@ namespace UnityEngine.InputSystem
 
         /// <summary>
         /// Host side: presses or releases the control at an Input System path ("dpad/left",
-        /// "leftStick/right", "buttonSouth", "buttonEast", "start"); shows at the next frame as a key does.
+        /// "leftStick/up", "buttonSouth", "buttonEast", "start"); shows at the next frame as a key does.
         /// </summary>
         public void SetControl(string path, bool pressed)
         {
@@ -200,8 +200,12 @@ namespace UnityEngine.InputSystem
             {
                 "dpad/left" => dpad.left,
                 "dpad/right" => dpad.right,
+                "dpad/up" => dpad.up,
+                "dpad/down" => dpad.down,
                 "leftstick/left" => leftStick.left,
                 "leftstick/right" => leftStick.right,
+                "leftstick/up" => leftStick.up,
+                "leftstick/down" => leftStick.down,
                 "buttonsouth" => buttonSouth,
                 "buttoneast" => buttonEast,
                 "start" => startButton,
@@ -215,7 +219,7 @@ namespace UnityEngine.InputSystem
         {
             foreach (Gamepad pad in connected)
             {
-                foreach (ButtonControl control in new[] { pad.dpad.left, pad.dpad.right, pad.leftStick.left, pad.leftStick.right, pad.buttonSouth, pad.buttonEast, pad.startButton })
+                foreach (ButtonControl control in new[] { pad.dpad.left, pad.dpad.right, pad.dpad.up, pad.dpad.down, pad.leftStick.left, pad.leftStick.right, pad.leftStick.up, pad.leftStick.down, pad.buttonSouth, pad.buttonEast, pad.startButton })
                 {
                     control.Advance();
                 }
@@ -261,17 +265,21 @@ namespace UnityEngine.InputSystem.Controls
     }
 
     // The d-pad and the stick as the buttons of their directions (a stick direction is pressed
-    // past its press point); only left and right are read.
+    // past its press point).
     public class DpadControl
     {
         public ButtonControl left { get; } = new ButtonControl();
         public ButtonControl right { get; } = new ButtonControl();
+        public ButtonControl up { get; } = new ButtonControl();
+        public ButtonControl down { get; } = new ButtonControl();
     }
 
     public class StickControl
     {
         public ButtonControl left { get; } = new ButtonControl();
         public ButtonControl right { get; } = new ButtonControl();
+        public ButtonControl up { get; } = new ButtonControl();
+        public ButtonControl down { get; } = new ButtonControl();
     }
 
     public class KeyControl : ButtonControl
