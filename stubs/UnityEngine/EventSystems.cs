@@ -96,8 +96,8 @@ namespace UnityEngine.EventSystems
 
         // The UI input module: a selected InputField handles its editing keys first; an arrow key
         // (up/down also a pad's d-pad or left stick) moves the selection along the selected
-        // object's Navigation (Left/Right stay in a focused InputField); Enter submits the selected Button, which invokes its onClick. Cancel is
-        // left to the game.
+        // object's Navigation (Left/Right stay in a focused InputField); Enter submits the selected
+        // Button, which invokes its onClick. Cancel is left to the game.
         void Update()
         {
             if (current != this || currentSelectedGameObject == null)
