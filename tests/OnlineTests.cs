@@ -478,6 +478,16 @@ namespace Footsies.Tests
                     Assert.Contains("OnlineLobby/Standby2StatusText: \"STANDBY\"", screen);
                 }
 
+                // Enter on the own seat opens the ready menu, Escape closes it. An Enter typed after
+                // a pause opens it again: its frame takes a frame's time, not the pause, so the
+                // same press does not ready.
+                Both(alice, bob, "key Enter", "wait 15", "key Escape", "wait 30");
+                Thread.Sleep(1000);
+                (a, b) = Both(alice, bob, "key Enter", "wait 15", "show");
+                Assert.Contains("ReadyControlMenu/ReadyButton/ReadyText: \"READY\"", a);
+                Assert.Contains("ReadyControlMenu/ReadyButton/ReadyText: \"READY\"", b);
+                Both(alice, bob, "key Escape", "wait 30");
+
                 // Chat from the member and then from the host reaches both in that order.
                 bob.Run("click ChatInputField", "type hello", "key Enter", "wait 30");
                 alice.Run("click ChatInputField", "type hi bob", "key Enter");

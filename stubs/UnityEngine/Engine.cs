@@ -89,7 +89,7 @@ namespace UnityEngine
         static FrameContext context = new FrameContext();
         static List<GameObject> building;
         static int buildingScene;
-        static double lastFrameStart = -1;
+        static double lastFrameStart = -1, lastFrameEnd;
 
         // The builder creates scene buildIndex's objects; everything created while it runs belongs to
         // that scene and gets no message until it returns (then Awake/OnEnable, as after a scene load).
@@ -113,7 +113,9 @@ namespace UnityEngine
             Install();
             double now = clock.Elapsed.TotalSeconds;
             int fps = Application.targetFrameRate;
-            double delta = lastFrameStart < 0 ? 1.0 / (fps > 0 ? fps : 60) : now - lastFrameStart;
+            // Only the time spent running frames counts: a wait between frames (the player reading
+            // its next command) is left out, as Unity's frames would have gone on meanwhile.
+            double delta = lastFrameStart < 0 ? 1.0 / (fps > 0 ? fps : 60) : lastFrameEnd - lastFrameStart;
             lastFrameStart = now;
             Time.deltaTime = Time.captureFramerate > 0 ? 1f / Time.captureFramerate : (float)Math.Min(delta, 1.0 / 3.0);
             Time.time += Time.deltaTime;
@@ -151,6 +153,7 @@ namespace UnityEngine
                     else Thread.Yield();
                 }
             }
+            lastFrameEnd = clock.Elapsed.TotalSeconds;
         }
 
         // OnApplicationQuit on every live behaviour, then everything is destroyed.
