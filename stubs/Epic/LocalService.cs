@@ -59,7 +59,10 @@ namespace Epic.OnlineServices
 
         private readonly Queue<Action> m_Pending = new Queue<Action>();
         private ulong m_NextNotificationId = 1;
-        private long m_NextHeartbeat;
+        // The heartbeat is written from a timer while the user is logged in, whether or not the
+        // game ticks, as the service sees a client as present while its process is there.
+        private readonly object m_HeartbeatLock = new object();
+        private Timer m_HeartbeatTimer;
 
         public readonly string LobbyDir;
         public readonly string UserDir;
@@ -143,31 +146,39 @@ namespace Epic.OnlineServices
                 LocalUser = new ProductUserId(Guid.NewGuid().ToString("N"));
             }
             m_DisplayName = displayName;
-            m_NextHeartbeat = 0;
             Heartbeat();
+            lock (m_HeartbeatLock)
+            {
+                if (m_HeartbeatTimer == null)
+                {
+                    m_HeartbeatTimer = new Timer(state => Heartbeat(), null, HeartbeatIntervalMs, HeartbeatIntervalMs);
+                }
+            }
             return LocalUser;
         }
 
-        public void Heartbeat()
+        private void Heartbeat()
         {
-            if (ReferenceEquals(LocalUser, null) || Udp == null || NowMs() < m_NextHeartbeat)
+            lock (m_HeartbeatLock)
             {
-                return;
-            }
-            m_NextHeartbeat = NowMs() + HeartbeatIntervalMs;
-            UserRecord record = new UserRecord()
-            {
-                Port = ((IPEndPoint)Udp.LocalEndPoint).Port,
-                Heartbeat = NowMs(),
-                DisplayName = m_DisplayName
-            };
-            try
-            {
-                WriteText(UserPath(LocalUser.Id), JsonSerializer.Serialize(record));
-            }
-            catch (IOException e)
-            {
-                Logging.LoggingInterface.Write(Logging.LogLevel.Warning, "EOS stand-in: heartbeat not written: " + e.Message);
+                if (ReferenceEquals(LocalUser, null) || Udp == null)
+                {
+                    return;
+                }
+                UserRecord record = new UserRecord()
+                {
+                    Port = ((IPEndPoint)Udp.LocalEndPoint).Port,
+                    Heartbeat = NowMs(),
+                    DisplayName = m_DisplayName
+                };
+                try
+                {
+                    WriteText(UserPath(LocalUser.Id), JsonSerializer.Serialize(record));
+                }
+                catch (IOException e)
+                {
+                    Logging.LoggingInterface.Write(Logging.LogLevel.Warning, "EOS stand-in: heartbeat not written: " + e.Message);
+                }
             }
         }
 
@@ -184,14 +195,22 @@ namespace Epic.OnlineServices
 
         public void Release()
         {
-            if (!ReferenceEquals(LocalUser, null))
+            lock (m_HeartbeatLock)
             {
-                TryDelete(UserPath(LocalUser.Id));
-            }
-            if (Udp != null)
-            {
-                Udp.Dispose();
-                Udp = null;
+                if (m_HeartbeatTimer != null)
+                {
+                    m_HeartbeatTimer.Dispose();
+                    m_HeartbeatTimer = null;
+                }
+                if (!ReferenceEquals(LocalUser, null))
+                {
+                    TryDelete(UserPath(LocalUser.Id));
+                }
+                if (Udp != null)
+                {
+                    Udp.Dispose();
+                    Udp = null;
+                }
             }
             lock (m_Pending)
             {

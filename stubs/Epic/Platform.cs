@@ -103,7 +103,6 @@ namespace Epic.OnlineServices.Platform
             {
                 m_Lobby.Poll();
             }
-            m_Service.Heartbeat();
         }
 
         /// <summary>
