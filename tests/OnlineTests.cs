@@ -449,13 +449,13 @@ namespace Footsies.Tests
                 Both(alice, bob, ToOnlineMenu);
                 Both(alice, bob, "wait 60");
 
-                // Alice creates a first-to-1 lobby; Bob joins it by its id after
-                // Alice has waited 20 s for a command, longer than the service's heartbeat timeout.
+                // Alice creates a first-to-1 lobby; Bob joins it by its id.
                 string lobby = alice.Run(CreateLobby(1).Concat(new[] { "wait 90", "show" }).ToArray());
                 Assert.Contains("scene 7", lobby);
                 Assert.Contains("OnlineLobby/RulesText: \"FT1\"", lobby);
                 string id = LobbyId(lobby);
                 Assert.Equal(7, id.Length);
+                // Alice waits 20 s for a command, longer than the service's heartbeat timeout.
                 Thread.Sleep(20000);
                 bob.Run("click JoinLobbyInputField", "type " + id, "key Enter", "wait 10");
                 (string a, string b) = Both(alice, bob, "wait 150", "show");

@@ -60,7 +60,8 @@ namespace Epic.OnlineServices
         private readonly Queue<Action> m_Pending = new Queue<Action>();
         private ulong m_NextNotificationId = 1;
         // The heartbeat is written from a timer while the user is logged in, whether or not the
-        // game ticks, as the service sees a client as present while its process is there.
+        // game ticks, as the service sees a client as present while its process is there. The lock
+        // keeps a timer write from bringing the user's file back after Release.
         private readonly object m_HeartbeatLock = new object();
         private Timer m_HeartbeatTimer;
 
@@ -147,12 +148,9 @@ namespace Epic.OnlineServices
             }
             m_DisplayName = displayName;
             Heartbeat();
-            lock (m_HeartbeatLock)
+            if (m_HeartbeatTimer == null)
             {
-                if (m_HeartbeatTimer == null)
-                {
-                    m_HeartbeatTimer = new Timer(state => Heartbeat(), null, HeartbeatIntervalMs, HeartbeatIntervalMs);
-                }
+                m_HeartbeatTimer = new Timer(state => Heartbeat(), null, HeartbeatIntervalMs, HeartbeatIntervalMs);
             }
             return LocalUser;
         }
