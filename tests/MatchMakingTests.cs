@@ -92,6 +92,9 @@ namespace Footsies.Tests
                 string screen = game.Run("show");
                 Assert.Contains("MatchMaking/logText: \"ERROR: UDP blocked. Cannot get public ip/port\"", screen);
                 Assert.Contains("MatchMaking/myPublicIPText [input]: \"\"", screen);
+                // Join with no public IP is refused and logged, not left waiting.
+                game.Run("click opponentIPInputField", "type 127.0.0.1", "click opponentPortInputField", "type 7500");
+                Assert.Contains("MatchMaking/logText: \"ERROR: UDP blocked. Cannot get public ip/port\\nInvalid My Public IP: \"", game.Run("click joinHostButton", "wait 2", "show"));
                 Assert.Contains("MainMenu/menuSpriteImage <menuSpriteArcade>", game.Run("click cancelButton", "wait 2", "show"));
                 Assert.Equal((int)GameManager.SceneIndex.Title, EngineHost.activeSceneIndex);
             }

@@ -533,6 +533,21 @@ namespace Footsies.Tests
                     Assert.DoesNotContain("Standby2Panel/TextParent/PlayerName", screen);
                     Assert.Matches("ChatText: \".*\\*\\*Battle\u00A0begins\\\\n\\*\\*Battle\u00A0ended\"", screen);
                 }
+
+                // Bob sits again and both get ready; Bob quits during the countdown, which is
+                // dropped, so Alice's lobby takes her chat again.
+                bob.Run("key Enter", "wait 15", "key Enter");
+                Both(alice, bob, "wait 90");
+                alice.Send("click Member1");
+                bob.Send("click Member2");
+                alice.Read();
+                bob.Read();
+                Both(alice, bob, "wait 20");
+                (a, b) = Both(alice, bob, "key Enter", "wait 60", "show");
+                Assert.Contains("OnlineLobby/Standby1StatusText: \"READY\"", a);
+                Assert.Contains("OnlineLobby/Standby2StatusText: \"READY\"", a);
+                bob.Dispose();
+                Assert.Contains("\\n[Alice]hi\"", alice.Run("wait 240", "click ChatInputField", "type hi", "key Enter", "wait 60", "show"));
             }
             finally
             {

@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -54,6 +56,20 @@ namespace Footsies.Tests
             Assert.Equal(6, GameManager.Instance.mainMenuSelectIndex);
             game.Run("key Escape", "wait 30", "key RightArrow", "wait 40");
             Assert.Equal(7, GameManager.Instance.mainMenuSelectIndex);
+
+            // A title scene whose mobile options controller is left unassigned still takes input.
+            game.Restart();
+            MethodInfo title = typeof(FootsiesPlayer.Scenes).GetMethod("Title", BindingFlags.NonPublic | BindingFlags.Static);
+            EngineHost.RegisterScene(1, () =>
+            {
+                title.Invoke(null, null);
+                MainMenuController mainMenu = EngineHost.AllObjects.First(g => g.name == "MainMenu").GetComponent<MainMenuController>();
+                FootsiesPlayer.Scene.Set(mainMenu, "optionControllerMobile", null);
+            });
+            game.Run("wait 30");
+            int index = GameManager.Instance.mainMenuSelectIndex;
+            game.Run("key RightArrow", "wait 40");
+            Assert.Equal((index + 1) % 8, GameManager.Instance.mainMenuSelectIndex);
         }
 
         [Fact]

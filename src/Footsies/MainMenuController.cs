@@ -481,7 +481,7 @@ namespace Footsies
         {
             foreach (SubMenu subMenu in subMenuList)
             {
-                if (subMenu.isOpen)
+                if (subMenu != null && subMenu.isOpen)
                 {
                     return true;
                 }
@@ -502,8 +502,7 @@ namespace Footsies
 
         #region pad
         /// <summary>
-        /// List index i is matched to pad slot i; a null entry in controllerImageList would throw
-        /// here even though Awake skips nulls.
+        /// List index i is matched to pad slot i; a null entry is skipped, as in Awake.
         /// </summary>
         private void UpdateController()
         {
@@ -514,7 +513,10 @@ namespace Footsies
 
             for (int i = 0; i < controllerImageList.Count; i++)
             {
-                controllerImageList[i].enabled = Singleton<InputManager>.Instance.IsPadConnected(i);
+                if (controllerImageList[i] != null)
+                {
+                    controllerImageList[i].enabled = Singleton<InputManager>.Instance.IsPadConnected(i);
+                }
             }
         }
         #endregion

@@ -162,8 +162,8 @@ namespace Footsies
         }
 
         /// <summary>
-        /// Checks only that the fields parse. Port ranges are not checked, and the IP check works
-        /// because TryParse leaves ip null on failure.
+        /// Checks only that the fields parse. Port ranges are not checked, and the IP checks work
+        /// because TryParse leaves the address null on failure.
         /// </summary>
         private bool CheckInputField()
         {
@@ -171,6 +171,13 @@ namespace Footsies
             if (!int.TryParse(myPortInputField.text, out port))
             {
                 AddLog("Invalid My Port: " + myPortInputField.text);
+                return false;
+            }
+            // Empty when STUN got no answer; the user can type the public IP in.
+            IPAddress.TryParse(myPublicIPText.text, out IPAddress myIP);
+            if (myIP == null)
+            {
+                AddLog("Invalid My Public IP: " + myPublicIPText.text);
                 return false;
             }
             IPAddress.TryParse(opponentIPInputField.text, out IPAddress ip);

@@ -499,8 +499,7 @@ namespace Footsies
         private void CheckStartBattle()
         {
             // While the countdown runs, ready state is not rechecked. If either standby id is no
-            // longer a member when the timer ends, it returns and retries on every following
-            // frame.
+            // longer a member when the timer ends, the countdown is dropped and the lobby goes on.
             if (gameStartTrigger) {
                 gameStartTimer -= Time.deltaTime;
                 if (gameStartTimer <= 0f) {
@@ -525,6 +524,7 @@ namespace Footsies
                         }
                     }
                     if (player1Id == null || player2Id == null) {
+                        gameStartTrigger = false;
                         return;
                     }
                     // The order is player 1, player 2, then spectators in lobby order. Consumers
@@ -1028,9 +1028,11 @@ namespace Footsies
                     string spectatorIdString = EOSManager.GetProductUserIdString(spectatorId);
                     if (standby1.hasPlayer && spectatorIdString == standby1.id) {
                         lobby.SetData(LobbyDefine.DATA_STANDBY1, LobbyDefine.DATA_EMPTY);
+                        standby1 = new StandbyData(LobbyDefine.DATA_EMPTY);
                     }
                     if (standby2.hasPlayer && spectatorIdString == standby2.id) {
                         lobby.SetData(LobbyDefine.DATA_STANDBY2, LobbyDefine.DATA_EMPTY);
+                        standby2 = new StandbyData(LobbyDefine.DATA_EMPTY);
                     }
                 }
                 // standby request
