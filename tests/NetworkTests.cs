@@ -32,6 +32,20 @@ namespace Footsies.Tests
         }
 
         [Fact]
+        public void ADisconnectedConnectionReportsItsShutdownOnce()
+        {
+            UdpConnection connection = new UdpConnection();
+            connection.Init(null, 0, null, new UdpConnectionStatus[2]);
+            int disconnects = 0;
+            connection.OnDisconnected += () => disconnects++;
+            connection.Disconnect();
+            // Past the 3 s shutdown timer, every later update finds the shutdown done.
+            System.Threading.Thread.Sleep(3100);
+            for (int i = 0; i < 3; i++) connection.Update(new Sync.SavedFrame());
+            Assert.Equal(1, disconnects);
+        }
+
+        [Fact]
         public void OnlineNameLosesBannedWordsAndIsCutAndSaved()
         {
             Assert.Equal("Classic hit", NetworkService.replaceBannedWords("ClasSEXsic hit"));

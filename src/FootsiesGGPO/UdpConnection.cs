@@ -359,8 +359,9 @@ namespace FootsiesGGPO
                     break;
 
                 case State.Disconnected:
-                    // Disconnect sets _shutdown_timeout to 3000 ms past its call.
-                    if (_shutdown_timeout < now)
+                    // Disconnect sets _shutdown_timeout to 3000 ms past its call; zero means the
+                    // shutdown is done.
+                    if (_shutdown_timeout != 0 && _shutdown_timeout < now)
                     {
                         _udp = null;
                         _shutdown_timeout = 0;
@@ -506,6 +507,11 @@ namespace FootsiesGGPO
             // This is an average since the first call, not per interval: 30720 bytes over 10 s is
             // 3072 B/s, or 3 kbps.
             float seconds = (float)((now - _stats_start_time) / 1000.0);
+            // The first call only starts the clock.
+            if (seconds == 0)
+            {
+                return;
+            }
             float bps = _bytes_sent / seconds;
             _kbps_sent = (int)(bps / 1024.0);
         }
