@@ -62,6 +62,18 @@ namespace Footsies
             {
                 CloseCommandList();
             });
+            // Once prepared, a selected clip sets the wait and starts playing.
+            videoPlayer.prepareCompleted += (VideoPlayer vid) =>
+            {
+                showVideoTextureWait = 5;
+                videoPlayer.Play();
+            };
+            // At the end of the clip the surface is hidden for 5 frames again.
+            videoPlayer.loopPointReached += (VideoPlayer vid) =>
+            {
+                videoTexture.SetActive(false);
+                showVideoTextureWait = 5;
+            };
         }
 
         private void Update()
@@ -154,19 +166,6 @@ namespace Footsies
                 videoPlayer.Stop();
                 videoPlayer.clip = selectedData.demoClip;
                 videoPlayer.Prepare();
-                // A new handler is added on every selection and none are removed, so handlers
-                // build up; each one sets the wait and restarts playback.
-                videoPlayer.prepareCompleted += (VideoPlayer vid) =>
-                {
-                    showVideoTextureWait = 5;
-                    videoPlayer.Play();
-                };
-                // At the end of the clip the surface is hidden for 5 frames again.
-                videoPlayer.loopPointReached += (VideoPlayer vid) =>
-                {
-                    videoTexture.SetActive(false);
-                    showVideoTextureWait = 5;
-                };
             }
         }
     }

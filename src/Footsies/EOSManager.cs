@@ -649,10 +649,12 @@ namespace Footsies
                 if (lobbyDetailsList == null || lobbyDetailsList.Count == 0 || bannedLobby.Contains(lobbyId))
                 {
                     Log($"[EOS Lobby][Join] Not Found");
+                    lobbyDetailsList?.ForEach(details => details.Release());
                     return;
                 }
 
                 var result = await JoinLobbyInternal(lobbyDetailsList[0]);
+                lobbyDetailsList.ForEach(details => details.Release());
                 time = Time.realtimeSinceStartup - time;
                 Log($"[EOS Lobby][Join] Finished time={time:F2}");
 
@@ -1480,9 +1482,9 @@ namespace Footsies
                         ||(!isPlayerOneWon && GameManager.Instance.battleMode == BattleMode.OnlineVsJoin))
                     {
                         int winCount = 1;
-                        if(int.TryParse(currentLobby.GetMemberData(member, LobbyDefine.DATA_TOTAL_WINCOUNT), out winCount))
+                        if(int.TryParse(currentLobby.GetMemberData(member, LobbyDefine.DATA_TOTAL_WINCOUNT), out int lastWinCount))
                         {
-                            winCount++;
+                            winCount = lastWinCount + 1;
                         }
                         currentLobby.SetMemberData(LobbyDefine.DATA_TOTAL_WINCOUNT, winCount.ToString());
                     }

@@ -65,12 +65,12 @@ namespace Footsies {
             subMenuList.Add(OptionVideoController);
             subMenuList.Add(OptionAudioController);
 
-            ExitButton.onClick.AddListener(delegate { OnClickExitButton(); });
-            KeyConfigButton.onClick.AddListener(delegate { StartKeyConfig(); });
-            OptionGameButton.onClick.AddListener(delegate { StartOptionGame(); });
-            OptionVideoButton.onClick.AddListener(delegate { StartOptionVideo(); });
-            OptionAudioButton.onClick.AddListener(delegate { StartOptionAudio(); });
-            DiscordButton.onClick.AddListener(delegate { OnClickDiscordButton(); });
+            ExitButton.onClick.AddListener(OnClickExitButton);
+            KeyConfigButton.onClick.AddListener(StartKeyConfig);
+            OptionGameButton.onClick.AddListener(StartOptionGame);
+            OptionVideoButton.onClick.AddListener(StartOptionVideo);
+            OptionAudioButton.onClick.AddListener(StartOptionAudio);
+            DiscordButton.onClick.AddListener(OnClickDiscordButton);
 
             // On close, the delay stops the same submit or cancel press that closed the sub-menu
             // from acting again here. Selection is cleared and then set so the EventSystem treats
@@ -117,13 +117,13 @@ namespace Footsies {
                 EventSystem.current.SetSelectedGameObject(lastSelectedGameObject);
             };
         }
-        void Destroy() {
-            ExitButton.onClick.RemoveListener(delegate { OnClickExitButton(); });
-            KeyConfigButton.onClick.RemoveListener(delegate { StartKeyConfig(); });
-            OptionGameButton.onClick.RemoveListener(delegate { StartOptionGame(); });
-            OptionVideoButton.onClick.RemoveListener(delegate { StartOptionVideo(); });
-            OptionAudioButton.onClick.RemoveListener(delegate { StartOptionAudio(); });
-            DiscordButton.onClick.RemoveListener(delegate { OnClickDiscordButton(); });
+        void OnDestroy() {
+            ExitButton.onClick.RemoveListener(OnClickExitButton);
+            KeyConfigButton.onClick.RemoveListener(StartKeyConfig);
+            OptionGameButton.onClick.RemoveListener(StartOptionGame);
+            OptionVideoButton.onClick.RemoveListener(StartOptionVideo);
+            OptionAudioButton.onClick.RemoveListener(StartOptionAudio);
+            DiscordButton.onClick.RemoveListener(OnClickDiscordButton);
         }
 
         /// <summary>

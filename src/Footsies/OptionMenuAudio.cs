@@ -78,12 +78,12 @@ namespace Footsies {
             soundTestTouchLeft = SoundTestLeft.GetComponent<TouchDetector>();
             soundTestTouchRight = SoundTestRight.GetComponent<TouchDetector>();
 
-            ExitButton.onClick.AddListener(delegate { OnClickExitButton(); });
-            SoundTestButton.onClick.AddListener(delegate { PlaySoundTest(); });
+            ExitButton.onClick.AddListener(OnClickExitButton);
+            SoundTestButton.onClick.AddListener(PlaySoundTest);
         }
-        void Destroy() {
-            ExitButton.onClick.RemoveListener(delegate { OnClickExitButton(); });
-            SoundTestButton.onClick.RemoveListener(delegate { PlaySoundTest(); });
+        void OnDestroy() {
+            ExitButton.onClick.RemoveListener(OnClickExitButton);
+            SoundTestButton.onClick.RemoveListener(PlaySoundTest);
         }
 
         void Update() {

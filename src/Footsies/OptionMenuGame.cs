@@ -82,10 +82,10 @@ namespace Footsies {
             hitEffectTouchLeft = HitEffectLeft.GetComponent<TouchDetector>();
             hitEffectTouchRight = HitEffectRight.GetComponent<TouchDetector>();
 
-            ExitButton.onClick.AddListener(delegate { OnClickExitButton(); });
+            ExitButton.onClick.AddListener(OnClickExitButton);
         }
-        void Destroy() {
-            ExitButton.onClick.RemoveListener(delegate { OnClickExitButton(); });
+        void OnDestroy() {
+            ExitButton.onClick.RemoveListener(OnClickExitButton);
         }
 
         void Update() {

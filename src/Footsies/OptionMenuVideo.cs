@@ -78,12 +78,12 @@ namespace Footsies
             darkThemeTouchLeft = DarkThemeLeft.GetComponent<TouchDetector>();
             darkThemeTouchRight = DarkThemeRight.GetComponent<TouchDetector>();
 
-            ExitButton.onClick.AddListener(() => { OnClickExitButton(); });
+            ExitButton.onClick.AddListener(OnClickExitButton);
         }
 
-        private void Destroy()
+        private void OnDestroy()
         {
-            ExitButton.onClick.RemoveListener(() => { OnClickExitButton(); });
+            ExitButton.onClick.RemoveListener(OnClickExitButton);
         }
 
         private void Update()

@@ -68,7 +68,7 @@ namespace Footsies
             // subscribe to training option close event
             if (trainingOptionController != null)
             {
-                trainingOptionController.OnCloseHandler += () => NotifyTrainingOptionClosed();
+                trainingOptionController.OnCloseHandler += NotifyTrainingOptionClosed;
             }
         }
 
@@ -76,7 +76,7 @@ namespace Footsies
         {
             if (trainingOptionController != null)
             {
-                trainingOptionController.OnCloseHandler -= () => NotifyTrainingOptionClosed();
+                trainingOptionController.OnCloseHandler -= NotifyTrainingOptionClosed;
             }
         }
 
@@ -166,7 +166,6 @@ namespace Footsies
             {
                 pausePanel.gameObject.SetActive(false);
                 trainingOptionController.StartMenu();
-                trainingOptionController.OnCloseHandler += () => NotifyTrainingOptionClosed();
             }
         }
 

@@ -307,7 +307,7 @@ namespace Footsies
             // Packs the low 42 bits of the id, six bits per character and lowest bits first, into
             // seven symbols from this 64-entry table. Ids that match in those 42 bits give the
             // same string. Example: 65 is 0b1000001, so the indices are 1, 1, 0, 0, 0, 0, 0.
-            string hexSource = "ABCDEFGHIGKLMNPQRSTUVWXYZabcdefghijklmnpqrstuvwxyz0123456789#@$%&";
+            string hexSource = "ABCDEFGHIJKLMNPQRSTUVWXYZabcdefghijklmnpqrstuvwxyz0123456789#@$%&";
             string encoded = string.Empty;
 
             int shiftCount = 6;
@@ -407,10 +407,10 @@ namespace Footsies
             {
                 foreach (Friend member in lobby.Members)
                 {
-                    string name = lobby.GetMemberData(friend, LobbyDefine.DATA_NAME);
+                    string name = lobby.GetMemberData(member, LobbyDefine.DATA_NAME);
                     if (name != string.Empty)
                     {
-                        MemberIdNameDict[friend.Id] = name;
+                        MemberIdNameDict[member.Id] = name;
                     }
                 }
             }

@@ -21,25 +21,24 @@ namespace Footsies{
         private float delayInputTimer;
 
         private void Awake(){
-            FreeTrainingButton.onClick.AddListener(() => StartFreeTraining());        
-            ExitButton.onClick.AddListener(() => OnClickExitButton());
-            HitConfirmButton.onClick.AddListener(() => StartHitConfirmTraining());
-            WhiffPunishButton.onClick.AddListener(() => StartWhiffPunishTraining());
-            ParryButton.onClick.AddListener(() => StartParryTraining());
-            TutorialButton.onClick.AddListener(() => StartTutorial());
+            FreeTrainingButton.onClick.AddListener(StartFreeTraining);        
+            ExitButton.onClick.AddListener(OnClickExitButton);
+            HitConfirmButton.onClick.AddListener(StartHitConfirmTraining);
+            WhiffPunishButton.onClick.AddListener(StartWhiffPunishTraining);
+            ParryButton.onClick.AddListener(StartParryTraining);
+            TutorialButton.onClick.AddListener(StartTutorial);
         }
 
         /// <summary>
-        /// Each lambda is a new delegate, so these removals do not match the listeners added in
-        /// Awake.
+        /// Removes the listeners added in Awake.
         /// </summary>
         private void OnDestroy(){
-            FreeTrainingButton.onClick.RemoveListener(() => StartFreeTraining());        
-            ExitButton.onClick.RemoveListener(() => OnClickExitButton());
-            HitConfirmButton.onClick.RemoveListener(() => StartHitConfirmTraining());
-            WhiffPunishButton.onClick.RemoveListener(() => StartWhiffPunishTraining());
-            ParryButton.onClick.RemoveListener(() => StartParryTraining());
-            TutorialButton.onClick.RemoveListener(() => StartTutorial());
+            FreeTrainingButton.onClick.RemoveListener(StartFreeTraining);        
+            ExitButton.onClick.RemoveListener(OnClickExitButton);
+            HitConfirmButton.onClick.RemoveListener(StartHitConfirmTraining);
+            WhiffPunishButton.onClick.RemoveListener(StartWhiffPunishTraining);
+            ParryButton.onClick.RemoveListener(StartParryTraining);
+            TutorialButton.onClick.RemoveListener(StartTutorial);
         }
 
         public override void StartMenu(){

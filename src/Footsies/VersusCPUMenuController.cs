@@ -57,10 +57,10 @@ namespace Footsies
         void Awake()
         {
             // Add ButtonClick event listener
-            VersusCPUButton.onClick.AddListener(() => StartVersusCPU());
-            ExitButton.onClick.AddListener(() => OnClickExitButton());
-            SurvivalButton.onClick.AddListener(() => StartSurvival());
-            ArcadeSurvivalButton.onClick.AddListener(() => StartArcadeSurvival());
+            VersusCPUButton.onClick.AddListener(StartVersusCPU);
+            ExitButton.onClick.AddListener(OnClickExitButton);
+            SurvivalButton.onClick.AddListener(StartSurvival);
+            ArcadeSurvivalButton.onClick.AddListener(StartArcadeSurvival);
 
             VersusArcadeTouchLeft = VersusArcadeLeft.GetComponent<TouchDetector>();
             VersusArcadeTouchRight = VersusArcadeRight.GetComponent<TouchDetector>();
@@ -69,10 +69,10 @@ namespace Footsies
         void OnDestroy()
         {
             // Remove ButtonClick event listener
-            VersusCPUButton.onClick.RemoveListener(() => StartVersusCPU());
-            ExitButton.onClick.RemoveListener(() => OnClickExitButton());
-            SurvivalButton.onClick.RemoveListener(() => StartSurvival());
-            ArcadeSurvivalButton.onClick.RemoveListener(() => StartArcadeSurvival());
+            VersusCPUButton.onClick.RemoveListener(StartVersusCPU);
+            ExitButton.onClick.RemoveListener(OnClickExitButton);
+            SurvivalButton.onClick.RemoveListener(StartSurvival);
+            ArcadeSurvivalButton.onClick.RemoveListener(StartArcadeSurvival);
         }
 
         public override void StartMenu()
