@@ -10,9 +10,9 @@ namespace FootsiesGGPO {
     // It is assumed there is only at most one producer (pushing items into the queue)
     // and only one consumer (removing items from the queue).
     //
-    // An Entry is a single item of input data in the queue, which includes the
-    // input, the frame number on which that input was intended to be used, and
-    // a flag to indicate whether this input is a prediction.  Predicted inputs
+    // Each slot is a GameInput: the input and the frame number on which that
+    // input was intended to be used. Whether input is being predicted is
+    // tracked by the _prediction field.  Predicted inputs
     // may not be identical to the input we eventually receive, which is when
     // incorrect frames get recorded in the appropriate struct.
     //
@@ -57,14 +57,14 @@ namespace FootsiesGGPO {
             _first_frame = true;
             // -1 marks "no frame yet" for all frame trackers, and every comparison below relies on
             // that sentinel.
-            _last_user_added_frame = _first_incorrect_frame = _last_frame_requested = _last_added_frame = -1;
-            _prediction = new GameInput(-1, 0);
+            _last_user_added_frame = _first_incorrect_frame = _last_frame_requested = _last_added_frame = GameInput.NullFrame;
+            _prediction = new GameInput(GameInput.NullFrame, 0);
 
             _inputs = new GameInput[INPUT_QUEUE_LENGTH];
             for (int i = 0; i < _inputs.Length; ++i) {
                 // Slots start at frame -1 so GetConfirmedInput never matches a slot that was never
                 // written.
-                _inputs[i] = new GameInput(-1, 0);
+                _inputs[i] = new GameInput(GameInput.NullFrame, 0);
             }
         }
 
@@ -75,7 +75,7 @@ namespace FootsiesGGPO {
         public void DiscardConfirmedFrames(int frame) {
             // move the tail to "frame", effectively freeing up the input packets that have been confirmed
             // in the queue.
-            if (_last_frame_requested != -1) {
+            if (_last_frame_requested != GameInput.NullFrame) {
                 // Frames at or after the last one handed out by GetInput are kept, since they may
                 // still be needed to check a prediction.
                 frame = Mathf.Min(frame, _last_frame_requested);
@@ -100,17 +100,16 @@ namespace FootsiesGGPO {
             // reset all of the predictions.  This will be called by the sync layer after
             // it has received a new frame's worth of input.  At this point, we can
             // finally start predicting again.
-            _prediction.frame = -1;
-            _first_incorrect_frame = -1;
-            _last_frame_requested = -1;
+            _prediction.frame = GameInput.NullFrame;
+            _first_incorrect_frame = GameInput.NullFrame;
+            _last_frame_requested = GameInput.NullFrame;
         }
 
         // GetConfirmedInput()
         //
         // Fetches a particular input frame.
         //
-        // You must request inputs sequentially from oldest to newest, otherwise a
-        // dropped input error will be returned.
+        // Returns false if the requested frame's input is not stored.
         public bool GetConfirmedInput(int requested_frame, ref GameInput input)
         {
             // Looks up the slot directly by frame modulo capacity; frames more than 1200 old have
@@ -130,7 +129,7 @@ namespace FootsiesGGPO {
         /// Retrieves the inputs at a particular frame from the input queue.  If there are
         /// no inputs received ready for that frame, this queue will make a prediction.
         /// 
-        /// GetInput returns false if the input could not be correctly predicted.
+        /// GetInput returns false when the returned input is a prediction.
         /// </summary>
         /// <param name="requested_frame"></param>
         /// <param name="input"></param>
@@ -146,7 +145,7 @@ namespace FootsiesGGPO {
             // path.
 
             // If the frame requested is in our range, hand back a confirmed input.
-            if (_prediction.frame == -1) {
+            if (_prediction.frame == GameInput.NullFrame) {
                 // Offset from the oldest stored frame; with tail frame 20 and request 23, offset
                 // is 3, read if fewer than 4 are stored.
                 int offset = requested_frame - _inputs[_tail].frame;
@@ -165,7 +164,7 @@ namespace FootsiesGGPO {
                 if (requested_frame == 0) {
                     // Frame 0 and an empty queue both predict an all-zero input.
                     _prediction.input = 0;
-                } else if (_last_added_frame == -1) {
+                } else if (_last_added_frame == GameInput.NullFrame) {
                     _prediction.input = 0;
                 } else {
                     // The requested frame isn't in the queue, but we haven't dropped
@@ -193,7 +192,7 @@ namespace FootsiesGGPO {
 
             // Update the frame number for the input; the rest stay the same.
             int new_frame = AdvanceQueueHead(input.frame);
-            if (new_frame != -1) {
+            if (new_frame != GameInput.NullFrame) {
                 AddDelayedInputToQueue(input, new_frame);
             }
 
@@ -218,20 +217,20 @@ namespace FootsiesGGPO {
 
             _last_added_frame = frame_number;
 
-            if (_prediction.frame != -1) {
+            if (_prediction.frame != GameInput.NullFrame) {
                 // We've been predicting...  See if the inputs we've gotten match.  If
                 // so, we can stop predicting.  If not, we need to start over.
-                if (_first_incorrect_frame == -1 && !_prediction.Equal(input, true)) {
+                if (_first_incorrect_frame == GameInput.NullFrame && !_prediction.Equal(input, true)) {
                     _first_incorrect_frame = frame_number;
                 }
 
                 // Prediction ends only when input has caught up to the last requested frame and no
                 // mismatch was found; otherwise it advances one frame per added input.
                 if (_prediction.frame == _last_frame_requested &&
-                    _first_incorrect_frame == -1) {
+                    _first_incorrect_frame == GameInput.NullFrame) {
                     // Everything has cool, and we're not predicting.  Update
                     // our frame count to reflect that we're done.
-                    _prediction.frame = -1;
+                    _prediction.frame = GameInput.NullFrame;
                 } else {
                     _prediction.frame++;
                 }
@@ -250,7 +249,7 @@ namespace FootsiesGGPO {
                 // This can occur when the frame delay has dropped since the last
                 // time we shoved a frame into the system.  In this case, there's
                 // no room on this queue.
-                return -1;
+                return GameInput.NullFrame;
             }
 
             // When delay rises, the gap is filled by repeating the last stored input; from 10

@@ -16,7 +16,7 @@ namespace FootsiesGGPO
             public int checksum;
         }
 
-        public PlayerConnectionInfo[] players = new PlayerConnectionInfo[2];
+        public PlayerConnectionInfo[] players = new PlayerConnectionInfo[GameInput.GAMEINPUT_MAX_PLAYERS];
         public int recommend_frame_delay;
         public int runFrame;
         public string status = string.Empty;

@@ -45,8 +45,8 @@ namespace FootsiesGGPO
         {
             _num_players = spectatorConfig.numPlayers;
             // Starting at -1 makes frame 0 the first one SynchronizeInput accepts.
-            _last_sync_input_frame = -1;
-            _last_acked_frame = -1;
+            _last_sync_input_frame = GameInput.NullFrame;
+            _last_acked_frame = GameInput.NullFrame;
             _callbacks = spectatorConfig.callbacks;
 
             _synchronizing = true;
@@ -228,8 +228,7 @@ namespace FootsiesGGPO
                         break;
                     }
 
-                    byte[] data = p2pPacket.Data;
-                    BinaryReader reader = new(new MemoryStream(data));
+                    BinaryReader reader = new(new MemoryStream(p2pPacket.Data));
                     // The first byte selects the message type and the rest is that message's body.
                     UdpConnection.MessageType messageType = (UdpConnection.MessageType)reader.ReadByte();
                     UdpMessageBase udpMessageObject = CreateUdpMessageObject(messageType);

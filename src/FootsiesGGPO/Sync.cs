@@ -42,7 +42,7 @@ namespace FootsiesGGPO
             _max_prediction_frames = maxPredictionFrames;
             _local_connect_status = localConnectStatus;
             _framecount = 0;
-            _last_confirmed_frame = -1;
+            _last_confirmed_frame = GameInput.NullFrame;
             _rollingback = false;
 
             _input_queues = new InputQueue[numPlayers];
@@ -118,7 +118,7 @@ namespace FootsiesGGPO
         /// <summary>
         /// Fills values with every player's input for the current frame, predicted where not yet
         /// known. A disconnected player past its last frame gives 0 and sets its bit in the
-        /// returned flags (bit 1 for player 1, bit 2 for player 2).
+        /// returned flags (value 1 for player 1, value 2 for player 2).
         /// </summary>
         public int SynchronizeInputs(ulong[] values)
         {
@@ -174,16 +174,16 @@ namespace FootsiesGGPO
         /// </summary>
         public int CheckSimulation()
         {
-            int seek_to = -1;
+            int seek_to = GameInput.NullFrame;
             for (int i = 0; i < _num_players; i++)
             {
                 int incorrect = _input_queues[i].GetFirstIncorrectFrame();
-                if (incorrect != GameInput.NullFrame && (seek_to == -1 || incorrect < seek_to))
+                if (incorrect != GameInput.NullFrame && (seek_to == GameInput.NullFrame || incorrect < seek_to))
                 {
                     seek_to = incorrect;
                 }
             }
-            if (seek_to == -1)
+            if (seek_to == GameInput.NullFrame)
             {
                 return 0;
             }
@@ -198,7 +198,6 @@ namespace FootsiesGGPO
         /// </summary>
         public int AdjustSimulation(int seekTo)
         {
-            int framecount = _framecount;
             int count = _framecount - seekTo;
             if (count <= 0)
             {

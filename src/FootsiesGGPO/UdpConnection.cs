@@ -188,9 +188,9 @@ namespace FootsiesGGPO
             _connected = false;
             _next_send_seq = 0;
             _next_recv_seq = 0;
-            _last_sent_input = new GameInput(-1, 0);
-            _last_received_input = new GameInput(-1, 0);
-            _last_acked_input = new GameInput(-1, 0);
+            _last_sent_input = new GameInput(GameInput.NullFrame, 0);
+            _last_received_input = new GameInput(GameInput.NullFrame, 0);
+            _last_acked_input = new GameInput(GameInput.NullFrame, 0);
             _state = new StateSync();
             _peer_connect_status = new UdpConnectionStatus[UDP_MSG_MAX_PLAYERS];
             for (int i = 0; i < _peer_connect_status.Length; i++)
@@ -410,10 +410,9 @@ namespace FootsiesGGPO
             BinaryWriter bw = new BinaryWriter(ms);
             msg.Serialize(bw);
             _packets_sent++;
-            long length = ms.Length;
             // Only serialized message bytes are counted; this feeds the kbps figure in
             // UpdateNetworkStats.
-            _bytes_sent += (int)length;
+            _bytes_sent += (int)ms.Length;
 
             _last_send_time = GetTime();
 
@@ -451,7 +450,7 @@ namespace FootsiesGGPO
             _current_state = State.Running;
             // Reset so the first input message after sync seeds the expected frame from its
             // start_frame.
-            _last_received_input.frame = -1;
+            _last_received_input.frame = GameInput.NullFrame;
 
             if (OnSynchronized != null)
             {
@@ -462,8 +461,7 @@ namespace FootsiesGGPO
 
         public void OnMsg(UdpMessageBase msg)
         {
-            uint seq = msg.sequence_number;
-            _next_recv_seq = seq;
+            _next_recv_seq = msg.sequence_number;
             LogMsg($"Udp[{connection_id}]: [--Recv--]", msg);
             bool handled = false;
             if (msg.type == MessageType.Input)
@@ -598,9 +596,9 @@ namespace FootsiesGGPO
             /*
              * Get pending frames
             */
-            var lst = new List<GameInput>();
+            var new_inputs = new List<GameInput>();
             ulong[] inputs = msg.inputs;
-            uint offset = msg.start_frame;
+            uint frame = msg.start_frame;
 
             // If no input has been accepted yet, start_frame - 1 is treated as received so the
             // first frame is taken.
@@ -610,23 +608,23 @@ namespace FootsiesGGPO
             }
 
             // Clamped to both the declared size and the actual array length.
-            int input_count = inputs == null ? 0 : (int)Math.Min((long)msg.input_size, (long)inputs.Length);
+            int input_count = inputs == null ? 0 : (int)Math.Min(msg.input_size, inputs.Length);
             for (int i = 0; i < input_count; i++)
             {
                 // Only the frame right after the last received one is taken. With last 10 and a
                 // packet from 8 holding 5 inputs, frames 8 to 10 are skipped and 11 and 12 are
                 // delivered. A gap delivers nothing.
-                bool useInputs = (offset == _last_received_input.frame + 1);
+                bool useInputs = (frame == _last_received_input.frame + 1);
                 _last_received_input.input = inputs[i];
                 if (useInputs)
                 {
-                    _last_received_input.frame = (int)offset;
+                    _last_received_input.frame = (int)frame;
                     _state.last_input_packet_recv_time = GetTime();
-                    lst.Add(_last_received_input);
+                    new_inputs.Add(_last_received_input);
                 }
-                offset++;
+                frame++;
             }
-            OnInput.Invoke(lst);
+            OnInput.Invoke(new_inputs);
 
             remote_last_confirm_frame = msg.last_confirm_frame;
             remote_last_confirm_checksum = msg.last_confirm_checksum;
@@ -690,8 +688,7 @@ namespace FootsiesGGPO
             // Positive means we are behind. With last received 100 and a 100 ms round trip, the
             // estimate is 100 + 3 = 103, so at local frame 101 we are 2 behind. Division
             // truncates, so round trips under 34 ms add nothing.
-            int frameBehind = remoteFrame - localFrame;
-            _local_frame_behind = frameBehind;
+            _local_frame_behind = remoteFrame - localFrame;
         }
 
         public void SetRollbackFramesStat(int rollbackFrames)

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 
 namespace FootsiesGGPO {
@@ -7,7 +6,7 @@ namespace FootsiesGGPO {
     /// </summary>
     public class UdpConnectionStatus {
         public bool disconnected;
-        public int last_frame = -1;
+        public int last_frame = GameInput.NullFrame;
 
         /// <summary>
         /// Writes 5 bytes: a one-byte bool then a little-endian int32.
@@ -53,15 +52,15 @@ namespace FootsiesGGPO {
         /// Exactly two entries, one per player; Serialize requires both to be non-null and
         /// Deserialize replaces them.
         /// </summary>
-        public UdpConnectionStatus[] peer_connect_status = new UdpConnectionStatus[2];
+        public UdpConnectionStatus[] peer_connect_status = new UdpConnectionStatus[UdpConnection.UDP_MSG_MAX_PLAYERS];
         public bool disconnect_requested;
         public int ack_frame;
         public uint start_frame;    
         /// <summary>
-        /// Despite the note, this is written and read as a count of 8-byte entries of inputs, and
+        /// This is written and read as a count of 8-byte entries of inputs, and
         /// inputs must hold at least that many.
         /// </summary>
-        public uint input_size;     // size in bytes of the payload
+        public uint input_size;
         public int last_confirm_frame;
         public int last_confirm_checksum;
         public int frame_behind;
@@ -76,13 +75,13 @@ namespace FootsiesGGPO {
             for (int i = 0; i < peer_connect_status.Length; ++i) {
                 peer_connect_status[i].Serialize(bw);
             }
-            bw.Write((Boolean)disconnect_requested);
-            bw.Write((int)ack_frame);
-            bw.Write((uint)start_frame);
-            bw.Write((uint)input_size);
-            bw.Write((int)last_confirm_frame);
-            bw.Write((int)last_confirm_checksum);
-            bw.Write((int)frame_behind);
+            bw.Write(disconnect_requested);
+            bw.Write(ack_frame);
+            bw.Write(start_frame);
+            bw.Write(input_size);
+            bw.Write(last_confirm_frame);
+            bw.Write(last_confirm_checksum);
+            bw.Write(frame_behind);
 
             for (uint i = 0; i < input_size; ++i) {
                 bw.Write(inputs[i]);
@@ -123,7 +122,7 @@ namespace FootsiesGGPO {
 
         public override void Serialize(BinaryWriter bw) {
             base.Serialize(bw);
-            bw.Write((int)ack_frame);
+            bw.Write(ack_frame);
         }
 
         public override void Deserialize(BinaryReader br) {
@@ -140,8 +139,8 @@ namespace FootsiesGGPO {
 
         public override void Serialize(BinaryWriter bw) {
             base.Serialize(bw);
-            bw.Write((uint)ping);
-            bw.Write((bool)is_lobby);
+            bw.Write(ping);
+            bw.Write(is_lobby);
         }
 
         public override void Deserialize(BinaryReader br) {
@@ -159,8 +158,8 @@ namespace FootsiesGGPO {
 
         public override void Serialize(BinaryWriter bw) {
             base.Serialize(bw);
-            bw.Write((uint)pong);
-            bw.Write((bool)is_lobby);
+            bw.Write(pong);
+            bw.Write(is_lobby);
         }
 
         public override void Deserialize(BinaryReader br) {

@@ -1,7 +1,7 @@
 namespace Epic.OnlineServices
 {
     /// <summary>
-    /// Wraps any object in a reference type with a read-only public setter.
+    /// Wraps any object in a reference type with a public getter and a private setter.
     /// </summary>
     internal sealed class BoxedData
     {
