@@ -80,17 +80,17 @@ namespace Footsies {
                     // Below the stored high score plays action 500; matching or beating it plays
                     // 510. Both IDs must exist in the first fighter's actions.
                     if (Singleton<GameManager>.Instance.statPlayer1.roundWon < Singleton<GameManager>.Instance.highScoreSurvival) {
-                        currentActionID = 500;
+                        currentActionID = Fighter.ACTION_DEAD;
                     } else {
-                        currentActionID = 510;
+                        currentActionID = Fighter.ACTION_WIN;
                     }
                 } else if (Singleton<GameManager>.Instance.isArcadeSurvival) {
                     titleText.text = "ARCADE SURVIVAL";
                     survivalHighScoreText.text = Singleton<GameManager>.Instance.highScoreArcadeSurvival.ToString();
                     if (Singleton<GameManager>.Instance.statPlayer1.roundWon < Singleton<GameManager>.Instance.highScoreArcadeSurvival) {
-                        currentActionID = 500;
+                        currentActionID = Fighter.ACTION_DEAD;
                     } else {
-                        currentActionID = 510;
+                        currentActionID = Fighter.ACTION_WIN;
                     }
                 }
                 survivalScoreText.text = Singleton<GameManager>.Instance.statPlayer1.roundWon.ToString();
@@ -120,7 +120,7 @@ namespace Footsies {
                     bestTimeText.gameObject.SetActive(true);
                     continuesLabelText.gameObject.SetActive(true);
                     continuesText.gameObject.SetActive(true);
-                    currentActionID = 510;
+                    currentActionID = Fighter.ACTION_WIN;
                     // Reset so the new action starts at its first frame, not at an index carried
                     // over from the old one.
                     currentActionFrame = 0;
@@ -186,8 +186,6 @@ namespace Footsies {
             }
             // Always animates the first entry of fighterDataList.
             FighterData fighterData = Singleton<GameManager>.Instance.fighterDataList[0];
-            int currentFrameIndexLast = currentActionFrame;
-            int frameCountLast = fighterData.actions[currentActionID].frameCount;
             Sprite newSprite = GetCurrentMotionSprite(fighterData, currentActionID, currentActionFrame);
             // A frame with no motion data keeps the previous sprite.
             if (newSprite != null) {
@@ -207,8 +205,7 @@ namespace Footsies {
             if (currentMotionData == null) {
                 return null;
             }
-            Sprite sprite = fighterData.motionData[currentMotionData.motionID].sprite;
-            return sprite;
+            return fighterData.motionData[currentMotionData.motionID].sprite;
         }
 
         public void UpdateCustomizeDisplayPosition(PlayerCustomizeDisplay customizeDisplay, int actionID, int actionFrame, bool isPlayerOne) {

@@ -147,7 +147,7 @@ namespace Footsies
 
                 // Bit 4 is treated as the attack input: any frame without it resets the charge
                 // count to zero.
-                if ((AIinput & 4ul) > 0)
+                if ((AIinput & InputManager.INPUT_ATTACK) > 0)
                 {
                     attackChargeCount += 1;
                 }
@@ -166,7 +166,7 @@ namespace Footsies
         /// </summary>
         bool CanUseSpecialMove(FightState fightState)
         {
-            if (attackChargeCount >= 60) //60 = 1 second holding attack input
+            if (attackChargeCount >= Fighter.SPECIAL_ATTACK_HOLD_FRAME)
             {
                 if (fightState.isMoving == true)
                 {

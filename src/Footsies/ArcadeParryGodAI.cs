@@ -104,7 +104,7 @@ namespace Footsies
                 toReturn |= attackQueue.Dequeue();
                 // The backward input is added only on the frame the attack bit (4) is pressed,
                 // then the flag is cleared.
-                if (flagBAttack && ((toReturn & 4UL) > 0))
+                if (flagBAttack && ((toReturn & InputManager.INPUT_ATTACK) > 0))
                 {
                     toReturn |= GetBackwardInput();
 

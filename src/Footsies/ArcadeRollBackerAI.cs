@@ -33,8 +33,6 @@ namespace Footsies
             {
                 if (fightState.isGuardBreak)
                 {
-                    // The pattern check stops the same defensive pattern from being rebuilt every
-                    // frame while it is still the current one.
                     if (currentMovePattern != MovePatternID.BackDash)
                     {
                         moveQueue.Clear();
@@ -290,7 +288,7 @@ namespace Footsies
                 toReturn |= attackQueue.Dequeue();
                 // Bit 4 is treated as the attack button: each frame it is held adds to the charge
                 // counter.
-                if ((toReturn & 4UL) > 0)
+                if ((toReturn & InputManager.INPUT_ATTACK) > 0)
                 {
                     attackChargeCount += 1;
                 }
@@ -319,7 +317,7 @@ namespace Footsies
         /// </summary>
         private bool CanUseSpecialMove(FightState fightState)
         {
-            if (attackChargeCount >= 60)
+            if (attackChargeCount >= Fighter.SPECIAL_ATTACK_HOLD_FRAME)
             {
                 if (fightState.isMoving)
                 {

@@ -20,7 +20,7 @@ namespace Footsies
         {
             ulong AIinput = 0;
 
-            // Unlike the other arcade AIs, reactions to the opponent are checked only when the
+            // Reactions to the opponent are checked only when the
             // move queue is empty, so a long queued walk of up to 39 frames is not interrupted.
             if (moveQueue.Count == 0)
             {

@@ -31,7 +31,7 @@ namespace Footsies
         [SerializeField] HitInfoController hitInfoController;
         
         [SerializeField] private List<FighterData> fighterDataList = new List<FighterData>();
-        private uint maxRoundWon = 3;
+        private uint maxRoundWon = GameState.MAX_ROUND_WON;
         private GameState LocalGameState = new GameState();
 
         public enum BattleState
@@ -218,18 +218,18 @@ namespace Footsies
             {
                 // An online match only runs InitOnlineSession later, on its first WaitForOpponent
                 // Update. The session does not exist until that Update.
-                ChangeRoundState(BattleState.Online_WaitForOpponent);      
+                ChangeBattleState(BattleState.Online_WaitForOpponent);      
             }
             else if(isVsRollbackAI)
             {
-                // The rollback AI session must exist before ChangeRoundState(Init). InitGameState
+                // The rollback AI session must exist before ChangeBattleState(Init). InitGameState
                 // and currentGameState pick online.gs from that point.
                 InitRollbackAISession();
-                ChangeRoundState(BattleState.Init);
+                ChangeBattleState(BattleState.Init);
             }
             else
             {
-                ChangeRoundState(BattleState.Init);
+                ChangeBattleState(BattleState.Init);
             }
         }
 
@@ -256,7 +256,7 @@ namespace Footsies
                 {
                     if(currentBattleState != BattleState.Online_Disconnected)
                     {
-                        ChangeRoundState(BattleState.Online_Disconnected); 
+                        ChangeBattleState(BattleState.Online_Disconnected); 
                     }
                 }
             }
@@ -282,7 +282,7 @@ namespace Footsies
             {
                 case BattleState.Init:
                 {
-                    ChangeRoundState(BattleState.Fight);
+                    ChangeBattleState(BattleState.Fight);
                     break;
                 }
                 case BattleState.Fight:
@@ -316,7 +316,7 @@ namespace Footsies
                     {
                         if(currentGameState.currentRoundState == GameState.RoundState.EndWait)
                         {
-                            ChangeRoundState(BattleState.Online_Ending);
+                            ChangeBattleState(BattleState.Online_Ending);
                         }
                     }
                     else
@@ -343,7 +343,7 @@ namespace Footsies
                             // while fighter1 is in action 500.
                             if(currentGameState.currentRoundState == GameState.RoundState.Intro ||
                                 currentGameState.currentRoundState == GameState.RoundState.Fight ||
-                                ((currentGameState.currentRoundState == GameState.RoundState.KO || currentGameState.currentRoundState == GameState.RoundState.End) && currentGameState.fighter1.currentActionID == 500))
+                                ((currentGameState.currentRoundState == GameState.RoundState.KO || currentGameState.currentRoundState == GameState.RoundState.End) && currentGameState.fighter1.currentActionID == Fighter.ACTION_DEAD))
                             {
                                 Singleton<GameManager>.Instance.UpdateTimeAttackTime();
                             }
@@ -352,7 +352,7 @@ namespace Footsies
                         {
                             if(currentGameState.currentRoundState == GameState.RoundState.Intro ||
                                 currentGameState.currentRoundState == GameState.RoundState.Fight ||
-                                ((currentGameState.currentRoundState == GameState.RoundState.KO || currentGameState.currentRoundState == GameState.RoundState.End) && currentGameState.fighter1.currentActionID == 500))
+                                ((currentGameState.currentRoundState == GameState.RoundState.KO || currentGameState.currentRoundState == GameState.RoundState.End) && currentGameState.fighter1.currentActionID == Fighter.ACTION_DEAD))
                             {
                                 Singleton<GameManager>.Instance.UpdateTimeAttackTime();
                             }
@@ -363,7 +363,7 @@ namespace Footsies
                 case BattleState.Online_WaitForOpponent:
                 {
                     // The session is started on the first Update in this state, not in
-                    // ChangeRoundState, so the timeout timer set on entry is already running.
+                    // ChangeBattleState, so the timeout timer set on entry is already running.
                     if(!isInitOnline)
                     {
                         InitOnlineSession();
@@ -385,7 +385,7 @@ namespace Footsies
                         if(online.ngs.players[0].state == FootsiesGGPO.PlayerConnectState.Running &&
                             online.ngs.players[1].state == FootsiesGGPO.PlayerConnectState.Running)
                         {
-                            ChangeRoundState(BattleState.Init);
+                            ChangeBattleState(BattleState.Init);
                         }
                     }
                     
@@ -396,7 +396,7 @@ namespace Footsies
                     // match is handled as a disconnect and goes back to the lobby.
                     if(timer <= 0f)
                     {
-                        ChangeRoundState(BattleState.Online_Disconnected);   
+                        ChangeBattleState(BattleState.Online_Disconnected);   
                     }
 
                     // text
@@ -450,7 +450,7 @@ namespace Footsies
             }
         }
 
-        private void ChangeRoundState(BattleState state)
+        private void ChangeBattleState(BattleState state)
         {
             currentBattleState = state;
 
@@ -684,7 +684,7 @@ namespace Footsies
             // session's own GameState is kept.
             if(Singleton<GameManager>.Instance.isOnlineVs || isVsRollbackAI)
             {
-                skipFrameCount = 0;
+                gameStepCount = 0;
             }
             else
             {
@@ -756,8 +756,8 @@ namespace Footsies
         float lastGameStateTime = 0f;
         float deltaTimeSum = 0f;
         public float fps = 0f;
-        List<float> fpsList = new List<float>();
-        int skipFrameCount = 0;
+        List<float> frameTimeList = new List<float>();
+        int gameStepCount = 0;
         
         private void UpdateGameState()
         {
@@ -784,27 +784,27 @@ namespace Footsies
             {
                 // Wall-clock time between game steps. Averaging 60 samples gives fps, so an
                 // average of 0.0175 s shows about 57.1.
-                fpsList.Add(Time.realtimeSinceStartup - lastGameStateTime);
+                frameTimeList.Add(Time.realtimeSinceStartup - lastGameStateTime);
                 lastGameStateTime = Time.realtimeSinceStartup;
 
-                if(fpsList.Count >= 60)
+                if(frameTimeList.Count >= 60)
                 {
                     float sum = 0f;
 
-                    foreach(var f in fpsList)
+                    foreach(var f in frameTimeList)
                     {
                         sum += f;
                     }
 
-                    float average = sum / fpsList.Count;
+                    float average = sum / frameTimeList.Count;
                     fps = 1f / average;
-                    fpsList.Clear();
+                    frameTimeList.Clear();
                 }
 
-                // skipFrameCount counts game steps, not rendered frames. RunFrameOnline reads it
+                // gameStepCount counts game steps, not rendered frames. RunFrameOnline reads it
                 // to pace frame-delay waits, and InitGameState resets it to zero for online and
                 // rollback AI sessions.
-                skipFrameCount++;
+                gameStepCount++;
 
                 if(Singleton<GameManager>.Instance.isOnlineVs)
                 {
@@ -846,9 +846,9 @@ namespace Footsies
                 {
                     // In the whiff-punish drill, player 1 may only send input bit 4 during intro
                     // and fight. The attack is kept and every movement is removed.
-                    if((inputs[0] & 4ul) > 0)
+                    if((inputs[0] & InputManager.INPUT_ATTACK) > 0)
                     {
-                        inputs[0] = 4ul;
+                        inputs[0] = InputManager.INPUT_ATTACK;
                     }
                     else
                     {
@@ -861,7 +861,7 @@ namespace Footsies
                 if(currentGameState.currentRoundState == GameState.RoundState.Intro ||
                     currentGameState.currentRoundState == GameState.RoundState.Fight)
                 {
-                    if((inputs[0] & 4ul) > 0)
+                    if((inputs[0] & InputManager.INPUT_ATTACK) > 0)
                     {
                         // keep input as is
                     }
@@ -869,7 +869,7 @@ namespace Footsies
                     {
                         // In the parry drill, bit 1 is removed unless bit 4 is held. All other
                         // bits pass through.
-                        inputs[0] = inputs[0] & ~1ul;
+                        inputs[0] = inputs[0] & ~InputManager.INPUT_LEFT;
                     }
                 }
             }
@@ -887,7 +887,7 @@ namespace Footsies
         private void RunFrameOnline()
         {
             // Frame waiting for Frame Delay
-            if(skipFrameCount % 5 == 0)
+            if(gameStepCount % 5 == 0)
             {
                 if(online.ngs.recommend_frame_delay > 0)
                 {
@@ -1071,7 +1071,7 @@ namespace Footsies
                 // check Success or not
                 if(hitConfirmDamageFlag)
                 {
-                    if(currentGameState.fighter2.currentActionID == 500)
+                    if(currentGameState.fighter2.currentActionID == Fighter.ACTION_DEAD)
                     {
                         // Success
                         if(hitConfirmDamageFlag)
@@ -1094,7 +1094,7 @@ namespace Footsies
 
                 if(hitConfirmDamageFlag || hitConfirmSpecialMoveFlag)
                 {
-                    if(currentGameState.fighter2.currentActionID == 0)   // idle
+                    if(currentGameState.fighter2.currentActionID == Fighter.ACTION_IDLE)   // idle
                     {
                         // fail
                         if(hitConfirmDamageFlag)
@@ -1129,13 +1129,13 @@ namespace Footsies
                 }
                 else if(!hitConfirmDamageFlag && !hitConfirmSpecialMoveFlag)
                 {
-                    if(currentGameState.fighter2.currentActionID == 200)
+                    if(currentGameState.fighter2.currentActionID == Fighter.ACTION_DAMAGE)
                     {
                         hitConfirmDamageFlag = true;
                     }
 
-                    if(currentGameState.fighter1.currentActionID == 110 &&
-                        currentGameState.fighter2.currentActionID == 301)
+                    if(currentGameState.fighter1.currentActionID == Fighter.ACTION_N_SPECIAL &&
+                        currentGameState.fighter2.currentActionID == Fighter.ACTION_GUARD)
                     {
                         hitConfirmSpecialMoveFlag = true;
                     }
@@ -1157,7 +1157,7 @@ namespace Footsies
                 // check Success or not
                 if(whiffPunishAttackFlag2)
                 {
-                    if(currentGameState.fighter2.currentActionID == 500)
+                    if(currentGameState.fighter2.currentActionID == Fighter.ACTION_DEAD)
                     {
                         // Success
                         trainingText.text += GetSuccessText() + "\n";
@@ -1178,9 +1178,9 @@ namespace Footsies
 
                 if(whiffPunishAttackFlag1)
                 {
-                    if(currentGameState.fighter1.currentActionID == 0 ||
-                        currentGameState.fighter1.currentActionID == 1 ||
-                        currentGameState.fighter1.currentActionID == 2)
+                    if(currentGameState.fighter1.currentActionID == Fighter.ACTION_IDLE ||
+                        currentGameState.fighter1.currentActionID == Fighter.ACTION_WALK_FORWARD ||
+                        currentGameState.fighter1.currentActionID == Fighter.ACTION_WALK_BACKWARD)
                     {
                         whiffPunishAttackFlag1 = false;
                         successCount = 0;
@@ -1202,7 +1202,7 @@ namespace Footsies
                             int frame = currentGameState.frameNumber - whiffPunishAttackStartFrame;
 
                             {
-                                Singleton<GameManager>.Instance.statPlayer1.cancelFrameList.Add(currentGameState.frameNumber - whiffPunishAttackStartFrame);
+                                Singleton<GameManager>.Instance.statPlayer1.cancelFrameList.Add(frame);
                             }
 
                             trainingText.text = "FRAME " + frame + "\n";
@@ -1216,9 +1216,9 @@ namespace Footsies
 
                 if(whiffPunishAttackFlag2)
                 {
-                    if(currentGameState.fighter2.currentActionID == 0 ||
-                        currentGameState.fighter2.currentActionID == 1 ||
-                        currentGameState.fighter2.currentActionID == 2)
+                    if(currentGameState.fighter2.currentActionID == Fighter.ACTION_IDLE ||
+                        currentGameState.fighter2.currentActionID == Fighter.ACTION_WALK_FORWARD ||
+                        currentGameState.fighter2.currentActionID == Fighter.ACTION_WALK_BACKWARD)
                     {
                         // The fail check waits until player 1's normal attack reaches its last
                         // frame, so an attack still in progress is not judged too early.
@@ -1245,7 +1245,7 @@ namespace Footsies
                             }
                         }
                     }
-                    else if(currentGameState.fighter2.currentActionID == 200)
+                    else if(currentGameState.fighter2.currentActionID == Fighter.ACTION_DAMAGE)
                     {
                         whiffPunishDamagedFlag = true;     
                     }
@@ -1272,21 +1272,21 @@ namespace Footsies
         {
             if(currentGameState.currentRoundState == GameState.RoundState.KO)
             {
-                if(parryMinigameParrySuccessFlag && currentGameState.fighter2.currentActionID == 500)
+                if(parryMinigameParrySuccessFlag && currentGameState.fighter2.currentActionID == Fighter.ACTION_DEAD)
                 {
                     // Success
                     parryMinigameParrySuccessFlag = false;
                     trainingText.text += GetSuccessText() + "\n";
                     successCount++;
                 }
-                else if(!parryMinigameParrySuccessFlag && parryMinigameParryOnFlag && currentGameState.fighter1.currentActionID == 500)
+                else if(!parryMinigameParrySuccessFlag && parryMinigameParryOnFlag && currentGameState.fighter1.currentActionID == Fighter.ACTION_DEAD)
                 {
                     // fail because of timing
                     parryMinigameParryOnFlag = false;
                     successCount = 0;
                     trainingText.text += "DON'T PRESS FORWARD TOO FAST!\n";
                 }
-                else if(!parryMinigameParrySuccessFlag && parryMinigameStartMoving && currentGameState.fighter1.currentActionID == 500)
+                else if(!parryMinigameParrySuccessFlag && parryMinigameStartMoving && currentGameState.fighter1.currentActionID == Fighter.ACTION_DEAD)
                 {
                     // fail
                     parryMinigameStartMoving = false;
@@ -1311,12 +1311,12 @@ namespace Footsies
                 // check Success
                 if(parryMinigameParrySuccessFlag)
                 {
-                    if(currentGameState.fighter1.currentActionID == 0 ||
-                        currentGameState.fighter1.currentActionID == 1 ||
-                        currentGameState.fighter1.currentActionID == 2 ||
-                        currentGameState.fighter2.currentActionID == 0 ||
-                        currentGameState.fighter2.currentActionID == 1 ||
-                        currentGameState.fighter2.currentActionID == 2)
+                    if(currentGameState.fighter1.currentActionID == Fighter.ACTION_IDLE ||
+                        currentGameState.fighter1.currentActionID == Fighter.ACTION_WALK_FORWARD ||
+                        currentGameState.fighter1.currentActionID == Fighter.ACTION_WALK_BACKWARD ||
+                        currentGameState.fighter2.currentActionID == Fighter.ACTION_IDLE ||
+                        currentGameState.fighter2.currentActionID == Fighter.ACTION_WALK_FORWARD ||
+                        currentGameState.fighter2.currentActionID == Fighter.ACTION_WALK_BACKWARD)
                     {
                         successCount = 0;
 
@@ -1362,7 +1362,7 @@ namespace Footsies
 
                 if(!parryMinigameStartMoving)
                 {
-                    if(currentGameState.fighter2.currentActionID == 1)
+                    if(currentGameState.fighter2.currentActionID == Fighter.ACTION_WALK_FORWARD)
                     {
                         parryMinigameStartMoving = true;
                         parryMinigameStartFrame = currentGameState.frameNumber;
@@ -1372,8 +1372,8 @@ namespace Footsies
                         // Any action other than idle or 500 before the opponent moves counts as a
                         // failure at once.
                         if(currentGameState.currentRoundState == GameState.RoundState.Fight &&
-                            currentGameState.fighter1.currentActionID != 0 &&
-                            currentGameState.fighter1.currentActionID != 500)
+                            currentGameState.fighter1.currentActionID != Fighter.ACTION_IDLE &&
+                            currentGameState.fighter1.currentActionID != Fighter.ACTION_DEAD)
                         {
                             successCount = 0;
                             currentGameState.fighter1.RequestHitConfirmDead();
@@ -1639,25 +1639,25 @@ namespace Footsies
             {
                 bool isHit = false;
 
-                if(fighter1.currentActionID == 200 ||
-                    fighter1.currentActionID == 310 ||
-                    fighter1.currentActionID == 306 ||
-                    fighter1.currentActionID == 305 ||
-                    fighter1.currentActionID == 301 ||
-                    fighter1.currentActionID == 326 ||
-                    fighter1.currentActionID == 325 ||
-                    fighter1.currentActionID == 321)
+                if(fighter1.currentActionID == Fighter.ACTION_DAMAGE ||
+                    fighter1.currentActionID == Fighter.ACTION_GUARD_BREAK ||
+                    fighter1.currentActionID == Fighter.ACTION_GUARD_SPECIAL ||
+                    fighter1.currentActionID == Fighter.ACTION_GUARD_CROUCH ||
+                    fighter1.currentActionID == Fighter.ACTION_GUARD ||
+                    fighter1.currentActionID == Fighter.ACTION_PARRY_SPECIAL ||
+                    fighter1.currentActionID == Fighter.ACTION_PARRY_CROUCH ||
+                    fighter1.currentActionID == Fighter.ACTION_PARRY_STAND)
                 {
                     isHit = true;
                 }
-                else if(fighter2.currentActionID == 200 ||
-                    fighter2.currentActionID == 310 ||
-                    fighter2.currentActionID == 306 ||
-                    fighter2.currentActionID == 305 ||
-                    fighter2.currentActionID == 301 ||
-                    fighter2.currentActionID == 326 ||
-                    fighter2.currentActionID == 325 ||
-                    fighter2.currentActionID == 321)
+                else if(fighter2.currentActionID == Fighter.ACTION_DAMAGE ||
+                    fighter2.currentActionID == Fighter.ACTION_GUARD_BREAK ||
+                    fighter2.currentActionID == Fighter.ACTION_GUARD_SPECIAL ||
+                    fighter2.currentActionID == Fighter.ACTION_GUARD_CROUCH ||
+                    fighter2.currentActionID == Fighter.ACTION_GUARD ||
+                    fighter2.currentActionID == Fighter.ACTION_PARRY_SPECIAL ||
+                    fighter2.currentActionID == Fighter.ACTION_PARRY_CROUCH ||
+                    fighter2.currentActionID == Fighter.ACTION_PARRY_STAND)
                 {
                     isHit = true;
                 }
@@ -1696,14 +1696,14 @@ namespace Footsies
                 int p1FrameLeft = p1FrameCount - fighter1.currentActionFrame;
                 // This is the opponent's frames left minus player 1's. For example, 10 against 4
                 // gives +6 for P1 and -6 for P2.
-                int playerFrameLeft = p2FrameCount - fighter2.currentActionFrame - p1FrameLeft;
+                int p1FrameAdvantage = p2FrameCount - fighter2.currentActionFrame - p1FrameLeft;
 
                 if(getP1)
                 {
-                    return playerFrameLeft;
+                    return p1FrameAdvantage;
                 }
 
-                return -playerFrameLeft;
+                return -p1FrameAdvantage;
             }
             else
             {

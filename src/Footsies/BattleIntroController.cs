@@ -61,7 +61,7 @@ namespace Footsies
             textRound.text = "ROUND " + (index+1).ToString();
             // The seventh round hides its number and both time texts; for example, index 6 shows
             // "ROUND ?".
-            if (index+1 == 7) {
+            if (index+1 == (int)ArcadePlayer.PARRYGOD) {
                 textRound.text = "ROUND ?";
                 textTimeNow.gameObject.SetActive(false);
                 textTimeBest.gameObject.SetActive(false);

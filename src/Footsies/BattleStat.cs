@@ -26,7 +26,8 @@ namespace Footsies
         public int[] winReasonCount = new int[Enum.GetValues(typeof(WinReason)).Length];
 
         /// <summary>
-        /// Hit-confirm frame of each round won by Confirm, in order.
+        /// Hit-confirm frame of each round won by Confirm, in order. The drills also add player 1's
+        /// failed hit-confirm, whiff-punish and parry reaction frames.
         /// </summary>
         public List<int> cancelFrameList = new List<int>();
 

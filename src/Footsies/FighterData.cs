@@ -28,7 +28,7 @@ namespace Footsies
 
         /// <summary>
         /// The data the battle uses for both fighters: the first one set up, unless assigned.
-        /// GameState has no constructor argument, so it reads this.
+        /// A GameState made without data reads this.
         /// </summary>
         public static FighterData current { get; set; }
 

@@ -14,7 +14,7 @@ namespace Footsies
 
         void Awake()
         {
-            text = this.gameObject.GetComponent<Text>() as Text;
+            text = this.gameObject.GetComponent<Text>();
             text.text = string.Empty;
 
             // Unsubscribed in OnDestroy so battleCore never calls into a destroyed object.

@@ -277,7 +277,7 @@ namespace Footsies
 
         #region Physics and hits
 
-        /// <summary>Separates overlapping pushboxes (the odd unit goes to fighter 1), then keeps both on the stage.</summary>
+        /// <summary>Separates overlapping pushboxes (the odd unit goes to the left fighter), then keeps both on the stage.</summary>
         private void UpdatePush()
         {
             RectInt box1 = fighter1.GetPushbox();

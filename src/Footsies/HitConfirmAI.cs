@@ -3,7 +3,8 @@ using UnityEngine;
 namespace Footsies
 {
     /// <summary>
-    /// Both queue branches are empty, so this AI always returns 0 and sends no input.
+    /// Both queue branches are empty, so its own choice is always 0. In the hit-confirm drill the
+    /// base class still adds the hit-confirm guard.
     /// </summary>
     public class HitConfirmAI : BattleAI
     {

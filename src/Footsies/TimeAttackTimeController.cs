@@ -35,9 +35,9 @@ namespace Footsies{
             // come from the true remainder.
             minutes = Mathf.Clamp(minutes, 0, 99);
             int seconds = Mathf.Clamp((int)timer, 0, 99);
-            int millis = (int)((timer-(int)timer)*100);
+            int hundredths = (int)((timer-(int)timer)*100);
 
-            text.text = minutes.ToString("D2") + ":" + seconds.ToString("D2") + ":" + millis.ToString("D2");
+            text.text = minutes.ToString("D2") + ":" + seconds.ToString("D2") + ":" + hundredths.ToString("D2");
         }
     }
 }

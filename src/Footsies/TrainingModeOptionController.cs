@@ -226,7 +226,7 @@ namespace Footsies
 		{
 			// Must match the number of P2ControlType values. Values wrap, so with 3 values the
 			// sequence is 0 → 1 → 2 → 0.
-			int length = 3;
+			int length = (int)TrainingOptions.P2ControlType._MAX;
 			int newIndex = (int)GameManager.Instance.trainingOptions.p2Control;
 			if (isPlus)
 			{
@@ -254,14 +254,14 @@ namespace Footsies
 		{
 			// Unlike the other options, the upper bound is inclusive, so five values (0 to 4) are
 			// cycled. UpdateText shows anything above 3 as INFINITE, so 4 is the infinite setting.
-			int length = 4;
+			int maxShields = Fighter.INFINITE_GUARD_HEALTH;
 			// The optional flag selects the second side's count, so one method serves both shield
 			// rows.
 			int newIndex = isP2 ? GameManager.Instance.trainingOptions.shield2Num : GameManager.Instance.trainingOptions.shieldNum;
 			if (isPlus)
 			{
 				newIndex++;
-				if (newIndex > length)
+				if (newIndex > maxShields)
 				{
 					newIndex = 0;
 				}
@@ -271,7 +271,7 @@ namespace Footsies
 				newIndex--;
 				if (newIndex < 0)
 				{
-					newIndex = length;
+					newIndex = maxShields;
 				}
 			}
 
@@ -290,7 +290,7 @@ namespace Footsies
 		private void ChangeAutoBlock(bool isPlus)
 		{
 			// Must match the number of AutoBlockType values. Decreasing from 0 wraps to 3.
-			int length = 4;
+			int length = (int)TrainingOptions.AutoBlockType._MAX;
 			int newIndex = (int)GameManager.Instance.trainingOptions.autoBlock;
 			if (isPlus)
 			{
@@ -317,7 +317,7 @@ namespace Footsies
 		private void ChangeRecoveryAction(bool isPlus)
 		{
 			// Must match the number of RecoveryActionType values. Decreasing from 0 wraps to 8.
-			int length = 9;
+			int length = (int)TrainingOptions.RecoveryActionType._MAX;
 			int newIndex = (int)GameManager.Instance.trainingOptions.recoveryAction;
 			if (isPlus)
 			{

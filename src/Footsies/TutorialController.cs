@@ -57,7 +57,7 @@ namespace Footsies
         /// success. It counts down in Time.deltaTime seconds. The initial 2 is never read, because
         /// every read follows a Succeed call that overwrites it.
         /// </summary>
-        float succeedTimer = 2; //Timer for which of the player is in victory pose after action is achieved
+        float succeedTimer = 2;
 
         public TutorialController(GameState gameState, TutorialAI ai, GeneralMessageSubMenu messageMenu)
         {
@@ -990,9 +990,9 @@ namespace Footsies
 
                         // Subtracting 4 only when that bit is set is the same as clearing it. The
                         // check also keeps the unsigned value from wrapping below zero.
-                        if ((inputs[0] & 4) > 0)
+                        if ((inputs[0] & InputManager.INPUT_ATTACK) > 0)
                         {
-                            inputs[0] = inputs[0] - 4;
+                            inputs[0] = inputs[0] - InputManager.INPUT_ATTACK;
                         }
 
                         break;
@@ -1002,9 +1002,9 @@ namespace Footsies
                             inputs[0] = 0;
                         }
 
-                        if ((inputs[0] & 4) > 0)
+                        if ((inputs[0] & InputManager.INPUT_ATTACK) > 0)
                         {
-                            inputs[0] = inputs[0] - 4;
+                            inputs[0] = inputs[0] - InputManager.INPUT_ATTACK;
                         }
 
                         break;
@@ -1033,10 +1033,10 @@ namespace Footsies
                         // Fighter 1 gets no input of its own in this lesson. Only when inputs[1]
                         // has both the 1 and 2 bits set does fighter 1 receive the 1 and 4 bits.
                         // So it acts only in step with that pattern in the opponent's input.
-                        if ((inputs[1] & 2) > 0 && (inputs[1] & 1) > 0)
+                        if ((inputs[1] & InputManager.INPUT_RIGHT) > 0 && (inputs[1] & InputManager.INPUT_LEFT) > 0)
                         {
-                            inputs[0] |= 1;
-                            inputs[0] |= 4;
+                            inputs[0] |= InputManager.INPUT_LEFT;
+                            inputs[0] |= InputManager.INPUT_ATTACK;
                         }
 
                         break;
@@ -1073,17 +1073,17 @@ namespace Footsies
 
                         // Outside messages, Block and GuardBreak let input through in every step,
                         // with only the 4 bit removed.
-                        if ((inputs[0] & 4) > 0)
+                        if ((inputs[0] & InputManager.INPUT_ATTACK) > 0)
                         {
-                            inputs[0] = inputs[0] - 4;
+                            inputs[0] = inputs[0] - InputManager.INPUT_ATTACK;
                         }
 
                         break;
                     case TutorialState.GuardBreak:
 
-                        if ((inputs[0] & 4) > 0)
+                        if ((inputs[0] & InputManager.INPUT_ATTACK) > 0)
                         {
-                            inputs[0] = inputs[0] - 4;
+                            inputs[0] = inputs[0] - InputManager.INPUT_ATTACK;
                         }
 
                         break;
@@ -1117,47 +1117,47 @@ namespace Footsies
         /// </summary>
         void UpdateActionCheck()
         {
-            if (gs.fighter1.currentActionID == 2)
+            if (gs.fighter1.currentActionID == Fighter.ACTION_WALK_BACKWARD)
             {
                 actionCheck.moveBackward = true;
             }
-            else if (gs.fighter1.currentActionID == 1)
+            else if (gs.fighter1.currentActionID == Fighter.ACTION_WALK_FORWARD)
             {
                 actionCheck.moveForward = true;
             }
-            else if (gs.fighter1.currentActionID == 11)
+            else if (gs.fighter1.currentActionID == Fighter.ACTION_DASH_BACKWARD)
             {
                 actionCheck.dashBackward = true;
             }
-            else if (gs.fighter1.currentActionID == 10)
+            else if (gs.fighter1.currentActionID == Fighter.ACTION_DASH_FORWARD)
             {
                 actionCheck.dashForward = true;
             }
-            else if (gs.fighter1.currentActionID == 100)
+            else if (gs.fighter1.currentActionID == Fighter.ACTION_N_ATTACK)
             {
                 actionCheck.nAttack = true;
             }
-            else if (gs.fighter1.currentActionID == 105)
+            else if (gs.fighter1.currentActionID == Fighter.ACTION_B_ATTACK)
             {
                 actionCheck.bAttack = true;
             }
-            else if (gs.fighter1.currentActionID == 110)
+            else if (gs.fighter1.currentActionID == Fighter.ACTION_N_SPECIAL)
             {
                 actionCheck.nSpecial = true;
             }
-            else if (gs.fighter1.currentActionID == 115)
+            else if (gs.fighter1.currentActionID == Fighter.ACTION_B_SPECIAL)
             {
                 actionCheck.bSpecial = true;
             }
-            else if (gs.fighter1.currentActionID == 301)
+            else if (gs.fighter1.currentActionID == Fighter.ACTION_GUARD)
             {
                 actionCheck.blocking = true;
             }
-            else if (gs.fighter1.currentActionID == 310)
+            else if (gs.fighter1.currentActionID == Fighter.ACTION_GUARD_BREAK)
             {
                 actionCheck.guardBreak = true;
             }
-            else if (gs.fighter1.currentActionID == 500)
+            else if (gs.fighter1.currentActionID == Fighter.ACTION_DEAD)
             {
                 actionCheck.dead = true;
             }
