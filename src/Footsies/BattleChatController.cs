@@ -99,8 +99,8 @@ namespace Footsies
             {
                 OnlineLobbyController.ChatEntry _chatEntry = ChatEntryList[i];
 
-                // Line count is estimated by display width: 38 narrow characters = 1 line, 40 → 2
-                // lines. Exactly 38 also counts as 2 lines.
+                // Line count is estimated by display width: 37 narrow characters = 1 line, 38 → 2
+                // lines.
                 int _chatEntryLineNum = GetTotalTextLength(_chatEntry.fullMessage) / MaxCharPerLine + 1;
 
                 if ((sumLineNum + _chatEntryLineNum) > MaxLineNum)

@@ -59,8 +59,8 @@ namespace Footsies
         TouchDetector lobbyTypeTouchRight;
         TouchDetector maxMembersTouchLeft;
         TouchDetector maxMembersTouchRight;
-        TouchDetector formatTouchLeft;
-        TouchDetector formatTouchRight;
+        TouchDetector rulesTouchLeft;
+        TouchDetector rulesTouchRight;
         TouchDetector chatTouchLeft;
         TouchDetector chatTouchRight;
         GameObject lastSelectedGameObject;
@@ -71,8 +71,8 @@ namespace Footsies
             lobbyTypeTouchRight = LobbyTypeRight.GetComponent<TouchDetector>();
             maxMembersTouchLeft = MaxMembersLeft.GetComponent<TouchDetector>();
             maxMembersTouchRight = MaxMembersRight.GetComponent<TouchDetector>();
-            formatTouchLeft = RulesLeft.GetComponent<TouchDetector>();
-            formatTouchRight = RulesRight.GetComponent<TouchDetector>();
+            rulesTouchLeft = RulesLeft.GetComponent<TouchDetector>();
+            rulesTouchRight = RulesRight.GetComponent<TouchDetector>();
             chatTouchLeft = ChatLeft.GetComponent<TouchDetector>();
             chatTouchRight = ChatRight.GetComponent<TouchDetector>();
 
@@ -207,14 +207,14 @@ namespace Footsies
                 delayInputTimer = 0.1f;
                 return;
             }
-            if ((lastSelectedGameObject == RulesButton.gameObject && isLeft) || formatTouchLeft.isClicking)
+            if ((lastSelectedGameObject == RulesButton.gameObject && isLeft) || rulesTouchLeft.isClicking)
             {
                 ChangeRules(false);
                 RulesLeft.sprite = LeftConfirmSprite;
                 delayInputTimer = 0.1f;
                 return;
             }
-            else if ((lastSelectedGameObject == RulesButton.gameObject && isRight) || formatTouchRight.isClicking)
+            else if ((lastSelectedGameObject == RulesButton.gameObject && isRight) || rulesTouchRight.isClicking)
             {
                 ChangeRules(true);
                 RulesRight.sprite = RightConfirmSprite;

@@ -128,7 +128,7 @@ namespace Footsies
 
         static PlatformInterface s_PlatformInterface;
         public bool isLoggedIn { get; private set; }
-        public bool isLogginIn { get; private set; }
+        public bool isLoggingIn { get; private set; }
         public ProductUserId myUserId { get; private set; }
         /// <summary>
         /// Empty until Connect login succeeds, and again after auth expiry or InvalidUser.
@@ -169,7 +169,7 @@ namespace Footsies
 
         // Connect Interface
         private bool isDeviceIdCreated = false;
-        private float isDeviceIdCreatingTimeout;
+        private float createDeviceIdRetryTimer;
 
         // P2P
         ulong notificationId;
@@ -256,13 +256,13 @@ namespace Footsies
 
                 if (!isDeviceIdCreated)
                 {
-                    isDeviceIdCreatingTimeout -= Time.deltaTime;
-                    if (isDeviceIdCreatingTimeout <= 0)
+                    createDeviceIdRetryTimer -= Time.deltaTime;
+                    if (createDeviceIdRetryTimer <= 0)
                     {
                         // CreateDeviceID resets the timer to 5 seconds whenever it gets as far as
                         // issuing the request. The 3 set here only holds when it returns early for
                         // lack of a connect interface.
-                        isDeviceIdCreatingTimeout = 3;
+                        createDeviceIdRetryTimer = 3;
                         Log($"[EOS Connect][CreateDeviceID] Timeout Retry");
                         CreateDeviceID();
                     }
@@ -288,7 +288,7 @@ namespace Footsies
         public Epic.OnlineServices.Auth.LoginCallbackInfo loginInfo { get; private set; }
         void AuthLogin()
         {
-            isLogginIn = true;
+            isLoggingIn = true;
             if (authInterface == null)
             {
                 throw new Exception($"Failed to retrieve {nameof(AuthInterface)}");
@@ -314,7 +314,7 @@ namespace Footsies
                 {
                     ErrorLog($"[EOS Auth] Login failed Result={loginCallbackInfo.ResultCode}");
                 }
-                isLogginIn = false;
+                isLoggingIn = false;
             });
         }
         #endregion
@@ -331,35 +331,33 @@ namespace Footsies
             // The flag is cleared for each attempt, so Update keeps retrying until a callback
             // reports Success or DuplicateNotAllowed.
             isDeviceIdCreated = false;
-            isDeviceIdCreatingTimeout = 5f;
+            createDeviceIdRetryTimer = 5f;
             Log($"[EOS Connect][CreateDeviceID] Creating...");
             float time = Time.realtimeSinceStartup;
-            var taskComplete = new TaskCompletionSource<Epic.OnlineServices.Connect.CreateDeviceIdCallbackInfo>();
             var options = new Epic.OnlineServices.Connect.CreateDeviceIdOptions();
             options.DeviceModel = "STEAM";
             connectInterface.CreateDeviceId(options, null,
                 (Epic.OnlineServices.Connect.CreateDeviceIdCallbackInfo createDeviceIdCallbackInfo) =>
                 {
-                    var createDeviceIdCallbackInfo2 = createDeviceIdCallbackInfo;
                     time = Time.realtimeSinceStartup - time;
                     Log($"[EOS Connect][CreateDeviceID] Ended time={time:F2}");
                     // DuplicateNotAllowed means a device ID already exists for this device, which
                     // is all the device-ID Connect login needs, so it counts as created.
-                    if (createDeviceIdCallbackInfo2.ResultCode == Result.Success || createDeviceIdCallbackInfo2.ResultCode == Result.DuplicateNotAllowed)
+                    if (createDeviceIdCallbackInfo.ResultCode == Result.Success || createDeviceIdCallbackInfo.ResultCode == Result.DuplicateNotAllowed)
                     {
-                        Log($"[EOS Connect][CreateDeviceID] Succeeded Result={createDeviceIdCallbackInfo2.ResultCode}");
+                        Log($"[EOS Connect][CreateDeviceID] Succeeded Result={createDeviceIdCallbackInfo.ResultCode}");
                         isDeviceIdCreated = true;
                     }
                     else
                     {
-                        ErrorLog($"[EOS Connect][CreateDeviceID] Failed Result={createDeviceIdCallbackInfo2.ResultCode}");
+                        ErrorLog($"[EOS Connect][CreateDeviceID] Failed Result={createDeviceIdCallbackInfo.ResultCode}");
                     }
                 });
         }
 
         async public void Connect_Login_Async()
         {
-            isLogginIn = true;
+            isLoggingIn = true;
 
             Log($"[EOS Connect][Login] Loggin in...");
             float time = Time.realtimeSinceStartup;
@@ -393,7 +391,7 @@ namespace Footsies
                 ErrorLog($"[EOS Connect][Login] Error Exception {e.Message}");
             }
 
-            isLogginIn = false;
+            isLoggingIn = false;
         }
 
         Task<Epic.OnlineServices.Connect.LoginCallbackInfo> Connect_Login(ExternalCredentialType credentialType, string displayName)
@@ -948,7 +946,6 @@ namespace Footsies
             }
 
             Log($"[EOS Lobby][Kick] Start");
-            var taskComplete = new TaskCompletionSource<KickMemberCallbackInfo>();
 
             var options = new KickMemberOptions()
             {
@@ -1028,7 +1025,6 @@ namespace Footsies
                         // only after the queued attribute is submitted and the lobby refreshed.
                         if (memberId == myUserId)
                         {
-                            string oldHostName = currentLobby.GetData(LobbyDefine.DATA_HOST_NAME);
                             string userName = currentLobby.GetMemberData(memberId, LobbyDefine.DATA_NAME);
                             if(userName != string.Empty)
                             {
@@ -1171,10 +1167,10 @@ namespace Footsies
                                 memberIdNameDict[member] = memberName;
 
                                 // Member data has been found already member status=joined
-                                ProductUserId proccessingId = joinNotificationList.Find((n) => n == member);
+                                ProductUserId processingId = joinNotificationList.Find((n) => n == member);
                                 // Once a joined member's name is known, the pending join entry is
                                 // dropped, and every copy of that ID is removed.
-                                if (proccessingId == member)
+                                if (processingId == member)
                                 {
                                     // No need to keep raising the join notification anymore
                                     joinNotificationList.RemoveAll(n => n == member);
@@ -1242,8 +1238,8 @@ namespace Footsies
                 LocalUserId = myUserId,
                 LobbyId = currentLobbyId
             };
-            LobbyModification lobbyModfyHandle = new LobbyModification();
-            var result = lobbyInterface.UpdateLobbyModification(updateOptions, out lobbyModfyHandle);
+            LobbyModification lobbyModificationHandle = new LobbyModification();
+            var result = lobbyInterface.UpdateLobbyModification(updateOptions, out lobbyModificationHandle);
             if (result != Result.Success)
             {
                 throw new Exception($"Failed to retrieve {nameof(LobbyModification)} " + result);
@@ -1254,12 +1250,12 @@ namespace Footsies
                 {
                     Log($"[EOS Lobby][RemoveLobbyData] MemberData(" + data.Attribute.Key + "," + data.Attribute.Value.AsUtf8 + ")");
                     var options = new LobbyModificationRemoveAttributeOptions() { Key = data.Attribute.Key };
-                    lobbyModfyHandle.RemoveAttribute(options);
+                    lobbyModificationHandle.RemoveAttribute(options);
                 }
                 else
                 {
                     Log($"[EOS Lobby][AddLobbyData] LobbyData(" + data.Attribute.Key + "," + data.Attribute.Value.AsUtf8 + ")");
-                    lobbyModfyHandle.AddAttribute(data);
+                    lobbyModificationHandle.AddAttribute(data);
                 }
             }
             foreach (var data in addLobbyMemberDataList)
@@ -1268,15 +1264,15 @@ namespace Footsies
                 {
                     Log($"[EOS Lobby][RemoveMemberData] MemberData(" + data.Attribute.Key + "," + data.Attribute.Value.AsUtf8 + ")");
                     var options = new LobbyModificationRemoveMemberAttributeOptions() { Key = data.Attribute.Key };
-                    lobbyModfyHandle.RemoveMemberAttribute(options);
+                    lobbyModificationHandle.RemoveMemberAttribute(options);
                 }
                 else
                 {
                     Log($"[EOS Lobby][AddLobbyData] MemberData(" + data.Attribute.Key + "," + data.Attribute.Value.AsUtf8 + ")");
-                    lobbyModfyHandle.AddMemberAttribute(data);
+                    lobbyModificationHandle.AddMemberAttribute(data);
                 }
             }
-            var lobbyUpdateOptions = new UpdateLobbyOptions() { LobbyModificationHandle = lobbyModfyHandle };
+            var lobbyUpdateOptions = new UpdateLobbyOptions() { LobbyModificationHandle = lobbyModificationHandle };
             lobbyInterface.UpdateLobby(lobbyUpdateOptions, null, (UpdateLobbyCallbackInfo callbackInfo) =>
             {
                 if(callbackInfo.ResultCode == Result.Success)

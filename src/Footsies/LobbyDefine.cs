@@ -31,8 +31,7 @@ namespace Footsies
         public static readonly string DATA_TO_SPECTATOR_REQUEST = "DATA_TO_SPECTATOR_REQUEST";
         public static readonly string DATA_TOTAL_WINCOUNT = "DATA_TOTAL_WINCOUNT";
         /// <summary>
-        /// The keys from here down are member-level values, sent as requests or status for each
-        /// member.
+        /// The keys that follow are member-level attributes, one value per member.
         /// </summary>
         public static readonly string DATA_NAME = "DATA_NAME";
         public static readonly string DATA_PLATFORM = "DATA_PLATFORM";
@@ -43,8 +42,7 @@ namespace Footsies
 
 
         /// <summary>
-        /// A member with no status has an empty string, so this has to be told apart from a missing
-        /// attribute.
+        /// Blank status text, shown for an empty standby slot.
         /// </summary>
         public static readonly string STATUS_EMPTY = "";
         public static readonly string STATUS_STANDBY = "STANDBY";

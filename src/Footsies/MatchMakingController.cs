@@ -31,7 +31,7 @@ namespace Footsies
         [SerializeField] Button cancelButton;
         [SerializeField] Text logText;
 
-        private UdpClient UdpClient;
+        private UdpClient udpClient;
 
         private List<string> logTextList = new List<string>();
         private IPEndPoint MyIPEndPoint = new IPEndPoint(0, 0);
@@ -204,14 +204,14 @@ namespace Footsies
         private bool CheckConnectionWithStunServer()
         {
             MyIPEndPoint = new IPEndPoint(System.Net.IPAddress.Any, Int32.Parse(myPortInputField.text));
-            UdpClient = new UdpClient();
-            UdpClient.ExclusiveAddressUse = false;
+            udpClient = new UdpClient();
+            udpClient.ExclusiveAddressUse = false;
             // ReuseAddress lets the game socket bind this same port again after the STUN socket
             // has used it.
-            UdpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            UdpClient.Client.Bind(MyIPEndPoint);
+            udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            udpClient.Client.Bind(MyIPEndPoint);
 
-            STUN_Result result = STUN_Client.Query("stun.l.google.com", 19302, UdpClient.Client);
+            STUN_Result result = STUN_Client.Query("stun.l.google.com", 19302, udpClient.Client);
 
             // On a UdpBlocked result the public IP and port fields keep their previous values.
             if (result.NetType == STUN_NetType.UdpBlocked)
@@ -285,9 +285,9 @@ namespace Footsies
         private int GetFirstFreeUDPPort()
         {
             //Get the first free port from the range of next 1000 ports starting at random port p between 7000 and 7099
-            int randomStartIndex = 7000 + UnityEngine.Random.Range(0, 100);
+            int randomStartPort = 7000 + UnityEngine.Random.Range(0, 100);
             int range = 1000;
-            var rangeToCheck = Enumerable.Range(randomStartIndex, range);
+            var rangeToCheck = Enumerable.Range(randomStartPort, range);
             var portsInUse =
                 from p in rangeToCheck
                 join used in IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners()
@@ -310,7 +310,7 @@ namespace Footsies
         private void SendMessage(string message, IPEndPoint remoteEndPoint)
         {
             byte[] sendBytes = System.Text.Encoding.UTF8.GetBytes(message);
-            UdpClient.Send(sendBytes, sendBytes.Length, remoteEndPoint);
+            udpClient.Send(sendBytes, sendBytes.Length, remoteEndPoint);
             AddLog("Sending message to " + remoteEndPoint.Address.ToString() + ":" + remoteEndPoint.Port);
         }
 

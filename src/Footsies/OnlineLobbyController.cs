@@ -337,8 +337,6 @@ namespace Footsies
                 Singleton<EOSManager>.Instance.OnLobbyDataUpdated -= OnLobbyDataUpdated;
                 Singleton<EOSManager>.Instance.OnLobbyMemberStatusUpdated -= OnLobbyMemberStatusUpdated;
 
-                foreach(ProductUserId id in Singleton<EOSManager>.Instance.currentLobby.Members) {
-                }
                 if (Singleton<GameManager>.Instance != null) {
                     if (Singleton<GameManager>.Instance.currentScene != GameManager.SceneIndex.Battle) {
                         Singleton<EOSManager>.Instance.LeaveLobby();
@@ -434,15 +432,15 @@ namespace Footsies
             if (myUserId != Singleton<EOSManager>.Instance.myUserId) {
                 error = true;
             } else {
-                bool existsOtherMember = false;
+                bool anyMemberHasName = false;
                 EOSManager.LobbyData lobby = Singleton<EOSManager>.Instance.currentLobby;
                 foreach(ProductUserId id in lobby.Members) {
                     if (lobby.GetMemberData(id, LobbyDefine.DATA_NAME) != string.Empty) {
-                        existsOtherMember = true;
+                        anyMemberHasName = true;
                         break;
                     }
                 }
-                if (existsOtherMember == false) {
+                if (anyMemberHasName == false) {
                     error = true;
                 }
             }
@@ -668,7 +666,6 @@ namespace Footsies
         {
             if (firstTo > 0) {
                 var lobby = Singleton<EOSManager>.Instance.currentLobby;
-                var members = lobby.Members;
 
                 if (IsHost()) {
                     int standby1Count, standby2Count;
@@ -830,7 +827,6 @@ namespace Footsies
         {
             EOSManager.LobbyData lobby = Singleton<EOSManager>.Instance.currentLobby;
 
-            string lobbyType = lobby.GetData(LobbyDefine.DATA_LOBBY_TYPE);
             if (!Singleton<NetworkService>.Instance.showLobbyId) {
                 LobbyIDText.text = "******";
                 HideButtonText.text = "Show";
@@ -1154,7 +1150,6 @@ namespace Footsies
 
         public void AddToSpectatorRequest(ProductUserId id)
         {
-            EOSManager.LobbyData lobby = Singleton<EOSManager>.Instance.currentLobby;
             // Only the host queues requests directly. On other clients this call does nothing.
             if (Singleton<EOSManager>.Instance.IsHost()) {
                 lock(lockObject) {
@@ -1167,7 +1162,6 @@ namespace Footsies
 
         public void AddToStandbyRequest(ProductUserId id)
         {
-            EOSManager.LobbyData lobby = Singleton<EOSManager>.Instance.currentLobby;
             if (Singleton<EOSManager>.Instance.IsHost()) {
                 lock(lockObject) {
                     if (!toStandbyRequest.Contains(id)) {

@@ -188,7 +188,7 @@ public class OnlineMenuController : SubMenu
             {
                 // Waits until the async login has finished, then checks the outcome through
                 // NetworkService.
-                if(EOSManager.Instance.isLogginIn == false)
+                if(EOSManager.Instance.isLoggingIn == false)
                 {
                     if(NetworkService.Instance.isLoggedIn)
                     {
@@ -253,8 +253,6 @@ public class OnlineMenuController : SubMenu
         }
 
         bool submitPressed = InputManager.Instance.IsSubmitPressed();
-        // These results are thrown away, apparently so that left and right presses are read this
-        // frame and not kept for later.
         InputManager.Instance.IsUILeftPressed();
         InputManager.Instance.IsUIRightPressed();
 

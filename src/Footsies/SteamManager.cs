@@ -305,8 +305,9 @@ namespace Footsies
         public string ConvertLobbyIdToHexString(ulong id)
         {
             // Packs the low 42 bits of the id, six bits per character and lowest bits first, into
-            // seven symbols from this 64-entry table. Ids that match in those 42 bits give the
-            // same string. Example: 65 is 0b1000001, so the indices are 1, 1, 0, 0, 0, 0, 0.
+            // seven symbols from the first 64 entries of this table. Ids that match in those 42
+            // bits give the same string. Example: 65 is 0b1000001, so the indices are 1, 1, 0, 0,
+            // 0, 0, 0.
             string hexSource = "ABCDEFGHIJKLMNPQRSTUVWXYZabcdefghijklmnpqrstuvwxyz0123456789#@$%&";
             string encoded = string.Empty;
 
@@ -458,8 +459,6 @@ namespace Footsies
                     return;
                 }
             }
-
-            string senderName = lobby.GetMemberData(friend, LobbyDefine.DATA_NAME);
         }
 
         private void OnLobbyMemberBanned(Lobby lobby, Friend bannedFriend, Friend bannerFriend)
