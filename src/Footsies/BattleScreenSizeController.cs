@@ -22,12 +22,12 @@ namespace Footsies
             // iPhone8: 1.775, iPhone10: 2.167
             if (aspectRatio < 1.4f)
             {
-                foreach (GameObject obj in TouchButtonPanelList)
+                foreach (GameObject panel in TouchButtonPanelList)
                 {
-                    TouchButtonsController script = obj.GetComponent<TouchButtonsController>();
-                    if (script != null)
+                    TouchButtonsController touchButtons = panel.GetComponent<TouchButtonsController>();
+                    if (touchButtons != null)
                     {
-                        RectTransform panelRectTransform = script.gameObject.GetComponent<RectTransform>();
+                        RectTransform panelRectTransform = touchButtons.gameObject.GetComponent<RectTransform>();
 
                         // Change Y pos
                         if (panelRectTransform.anchoredPosition.y >= 0)
@@ -40,13 +40,13 @@ namespace Footsies
                         }
 
                         // Change button sizes
-                        RectTransform leftButtonRectTransform = script.leftButtonObject.GetComponent<RectTransform>();
+                        RectTransform leftButtonRectTransform = touchButtons.leftButtonObject.GetComponent<RectTransform>();
                         leftButtonRectTransform.anchoredPosition = new Vector2(225, 0);
                         leftButtonRectTransform.sizeDelta = new Vector2(200, 200);
-                        RectTransform rightButtonRectTransform = script.rightButtonObject.GetComponent<RectTransform>();
+                        RectTransform rightButtonRectTransform = touchButtons.rightButtonObject.GetComponent<RectTransform>();
                         rightButtonRectTransform.anchoredPosition = new Vector2(550, 0);
                         rightButtonRectTransform.sizeDelta = new Vector2(200, 200);
-                        RectTransform attackButtonRectTransform = script.attackButtonObject.GetComponent<RectTransform>();
+                        RectTransform attackButtonRectTransform = touchButtons.attackButtonObject.GetComponent<RectTransform>();
                         attackButtonRectTransform.anchoredPosition = new Vector2(-250, 0);
                         attackButtonRectTransform.sizeDelta = new Vector2(200, 200);
                     }

@@ -144,31 +144,29 @@ namespace Footsies
                     GameObject obj = Instantiate(this.CustomizePixelButtonPrefab, this.PixelPanelImage.transform, false);
                     obj.name = x2.ToString() + "_" + y2.ToString();
 
-                    var butt = obj.GetComponent<Button>();
-                    if (butt != null)
+                    var button = obj.GetComponent<Button>();
+                    if (button != null)
                     {
-                        butt.image.rectTransform.anchoredPosition = new Vector2(
+                        button.image.rectTransform.anchoredPosition = new Vector2(
                             x + x2 * pixelSize,
                             y - y2 * pixelSize);
 
-                        pixelButtonTable[x2, y2] = butt;
+                        pixelButtonTable[x2, y2] = button;
 
                         // The pixel's colour sprite sits on the first child Image, not on the
                         // button's own Image. GetComponentsInChildren also returns the button's
                         // own Image, so that one is skipped.
-                        Image[] imgs = butt.GetComponentsInChildren<Image>();
+                        Image[] imgs = button.GetComponentsInChildren<Image>();
                         foreach (Image img in imgs)
                         {
-                            if (img.gameObject != butt.gameObject)
+                            if (img.gameObject != button.gameObject)
                             {
                                 pixelButtonImageTable[x2, y2] = img;
                                 break;
                             }
                         }
 
-                        // x2 and y2 are declared inside the for statements, so each lambda
-                        // captures the values for its own iteration.
-                        butt.onClick.AddListener(() => { this.OnClickEditPixelButton(x2, y2); });
+                        button.onClick.AddListener(() => { this.OnClickEditPixelButton(x2, y2); });
                     }
                 }
             }
@@ -439,7 +437,7 @@ namespace Footsies
             {
                 // Slot value 0 is never edited directly. Opening the editor on it first switches
                 // that player to Slot1, and the code is then read from the switched selection.
-                if ((int)Singleton<GameManager>.Instance.customizeSelectP1 == 0)
+                if (Singleton<GameManager>.Instance.customizeSelectP1 == CustomizeSlot.Slot0)
                 {
                     Singleton<GameManager>.Instance.ChangeCustomizeSelectNum(CustomizeSlot.Slot1, isPlayerOne);
                 }
@@ -449,7 +447,7 @@ namespace Footsies
             }
             else
             {
-                if ((int)Singleton<GameManager>.Instance.customizeSelectP2 == 0)
+                if (Singleton<GameManager>.Instance.customizeSelectP2 == CustomizeSlot.Slot0)
                 {
                     Singleton<GameManager>.Instance.ChangeCustomizeSelectNum(CustomizeSlot.Slot1, isPlayerOne);
                 }
@@ -532,9 +530,9 @@ namespace Footsies
                     // Low bit of the pair means black and the next bit means white. Both set
                     // decodes to empty, the inverse of how ComputePixelCodes writes 0. A pair of
                     // 00 also falls through to 0, so it decodes as empty as well.
-                    bool isBlack = ((pixels & 1) > 0) ? true : false;
+                    bool isBlack = ((pixels & 1) > 0);
                     pixels = pixels >> 1;
-                    bool isWhite = ((pixels & 1) > 0) ? true : false;
+                    bool isWhite = ((pixels & 1) > 0);
                     pixels = pixels >> 1;
 
                     uint colorType = 0;
@@ -729,17 +727,17 @@ namespace Footsies
             var isEnd = currentActionFrame >= fighterData.actions[currentActionID].frameCount;
             // Actions 100 and 105 may finish playing. Any other non-zero action is reset to 0 at
             // once, so the preview only ever leaves idle through those two.
-            if (currentActionID == 100 || currentActionID == 105)
+            if (currentActionID == Fighter.ACTION_N_ATTACK || currentActionID == Fighter.ACTION_B_ATTACK)
             {
                 if (isEnd)
                 {
-                    currentActionID = 0;
+                    currentActionID = Fighter.ACTION_IDLE;
                     currentActionFrame = 0;
                 }
             }
-            else if (currentActionID != 0)
+            else if (currentActionID != Fighter.ACTION_IDLE)
             {
-                currentActionID = 0;
+                currentActionID = Fighter.ACTION_IDLE;
                 currentActionFrame = 0;
             }
 
@@ -766,11 +764,11 @@ namespace Footsies
             isEnd = currentActionFrame >= fighterData.actions[currentActionID].frameCount;
             if (isEnd)
             {
-                if (currentActionID == 100 ||
-                    currentActionID == 105 ||
-                    currentActionID == 115)
+                if (currentActionID == Fighter.ACTION_N_ATTACK ||
+                    currentActionID == Fighter.ACTION_B_ATTACK ||
+                    currentActionID == Fighter.ACTION_B_SPECIAL)
                 {
-                    currentActionID = 0;
+                    currentActionID = Fighter.ACTION_IDLE;
                     currentActionFrame = 0;
                 }
                 else

@@ -246,18 +246,12 @@ namespace Footsies
         void Start()
         {
             // load option settings
-            bool myBool = (PlayerPrefs.GetInt(OPTION_VSYNC_ON, 1) > 0);
-            SetOptionVsync(myBool);
-            int myInt = PlayerPrefs.GetInt(OPTION_COLOR_PALETTE_NUM, 0);
-            ChangeColorPaletteNum(myInt);
-            myInt = PlayerPrefs.GetInt(OPTION_HIT_EFFECT_NUM, 0);
-            ChangeHitEffectNum(myInt);
-            myBool = (PlayerPrefs.GetInt(OPTION_BUTTONCHECK_ON, 0) > 0);
-            SetButtonCheck(myBool);
-            myBool = (PlayerPrefs.GetInt(OPTION_HITCONFIRM_UI_ON, 1) > 0);
-            SetHitConfirmUI(myBool);
-            myBool = (PlayerPrefs.GetInt(OPTION_BACKGROUND_TEXT_ON, 1) > 0);
-            SetBackgroundText(myBool);
+            SetOptionVsync(PlayerPrefs.GetInt(OPTION_VSYNC_ON, 1) > 0);
+            ChangeColorPaletteNum(PlayerPrefs.GetInt(OPTION_COLOR_PALETTE_NUM, 0));
+            ChangeHitEffectNum(PlayerPrefs.GetInt(OPTION_HIT_EFFECT_NUM, 0));
+            SetButtonCheck(PlayerPrefs.GetInt(OPTION_BUTTONCHECK_ON, 0) > 0);
+            SetHitConfirmUI(PlayerPrefs.GetInt(OPTION_HITCONFIRM_UI_ON, 1) > 0);
+            SetBackgroundText(PlayerPrefs.GetInt(OPTION_BACKGROUND_TEXT_ON, 1) > 0);
 
             // TimeAttack best time
             timeAttackBestTime = PlayerPrefs.GetFloat(SAVE_TIMEATTACK_BEST, -1);
@@ -333,7 +327,7 @@ namespace Footsies
 
         void Update()
         {
-            // Check and warn if the VSync is set while the FPS is too low - Make sure FPS on low platform such as GoogleTV/Android
+            // Check and warn if the VSync is set while the FPS is too high - Make sure FPS on low platform such as GoogleTV/Android
             if (currentScene == SceneIndex.Title || currentScene == SceneIndex.Battle)
             {
                 if (Time.deltaTime <= 0.005f && QualitySettings.vSyncCount == 1)
@@ -405,8 +399,8 @@ namespace Footsies
         public void ChangeCustomizeSelectNum(bool isIncrease, bool isPlayerOne)
         {
             int current = (isPlayerOne) ? (int)customizeSelectP1 : (int)customizeSelectP2;
-            int min = 0;
-            int max = 3;
+            int min = (int)CustomizeSlot.Slot0;
+            int max = (int)CustomizeSlot.Slot3;
             if (isIncrease)
             {
                 current += 1;
@@ -730,7 +724,7 @@ namespace Footsies
             {
                 statPlayer1.roundWon++;
                 statPlayer1.winReasonCount[(int)reason]++;
-                if (p1RoundWon == 3) statPlayer1.gameWon++;
+                if (p1RoundWon == GameState.MAX_ROUND_WON) statPlayer1.gameWon++;
                 if (reason == BattleStat.WinReason.Confirm)
                 {
                     statPlayer1.cancelFrameList.Add(hitConfirmFrame);
@@ -771,7 +765,7 @@ namespace Footsies
                 else if (isArcadeSurvival)
                 {
                     arcadeModeIndex++;
-                    if (arcadeModeIndex >= 5) arcadeModeIndex = 0; // loop from Stage 1 (observed loop from Hard to Stage 1 from actual game)
+                    if (arcadeModeIndex >= 5) arcadeModeIndex = 0; // loop from Stage 1
                     if (statPlayer1.roundWon > highScoreArcadeSurvival)
                     {
                         highScoreArcadeSurvival = statPlayer1.roundWon;
@@ -783,7 +777,7 @@ namespace Footsies
             {
                 statPlayer2.roundWon++;
                 statPlayer2.winReasonCount[(int)reason]++;
-                if (p2RoundWon == 3)
+                if (p2RoundWon == GameState.MAX_ROUND_WON)
                 {
                     statPlayer2.gameWon++;
                     if (isArcadeMode)

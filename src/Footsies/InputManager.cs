@@ -96,8 +96,7 @@ namespace Footsies
 
         /// <summary>
         /// Menu left and right fire on the press, then repeat while held: the callers space the
-        /// repeats with their own delay timers ("A held touch or key therefore repeats about ten
-        /// times a second"), and the pause menu toggles flip once per firing.
+        /// repeats with their own delay timers, and the pause menu toggles flip once per firing.
         /// </summary>
         private const float UI_REPEAT_DELAY = 0.4f;
         private const float UI_REPEAT_INTERVAL = 0.1f;

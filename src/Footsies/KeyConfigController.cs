@@ -80,7 +80,7 @@ namespace Footsies
         /// The button whose key is being captured, or null when no capture is running. While set,
         /// the selection is pinned to this button.
         /// </summary>
-        private GameObject configuringCommand = null;
+        private GameObject configuringButton = null;
 
         private void Awake()
         {
@@ -116,16 +116,16 @@ namespace Footsies
             EventSystem.current.SetSelectedGameObject(null);
             EventSystem.current.SetSelectedGameObject(lastSelectedGameObject);
             // Clears any capture left over from an earlier session of this menu.
-            configuringCommand     = null;
+            configuringButton     = null;
         }
 
         void Update()
         {
             // During a capture, navigation input must not move the selection off the button being
             // rebound.
-            if (configuringCommand != null)
+            if (configuringButton != null)
             {
-                EventSystem.current.SetSelectedGameObject(configuringCommand);
+                EventSystem.current.SetSelectedGameObject(configuringButton);
             }
 
             else if (EventSystem.current.currentSelectedGameObject == null)
@@ -153,7 +153,7 @@ namespace Footsies
 
             // While capturing, cancel aborts without a change, and the first key pressed this
             // frame, in allKeys order, becomes the new binding.
-            if (configuringCommand != null)
+            if (configuringButton != null)
             {
                 if (Singleton<InputManager>.Instance.IsCancelPressed())
                 {
@@ -168,7 +168,7 @@ namespace Footsies
                     {
                         // Finds the helper again from the stored button so the binding goes to the
                         // command shown on that button.
-                        KeyConfigHelper targetConfig = ConfigButtonList.Find(c => c.button.gameObject == configuringCommand);
+                        KeyConfigHelper targetConfig = ConfigButtonList.Find(c => c.button.gameObject == configuringButton);
                         if (targetConfig != null)
                         {
                             Singleton<InputManager>.Instance.SetCommandKey(targetConfig.command, allKeys[i].keyCode);
@@ -229,19 +229,19 @@ namespace Footsies
                 return;
             }
 
-            if (configuringCommand != null)
+            if (configuringButton != null)
             {
                 return;
             }
 
             // Capture targets whatever is selected now. Null or a non-command object is rejected
             // just below.
-            configuringCommand = EventSystem.current.currentSelectedGameObject;
+            configuringButton = EventSystem.current.currentSelectedGameObject;
 
-            KeyConfigHelper targetConfig = ConfigButtonList.Find(c => c.button.gameObject == configuringCommand);
+            KeyConfigHelper targetConfig = ConfigButtonList.Find(c => c.button.gameObject == configuringButton);
             if (targetConfig == null)
             {
-                configuringCommand = null;
+                configuringButton = null;
                 return;
             }
 
@@ -254,7 +254,7 @@ namespace Footsies
 
         private void EndConfiguring()
         {
-            configuringCommand = null;
+            configuringButton = null;
             UpdateText();
             // A delay after capture keeps the bound key, if it is also submit or cancel, from
             // acting on the menu at once.

@@ -109,7 +109,7 @@ namespace Footsies
 
             // Pad icons start hidden; UpdateController turns on the ones whose pad is connected on
             // the next frame.
-            controllerImageList.ForEach(controller => { if (controller != null) { controller.enabled = false; } });
+            controllerImageList.ForEach(image => { if (image != null) { image.enabled = false; } });
         }
 
         void Update()

@@ -156,8 +156,8 @@ namespace Footsies {
         }
 
         /// <summary>
-        /// The delay is counted down only while no sub-menu is open, so it resumes from where it
-        /// stopped when the sub-menu closes.
+        /// The delay is counted down only while no sub-menu is open, and restarts in full when a
+        /// sub-menu closes.
         /// </summary>
         void CheckUpdateInput() {
             if (IsSubMenuOpened()) {

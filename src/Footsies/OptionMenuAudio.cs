@@ -212,20 +212,20 @@ namespace Footsies {
         /// goes to KICK (0), and left from KICK goes to BREAK. The new entry is played at once.
         /// </summary>
         void ChangeSoundTest(bool isPlus) {
-            int num = (int)soundTest;
+            int index = (int)soundTest;
             if (isPlus) {
-                num++;
-                if (num >= (int)(SoundTestType._MAX)) {
-                    num = (int)SoundTestType.KICK;
+                index++;
+                if (index >= (int)(SoundTestType._MAX)) {
+                    index = (int)SoundTestType.KICK;
                 }
             } else {
-                num--;
-                if (num < (int)SoundTestType.KICK) {
-                    num = (int)SoundTestType._MAX - 1;
+                index--;
+                if (index < (int)SoundTestType.KICK) {
+                    index = (int)SoundTestType._MAX - 1;
                 }
             }
 
-            soundTest = (SoundTestType)num;
+            soundTest = (SoundTestType)index;
             PlaySoundTest();
             UpdateText();
         }

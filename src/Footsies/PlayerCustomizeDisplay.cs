@@ -79,20 +79,20 @@ namespace Footsies
             {
                 // Each character holds four cells in its low 8 bits, two bits per cell, low bits
                 // first. So 32 characters fill all 128 cells.
-                uint code = (uint)codes[i];
+                uint code = codes[i];
 
                 for (int j = 0; j < 4; j++)
                 {
                     // For each cell, the low bit means black and the next bit means white. Both
                     // bits set or neither bit set gives a transparent cell.
-                    bool isBlack = (code & 1) > 0 ? true : false;
+                    bool isBlack = (code & 1) > 0;
                     code = code >> 1;
 
-                    bool alpha = (code & 1) > 0 ? true : false;
+                    bool isWhite = (code & 1) > 0;
                     code = code >> 1;
 
                     Color col = Color.black;
-                    if (alpha && isBlack)
+                    if (isWhite && isBlack)
                     {
                         // no color
                         col.a = 0;
@@ -102,7 +102,7 @@ namespace Footsies
                         // black color
                         col = Color.black;
                     }
-                    else if (alpha)
+                    else if (isWhite)
                     {
                         // white color
                         col = Color.white;

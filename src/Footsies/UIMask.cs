@@ -25,22 +25,22 @@ namespace Footsies
             {
                 if (currentColorNum != GameManager.Instance.colorPaletteNum)
                 {
-                    foreach (var i in ChildrenImage)
+                    foreach (var image in ChildrenImage)
                     {
-                        i.materialForRendering.SetInt("_ColorNum",GameManager.Instance.colorPaletteNum);
+                        image.materialForRendering.SetInt("_ColorNum",GameManager.Instance.colorPaletteNum);
                         // An index past the list still sets _ColorNum but keeps the old theme
                         // colours.
                         if (GameManager.Instance.colorPaletteNum < GameManager.Instance.colorPalletes.Count)
                         {
                             var pal = GameManager.Instance.colorPalletes[GameManager.Instance.colorPaletteNum];
-                            i.materialForRendering.SetColor("_ThemeColor0_Line", pal.line);
-                            i.materialForRendering.SetColor("_ThemeColor0_BG", pal.bg);
+                            image.materialForRendering.SetColor("_ThemeColor0_Line", pal.line);
+                            image.materialForRendering.SetColor("_ThemeColor0_BG", pal.bg);
                         }
                         
                         // Toggling enabled makes the Image redraw with the changed material
                         // values.
-                        i.enabled = false;
-                        i.enabled = true;
+                        image.enabled = false;
+                        image.enabled = true;
                     }
                 }
                 currentColorNum = GameManager.Instance.colorPaletteNum;
